@@ -1,0 +1,104 @@
+using System;
+using System.Web.Script.Serialization;
+
+namespace Belterel
+{
+    public class Copiar : IObrero
+    {
+        ILog log;
+        public string Nombre => "copiar";
+
+        public string Descripcion => "Copia uno o varios archivos del sistema de archivos";
+
+        public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger)
+        {
+            log = logger;
+
+            IRespuesta resultado = new Documento(solicitud);
+
+            try
+            {
+                string ruta = Parametro(false, tarea, "ruta", "");
+                string archivo = Parametro(true, tarea, "archivo", "");
+                string destino = Parametro(true, tarea, "destino");
+                string subdirs = Parametro(false, tarea, "subdirs", "no");
+                string recursivo = Parametro(false, tarea, "recursivo", "no");
+                string abortar = Parametro(false, tarea, "abortar", "no");
+                string reemplazar = Parametro(false, tarea, "reemplazar", "no");
+                
+
+                if (ruta == "")
+                {
+                    try
+                    {
+
+                        if (reemplazar.ToLower() == "si" && System.IO.File.Exists(destino))
+                            System.IO.File.Delete(destino);
+                        System.IO.File.Copy(archivo, destino);
+                        
+                    }
+                    catch (Exception e)
+                    {
+                        log.Error("COPIAR", e, "");
+                        if (abortar == "si") throw e;
+                    }
+                }
+                else
+                {
+                    foreach (var archfuente in System.IO.Directory.EnumerateFiles(ruta, archivo))
+                    {
+                        try
+                        {
+                            log.Info("COPIANDO", archfuente + " => " + destino + System.IO.Path.DirectorySeparatorChar + System.IO.Path.GetFileName(archfuente));
+                            
+                            if (reemplazar.ToLower() == "si" && System.IO.File.Exists(destino + System.IO.Path.DirectorySeparatorChar + System.IO.Path.GetFileName(archfuente)))
+                                System.IO.File.Delete(destino + System.IO.Path.DirectorySeparatorChar + System.IO.Path.GetFileName(archfuente));
+
+                            System.IO.File.Copy(archfuente, destino + System.IO.Path.DirectorySeparatorChar + System.IO.Path.GetFileName(archfuente));
+                            
+                        }
+                        catch (Exception e)
+                        {
+                            log.Error("COPIAR", e, "");
+                            if (abortar == "si") throw e;
+                        }
+
+                    }
+                }
+
+                resultado.Estado = EstadoRespuesta.Completada;
+
+            }
+            catch (Exception e)
+            {
+                resultado.Campos["error"] = e.Message;
+                resultado.ReportarError(tarea.PasoOrigen.Nombre, e.Message);
+                log.Error(Nombre, e, "");
+                resultado.Estado = EstadoRespuesta.Error;
+            }
+
+            return resultado;
+        }
+
+        private string Parametro(bool requerido, Tarea tarea, string parametro, string defecto = "")
+        {
+            string resultado = tarea.Campos[parametro].ToString();
+            if (resultado == "")
+            {
+                if (requerido)
+                {
+                    throw new Exception("Falta el parámetro " + parametro);
+                }
+                else
+                {
+                    resultado = defecto;
+                }
+            }
+            resultado = Mustache.Aplicar(resultado, tarea.Solicitud.Campos.Diccionario);
+            log.Debug(Nombre, parametro, resultado);
+            return resultado;
+        }
+
+    }
+
+}

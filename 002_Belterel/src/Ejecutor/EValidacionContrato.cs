@@ -1,0 +1,10 @@
+using System;
+namespace Belterel
+{
+    public class EValidacionContrato : Exception
+    {
+        public EValidacionContrato( string msg ) : base(msg)
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Belterel
+{
+    class ErrorTablas : Exception
+    {
+        public ErrorTablas(string msg) : base(msg)
+        { }
+    }
+}

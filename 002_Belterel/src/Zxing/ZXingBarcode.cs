@@ -1,0 +1,119 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+
+namespace Belterel
+{
+    class ZXingBarcode : IObrero
+    {
+        private ILog log;
+
+        public string Nombre
+        {
+            get { return "zxing"; }
+        }
+
+        public string Descripcion
+        {
+            get { return "Genera un código de barras usando ZXing.Net"; }
+        }
+
+        private byte[] Generar(string mensaje, int ancho, int alto, ImageFormat fmt)
+        {
+            string mensaje1 = mensaje;
+            int ancho1 = ancho;
+            int alto1 = alto;
+            int margen = 0;
+            ZXing.BarcodeWriterPixelData barcodeWriter1 = new ZXing.BarcodeWriterPixelData()
+            {
+                Format = ZXing.BarcodeFormat.QR_CODE,
+                Options = new ZXing.QrCode.QrCodeEncodingOptions
+                {
+                    Height = alto1,
+                    Width = ancho1,
+                    Margin = margen,
+                }
+            };
+            ZXing.BarcodeWriterPixelData barcodeWriter = barcodeWriter1;
+
+            var pixelData1 = barcodeWriter.Write(mensaje1);
+
+            using (var bitmap = new Bitmap(pixelData1.Width, pixelData1.Height, PixelFormat.Format32bppRgb))
+            {
+                using (MemoryStream ms = new MemoryStream())
+                {
+                    var bitmapData = bitmap.LockBits(new Rectangle(0, 0, pixelData1.Width, pixelData1.Height),
+                        ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
+                    try
+                    {
+                        System.Runtime.InteropServices.Marshal.Copy(pixelData1.Pixels, 0, bitmapData.Scan0, pixelData1.Pixels.Length);
+                    }
+                    finally
+                    {
+                        bitmap.UnlockBits(bitmapData);
+                    }
+                    bitmap.Save(ms, fmt);
+                    return ms.ToArray();
+                }
+
+            }
+        }
+
+        public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger)
+        {
+            log = logger;
+            IRespuesta respuesta = new Documento(solicitud);
+            try
+            {
+                string formato = Parametro(false, tarea, "formato", "qr");
+                string extensionsalida = Parametro(false, tarea, "formato-archivo", "png");
+                string msg = Parametro(true, tarea, "mensaje", "");
+                string alto = Parametro(false, tarea, "alto", "250");
+                string ancho = Parametro(false, tarea, "ancho", "250");
+                string campo = Parametro(false, tarea, "campo-salida", "contenido");
+                string salida = Parametro(false, tarea, "codificacion-salida", "base64");
+                ImageFormat fmt = ImageFormat.Png;
+                switch(extensionsalida.ToLower()) {
+                    case "png": fmt = ImageFormat.Png; break;
+                    case "bmp": fmt = ImageFormat.Bmp; break;
+                    case "jpg": fmt = ImageFormat.Jpeg; break;
+                    case "emf": fmt = ImageFormat.Emf; break;
+                    case "wmf": fmt = ImageFormat.Wmf; break;
+                    case "ico": fmt = ImageFormat.Icon; break;
+                    default: fmt = ImageFormat.Png; break;
+       
+                }
+
+                byte[] r = Generar(msg, int.Parse(ancho), int.Parse(alto), fmt);
+                if (salida == "bin") respuesta.Campos[campo] = r;
+                else respuesta.Campos[campo] = Convert.ToBase64String(r);                
+                respuesta.Estado = EstadoRespuesta.Completada;
+            }
+            catch (Exception e)
+            {
+                log.Error("ZXing", e, "");
+                respuesta.ReportarError(Nombre, e.Message);
+                respuesta.Estado = EstadoRespuesta.Error;
+            }
+
+            return respuesta;
+        }
+
+        private string Parametro(bool requerido, Tarea tarea, string parametro, string defecto = "")
+        {
+            string resultado = tarea.Campos[parametro].ToString();
+            if (resultado == "")
+            {
+                if (requerido)
+                {
+                    throw new Exception("Falta el parámetro " + parametro);
+                }
+                resultado = defecto;
+            }
+            resultado = Mustache.Aplicar(resultado, tarea.Solicitud.Campos.Diccionario);
+            log.Debug(Nombre, parametro, resultado);
+            return resultado;
+        }
+    }
+}
