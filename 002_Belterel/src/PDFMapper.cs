@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using java.awt.geom;
 using org.apache.pdfbox.pdmodel;
 using org.apache.pdfbox.util;
 using System.Text.RegularExpressions;

@@ -74,7 +74,7 @@ namespace Belterel
                 res.Estado = EstadoRespuesta.Error;
             }
             if (res.Anexos.Count == 1)
-                return res.Anexos[0];
+                return (IRespuesta)res.Anexos[0];
             return res;
         }
 

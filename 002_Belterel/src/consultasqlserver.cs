@@ -73,7 +73,7 @@ namespace Belterel
                     }
                 }
                 if (respuestas.Anexos.Count == 1)
-                    return respuestas.Anexos[0];
+                    return (IRespuesta)respuestas.Anexos[0];
                 return respuestas;
             }
             catch (Exception ex)

@@ -97,7 +97,7 @@ namespace Belterel.Vigilantes
 
 					IRespuesta r = ejecutivo.Procesar(new Documento(null, documento));
 
-					if (r.Estado != EstadoRespuesta.ERROR)
+					if (r.Estado != EstadoRespuesta.Error)
 					{
 						queue.DeleteMessage(m);
 					}

@@ -110,7 +110,7 @@ namespace Belterel.Vigilantes
 
 					IRespuesta r = ejecutivo.Procesar(new Documento(null, documento));
 					
-					if (r.Estado != EstadoRespuesta.ERROR)
+					if (r.Estado != EstadoRespuesta.Error)
 					{
 						msMq.Receive();
 					}

@@ -124,7 +124,7 @@ namespace Belterel.Vigilantes
 
 						Console.WriteLine("Belterel finished.");
 
-						if (r.Estado != EstadoRespuesta.ERROR)
+						if (r.Estado != EstadoRespuesta.Error)
 						{
 								Console.WriteLine("Success!!");
 						}

@@ -1,7 +1,6 @@
 using Microsoft.Azure.Storage;
 using Microsoft.Azure.Storage.Queue;
 using System.Web.Script.Serialization;
-using dte2;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,7 +1,6 @@
 using Nustache.Core;
 using System;
 using System.Text;
-using dte2;
 using System.Net.Mail;
 using System.IO;
 using MimeKit;

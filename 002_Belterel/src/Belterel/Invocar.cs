@@ -3,7 +3,6 @@ using System;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Threading.Tasks;
-using dte2;
 
 namespace Belterel
 {

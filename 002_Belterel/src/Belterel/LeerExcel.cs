@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.IO;
-using dte2;
 using System.Data;
 using Newtonsoft.Json;
 

@@ -80,7 +80,7 @@ namespace Belterel
                             new XRect(int.Parse(posx), int.Parse(posy) - int.Parse(altotexto), (anchotexto=="" ? page.Width : int.Parse(anchotexto)), (altotexto=="" ? page.Height : int.Parse(altotexto))) );
                     }
 
-                    XFont font = new XFont(fuente, double.Parse(tamanofuente), XFontStyle.Regular);
+                    XFont font = new XFont(fuente, double.Parse(tamanofuente), XFontStyleEx.Regular);
 
                     gfx.DrawString(texto, font, PdfSharp.Drawing.XBrushes.Black,
                         new XRect(int.Parse(posx), int.Parse(posy), (anchotexto == "" ? page.Width : int.Parse(anchotexto)), 0), XStringFormats.Default);

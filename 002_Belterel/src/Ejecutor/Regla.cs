@@ -159,7 +159,7 @@ namespace Belterel
             StringBuilder res = new StringBuilder();
             string[] campos = CamposContrato["entradas"].Split(',');
             foreach( string campo in campos) {
-                if (!solicitud.Campos.Diccionario.ContainsKey(campo.Trim()) || "".Equals(solicitud.Campos.Diccionario[campo.Trim()])) {
+                if (!solicitud.Campos.Diccionario.ContainsKey(campo.Trim()) || "".Equals(Convert.ToString(solicitud.Campos.Diccionario[campo.Trim()]))) {
                     res.Append(campo + ", ");
                 }
             }

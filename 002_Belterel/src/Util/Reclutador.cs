@@ -49,6 +49,7 @@ namespace Belterel
             Reclutador.Reclutar(new VariablesDefecto());
             Reclutador.Reclutar(new EjecutarRegla());
             Reclutador.Reclutar(new EjecutarSecuencia());
+            Reclutador.Reclutar(new Jefe());
             Reclutador.Reclutar(new ActivarSeñal());
             Reclutador.Reclutar(new Invocar());
             Reclutador.Reclutar(new GuardarArchivo());
@@ -60,6 +61,7 @@ namespace Belterel
             Reclutador.Reclutar(new Esperar());
             Reclutador.Reclutar(new Encoder());
             Reclutador.Reclutar(new Hash());
+            Reclutador.Reclutar(new BCHash());
             Reclutador.Reclutar(new Crypt());
             Reclutador.Reclutar(new DeCrypt());
             Reclutador.Reclutar(new Transcoder());

@@ -1,4 +1,3 @@
-using Belterel.OpenDataSoftService;
 using System;
 using System.Security.Cryptography.X509Certificates;
 

@@ -1,4 +1,3 @@
-using BaseX;
 using eFacturacionColombia_V2.Firma;
 using MailKit.Net.Smtp;
 using mesdian;
@@ -85,7 +84,7 @@ namespace Belterel
                 result.Estado = EstadoRespuesta.Error;
             }
             if (result.Anexos.Count == 1)
-                return result.Anexos[0];
+                return (IRespuesta)result.Anexos[0];
 
             return result;
         }

@@ -1,4 +1,3 @@
-using BaseX;
 using eFacturacionColombia_V2.Firma;
 using MailKit.Net.Smtp;
 using mesdian;

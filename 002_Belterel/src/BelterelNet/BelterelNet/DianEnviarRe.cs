@@ -1,6 +1,7 @@
 using MailKit.Net.Smtp;
 using mesdian;
 using mesdian.vpfe;
+using vpfe = mesdian.vpfe;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

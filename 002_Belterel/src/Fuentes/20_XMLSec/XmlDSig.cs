@@ -1,13 +1,10 @@
 using System;
 using System.Xml;
 using System.Xml.Schema;
-using BaseX;
 using System.Diagnostics;
 using System.Web.Script.Serialization;
 using System.Xml.Xsl;
 using System.Security.Cryptography;
-using genDownload;
-using generic_download_dian.dian_security;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 

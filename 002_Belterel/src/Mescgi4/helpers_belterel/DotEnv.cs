@@ -12,7 +12,7 @@ namespace Belterel
         {
             var baseDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-            var envFile = Path.Combine(baseDirectory, "..\\.env");
+            var envFile = Path.Combine(baseDirectory, "..", ".env");
             if (!File.Exists(envFile))
             {
                 envFile = Path.Combine(baseDirectory, ".env");

@@ -4,16 +4,11 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Xml;
 using System.Xml.Serialization;
-using org.basex.core.cmd;
-using org.basex.io.@in;
 using org.basex.io.serial;
 using org.basex.query;
 using org.basex.query.value;
-using org.basex.query.value.item;
 using org.basex.query.value.node;
-using org.basex.query.value.seq;
 
-using Belterel.CO;
 using mesdian;
 using org.basex.core;
 using org.basex.io;

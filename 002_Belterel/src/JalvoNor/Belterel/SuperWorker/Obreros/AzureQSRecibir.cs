@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Microsoft.Azure.Storage;
 using Microsoft.Azure.Storage.Queue;
-using Belterel.CO;
 
 namespace Belterel
 {

@@ -1,4 +1,3 @@
-using Belterel.CO;
 using mesdian;
 using System;
 using System.Linq;

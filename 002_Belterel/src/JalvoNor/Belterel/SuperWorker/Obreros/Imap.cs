@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 using System.Data.SqlClient;
 using ClosedXML.Excel;
 using System.Data;
-using Belterel.CO;
 
 namespace Belterel
 {

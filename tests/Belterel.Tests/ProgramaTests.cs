@@ -1,0 +1,58 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace Belterel.Tests
+{
+    /// <summary>
+    /// El programa iniciado como lo inicia un usuario, con la regla de ejemplo, atendiendo por HTTP.
+    /// </summary>
+    public class ProgramaTests
+    {
+        static string Raiz => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
+
+        [Fact]
+        public void ArrancaAtiendeHttpYSeDetieneAlCerrarSuEntrada()
+        {
+            string carpeta = Path.Combine(Raiz, "001_belterelvigilantes");
+            string exe = Path.Combine(carpeta, "bin", "Debug", "net48", "Belterel.Vigilantes.exe");
+            var inicio = new ProcessStartInfo("mono", "\"" + exe + "\"")
+            {
+                WorkingDirectory = carpeta,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            using (var programa = Process.Start(inicio))
+            using (var http = new HttpClient())
+            {
+                string url = "http://127.0.0.1:8777/ejecutar/";
+                string get = null;
+                for (int i = 0; i < 100 && get == null; i++)
+                {
+                    try { get = http.GetStringAsync(url + "?regla=saludo&nombre=Ana%20Maria").Result; }
+                    catch (AggregateException) { Thread.Sleep(200); }
+                }
+                Assert.Equal("Hola Ana Maria", get);
+
+                var formulario = new StringContent("regla=saludo&nombre=Luis+P", Encoding.UTF8, "application/x-www-form-urlencoded");
+                formulario.Headers.ContentType.CharSet = null;
+                Assert.Equal("Hola Luis P", http.PostAsync(url, formulario).Result.Content.ReadAsStringAsync().Result);
+
+                var json = new StringContent("{\"regla\":\"saludo\",\"nombre\":\"Eva\"}", Encoding.UTF8, "application/json");
+                Assert.Equal("Hola Eva", http.PostAsync(url, json).Result.Content.ReadAsStringAsync().Result);
+
+                string sinEntrada = http.GetStringAsync(url + "?regla=saludo").Result;
+                Assert.Contains("Los siguientes campos no se indicaron en la solicitud: nombre", sinEntrada);
+
+                programa.StandardInput.Close();
+                Assert.True(programa.WaitForExit(20000));
+                Assert.Equal(0, programa.ExitCode);
+            }
+        }
+    }
+}
