@@ -54,7 +54,7 @@ namespace Belterel
 
         public string Serializar()
         {
-            var v = campos.Select(d => String.Format("\"{0}\": \"{1}\"", d.Key, d.Key== "__archivo__"? "": d.Value));
+            var v = campos.Select(d => String.Format("\"{0}\": \"{1}\"", d.Key, d.Key== "__archivo"? "": d.Value));
             return "{" + string.Join(", \n", v) + "}";
         }
 
