@@ -8,7 +8,7 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Web;
+using System.Net;
 
 namespace Nustache.Core
 {
@@ -86,7 +86,7 @@ namespace Nustache.Core
                         if (TryHelper(node)) break;
                         var value = Lookup(node.Text);
                         var text = value == null ? "" : value.ToString();
-                        Write(node.Escape ? HttpUtility.HtmlEncode(text) : text);
+                        Write(node.Escape ? WebUtility.HtmlEncode(text) : text);
                         break;
                     case NodeKind.Section:
                         if (TryHelper(node)) break;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
-using System.Xml.Linq;
 using Belterel;
 
 namespace Belterel.Tests
@@ -16,20 +15,7 @@ namespace Belterel.Tests
         static readonly object candado = new object();
         static bool reclutados;
 
-        public static string RutaReglas { get { Ajustar(); return Path.GetFullPath(ConfigurationManager.AppSettings["ruta-reglas"]); } }
-
-        /// <summary>
-        /// Bajo Mono los appSettings del dominio de pruebas a veces quedan vacíos: se vuelven a cargar desde el .config.
-        /// </summary>
-        static void Ajustar()
-        {
-            var ajustes = ConfigurationManager.AppSettings;
-            if (ajustes["ruta-reglas"] != null) return;
-            typeof(System.Collections.Specialized.NameObjectCollectionBase)
-                .GetProperty("IsReadOnly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(ajustes, false);
-            foreach (var add in XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Descendants("appSettings").Elements("add"))
-                ajustes[add.Attribute("key").Value] = add.Attribute("value").Value;
-        }
+        public static string RutaReglas => Path.GetFullPath(ConfigurationManager.AppSettings["ruta-reglas"]);
 
         public static void Reclutar()
         {
@@ -55,7 +41,6 @@ namespace Belterel.Tests
         public static IRespuesta Ejecutar(string regla, params object[] campos)
         {
             Reclutar();
-            Ajustar();
             var ejecutivo = new Ejecutivo(RutaReglas, "^" + regla + "$");
             return ejecutivo.ProcesarSolicitud(new Documento(null, new object[] { "regla", regla }.Concat(campos).ToArray()));
         }

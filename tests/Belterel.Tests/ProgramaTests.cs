@@ -32,7 +32,7 @@ namespace Belterel.Tests
             {
                 string url = "http://127.0.0.1:8777/ejecutar/";
                 string get = null;
-                for (int i = 0; i < 100 && get == null; i++)
+                for (int i = 0; i < 300 && get == null; i++)
                 {
                     try { get = http.GetStringAsync(url + "?regla=saludo&nombre=Ana%20Maria").Result; }
                     catch (AggregateException) { Thread.Sleep(200); }
