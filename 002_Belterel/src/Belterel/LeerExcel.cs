@@ -106,14 +106,14 @@ namespace Belterel
 
         private static int CellReferenceToIndex(IXLCell cell)
         {
-            int index = 0;
+            int index = -1;
             string reference = cell.Address.ToString().ToUpper();
             foreach (char ch in reference)
             {
                 if (Char.IsLetter(ch))
                 {
                     int value = (int)ch - (int)'A';
-                    index = (index == 0) ? value : ((index + 1) * 26) + value;
+                    index = (index == -1) ? value : ((index + 1) * 26) + value;
                 }
                 else
                 {

@@ -137,27 +137,6 @@ namespace Belterel
         public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
     }
 
-    class GuardarExcel : IObrero
-    {
-        public string Nombre => "guardar-excel";
-        public string Descripcion => "sin implementar";
-        public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
-    }
-
-    class OracleClob : IObrero
-    {
-        public string Nombre => "oracle-clob";
-        public string Descripcion => "sin implementar";
-        public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
-    }
-
-    class OracleSP : IObrero
-    {
-        public string Nombre => "oracle-sp";
-        public string Descripcion => "sin implementar";
-        public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
-    }
-
     class ValorLetras : IObrero
     {
         public string Nombre => "valor-letras";
