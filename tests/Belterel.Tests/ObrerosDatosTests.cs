@@ -223,14 +223,14 @@ namespace Belterel.Tests
             Assert.Equal("27", (string)filas[1]["_c27"]);
             Assert.Equal("28", (string)filas[1]["_c28"]);
 
-            // un arreglo JSON (como el de leer-excel) en otra hoja del mismo libro
+            // un arreglo JSON (como el de leer-excel) en otra hoja del mismo libro; el texto queda texto
             r = Paso("datos-guardar-json", "guardar-excel", "<archivo>" + libro + "</archivo><hoja>Notas</hoja><campo-entrada>json</campo-entrada>",
-                "json", "[{\"nombre\":\"Ana\",\"nota\":\"5\"},{\"nombre\":\"Luis\"}]");
+                "json", "[{\"nombre\":\"Ana\",\"nota\":\"05\"},{\"nombre\":\"Luis\"}]");
             Assert.Equal(EstadoRespuesta.Completada, r.Estado);
             r = Paso("datos-leer-notas", "leer-excel", "<archivo>" + libro + "</archivo><hoja>Notas</hoja><campo-salida>notas</campo-salida>");
             var notas = JArray.Parse(r.Campos["notas"].ToString());
             Assert.Equal(new[] { "Ana", "Luis" }, notas.Select(n => (string)n["_nombre"]));
-            Assert.Equal(new[] { "5", "" }, notas.Select(n => (string)n["_nota"]));
+            Assert.Equal(new[] { "05", "" }, notas.Select(n => (string)n["_nota"]));
             r = Paso("datos-leer-notas", "leer-excel", "<archivo>" + libro + "</archivo><hoja>Datos</hoja>");
             Assert.Equal(2, JArray.Parse(r.Campos["contenido"].ToString()).Count);
         }

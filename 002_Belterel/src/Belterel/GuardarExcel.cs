@@ -84,12 +84,12 @@ namespace Belterel
                 List<string> colnames = rows.SelectMany(x => x.Keys).Distinct().ToList();
                 for (int c = 0; c < colnames.Count; c++)
                 {
-                    worksheet.Cell(startrow, c + 1).Value = colnames[c];
+                    worksheet.Cell(startrow, c + 1).SetValue(colnames[c]);
                     for (int f = 0; f < rows.Count; f++)
                     {
                         object value;
                         if (rows[f].TryGetValue(colnames[c], out value) && value != null && !(value is DBNull))
-                            worksheet.Cell(startrow + f + 1, c + 1).Value = value;
+                            worksheet.Cell(startrow + f + 1, c + 1).SetValue(value);
                     }
                 }
                 workbook.SaveAs(path);
