@@ -95,27 +95,6 @@ namespace Belterel
         public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
     }
 
-    class DianCufe : IObrero
-    {
-        public string Nombre => "dian-cufe";
-        public string Descripcion => "sin implementar";
-        public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
-    }
-
-    class DianCune : IObrero
-    {
-        public string Nombre => "dian-cune";
-        public string Descripcion => "sin implementar";
-        public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
-    }
-
-    class DianEnviarNomina : IObrero
-    {
-        public string Nombre => "dian-enviar-nomina";
-        public string Descripcion => "sin implementar";
-        public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
-    }
-
     class BaseX : IObrero
     {
         public string Nombre => "basex";

@@ -302,6 +302,88 @@ namespace Belterel
         }
     }
 
+    class DianEnviarNomina : IObrero
+    {
+        private ILog log;
+        public string Nombre { get => "dian-enviar-nomina"; }
+
+        public string Descripcion { get => "Envia Sincronicamente un documento de nómina electrónica al Servicio de Validacion previa de la DIAN"; }
+
+        public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger)
+        {
+            log = logger;
+            IRespuesta result = new Documento(solicitud);
+            try
+            {
+
+                string rutaarchivo = Parametro(true, tarea, "ruta-archivo");
+                string url = Parametro(false, tarea, "url", "https://vpfe-hab.dian.gov.co/WcfDianCustomerServices.svc");
+                string rutacert = Parametro(true, tarea, "ruta-certificado");
+                string passcert = Parametro(true, tarea, "clave-certificado");
+                string campo = Parametro(false, tarea, "campo-salida", "respuesta");
+                string campodoc = Parametro(false, tarea, "campo-doc", "doc-dian");
+
+                X509Certificate2 cert = new X509Certificate2(rutacert, passcert);
+                mesdian.vpfe.DianResponse respuesta = mesdian.Envio.EnviarNomina(url, cert, rutaarchivo);
+
+                if (respuesta.IsValid)
+                {
+                    result.Campos["zipkey"] = respuesta.XmlDocumentKey;
+                    result.Campos[campo] = respuesta.StatusMessage;
+                    if (respuesta.XmlBase64Bytes != null)
+                        result.Campos[campodoc] = System.Text.Encoding.UTF8.GetString(respuesta.XmlBase64Bytes);
+                    result.Estado = EstadoRespuesta.Completada;
+                }
+                else
+                {
+                    result.Campos["zipkey"] = respuesta.XmlDocumentKey;
+                    result.Campos[campo] = respuesta.StatusMessage;
+                    result.Campos["error"] = respuesta.ErrorMessage;
+                    result.Campos["error-dian"] = respuesta.ErrorMessage;
+
+                    result.Estado = EstadoRespuesta.Error;
+                }
+
+            }
+            catch (mesdian.ErrorEnvio e)
+            {
+
+                log.Error("ENVIAR NOMINA", e);
+                result.Campos["error-dian"] = e.Errores();
+                result.Campos["zipkey"] = e.ZipKey;
+                result.ReportarError(Nombre, e.Errores());
+                result.Estado = EstadoRespuesta.Error;
+            }
+            catch (Exception e)
+            {
+                log.Error("ENVIAR NOMINA", e);
+                result.ReportarError(Nombre, e.Message);
+                result.Campos["error"] = e.Message;
+                result.Estado = EstadoRespuesta.Error;
+            }
+            return result;
+        }
+
+
+        private string Parametro(bool requerido, Tarea tarea, string parametro, string defecto = "")
+        {
+            string result = tarea.Campos[parametro].ToString();
+            if (result == "")
+            {
+                if (requerido)
+                {
+                    throw new Exception("Falta el parámetro " + parametro);
+                }
+                else
+                    result = defecto;
+            }
+            result = Mustache.Aplicar(result, tarea.Solicitud.Campos.Diccionario);
+            log.Debug(Nombre, parametro, parametro == "clave-certificado" ? "****" : result);
+
+            return result;
+        }
+    }
+
     class DianEnviarEvento : IObrero
     {
         private ILog log;

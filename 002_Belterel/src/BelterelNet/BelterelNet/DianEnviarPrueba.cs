@@ -52,6 +52,19 @@ namespace Belterel
                 {
                     log.Info("PRUEBAS", "Respuesta vacía");
                 }
+                if (respuestaDian != null)
+                {
+                    result.Campos["zipkey"] = respuestaDian.XmlDocumentKey;
+                    result.Campos[campo] = respuestaDian.StatusMessage;
+                    if (respuestaDian.XmlBase64Bytes != null)
+                        result.Campos[campodoc] = System.Text.Encoding.UTF8.GetString(respuestaDian.XmlBase64Bytes);
+                    if (!respuestaDian.IsValid && respuestaDian.ErrorMessage != null)
+                    {
+                        result.Campos["error-dian"] = respuestaDian.ErrorMessage;
+                        result.ReportarError(Nombre, string.Join(Environment.NewLine, respuestaDian.ErrorMessage));
+                    }
+                    result.Estado = respuestaDian.IsValid ? EstadoRespuesta.Completada : EstadoRespuesta.Error;
+                }
             }
             catch (mesdian.ErrorEnvio e)
             {

@@ -52,7 +52,7 @@ namespace Belterel
 					if (resp.IsValid)
 					{
 						resultado.Estado = EstadoRespuesta.Completada;
-						string xmlstr = Encoding.UTF8.GetString(resp.XmlBytes);
+						string xmlstr = Encoding.UTF8.GetString(resp.XmlBase64Bytes);
 						resultado.Campos[campo_certificado] = xmlstr;
 
 					}
