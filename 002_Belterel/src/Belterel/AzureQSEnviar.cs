@@ -37,7 +37,7 @@ namespace Belterel
                 queue.EncodeMessage = false;
                 //Insert a message into the queue.
                 log.Info(Nombre, "Enviando mensaje.");
-                queue.AddMessageAsync(new CloudQueueMessage(mensaje.ToString(), false));
+                queue.AddMessage(new CloudQueueMessage(mensaje.ToString(), false));
                 log.Info(Nombre, "Mensaje enviado.");
                 r.Estado = EstadoRespuesta.Completada;
             }

@@ -38,9 +38,9 @@ namespace Belterel
                 System.Messaging.Message msg = null;
                 try
                 {
-                    msg = myQueue.Peek(new TimeSpan(0));
+                    msg = myQueue.Peek(TimeSpan.FromSeconds(1));
                 }
-                catch (MessageQueueException mqe) when (mqe.MessageQueueErrorCode == MessageQueueErrorCode.IOTimeout)
+                catch (MessageQueueException mqe) when (mqe.MessageQueueErrorCode == MessageQueueErrorCode.IOTimeout || mqe.Message == "No Message Available")
                 {
                     msg = null;
                 }

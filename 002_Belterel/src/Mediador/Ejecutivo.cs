@@ -575,7 +575,7 @@ namespace Belterel
                 JavaScriptSerializer js = new JavaScriptSerializer();
                 solicitud.Campos["mensaje"] = js.Serialize(jsonmanual);
                 IObrero cola = new ColaEnviar();
-                Tarea tarea = new Tarea(cola.Nombre, solicitud, respuesta.Tarea.PasoOrigen);
+                Tarea tarea = new Tarea(cola.Nombre, solicitud, null);
 
                 respuesta = cola.AtenderTarea(tarea, solicitud, Log);
             }
