@@ -103,8 +103,10 @@ namespace Belterel.Tests
                 "<paso nombre=\"dos\" obrero=\"azureqs-enviar\"><cola>{{destino}}</cola>" + acceso + "<mensaje>{\"n\":2,\"nombre\":\"{{nombre}}\"}</mensaje></paso>");
             Assert.Equal(EstadoRespuesta.Completada, Motor.Ejecutar("colas-azure-enviar", "nombre", "Ana", "destino", cola).Estado);
 
-            string tomar = "<paso nombre=\"tomar\" obrero=\"azureqs-recibir\"><cola>" + cola + "</cola>" + acceso + "</paso>";
-            Assert.Equal(":1-Ana", Resumen(Recibir("colas-azure-recibir", tomar)));
+            string tomar = "<paso nombre=\"tomar\" obrero=\"azureqs-recibir\"><cola>" + cola + "</cola>" + acceso + "<materializar>si</materializar></paso>";
+            var r = Recibir("colas-azure-recibir", tomar);
+            Assert.Equal(":1-Ana", Resumen(r));
+            Assert.Equal("Ana", ((IRespuesta)r.Anexos[0]).Campos["nombre"]); // materializar: los campos del JSON
             Assert.Equal(":2-Ana", Resumen(Recibir("colas-azure-recibir", tomar)));
 
             // Cola vacía: sin mensaje el paso no se completa.

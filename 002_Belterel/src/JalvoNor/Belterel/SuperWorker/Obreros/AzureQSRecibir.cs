@@ -49,6 +49,7 @@ namespace Belterel
 							Dictionary<string, object> dcto;
 							System.Web.Script.Serialization.JavaScriptSerializer oSerializer = new System.Web.Script.Serialization.JavaScriptSerializer();
 							dcto = oSerializer.Deserialize<Dictionary<string, object>>(mensaje.AsString);
+							foreach (var campo in dcto) resultado.Campos[campo.Key] = campo.Value;
 						}
 
 						log.Info(Nombre, "Mensaje recibido.");
