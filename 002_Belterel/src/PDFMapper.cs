@@ -126,7 +126,7 @@ namespace Belterel
                 if (regex != "")
                 {
                     Match match = Regex.Match(carnetid, regex);
-                    if (match != null) carnetid = match.Value;
+                    if (match.Success) carnetid = match.Value;
                 }
 
                 try

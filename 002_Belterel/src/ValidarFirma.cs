@@ -34,7 +34,7 @@ namespace Belterel
                 else
                 {
                     docxml = new XmlDocument();
-                    docxml.LoadXml(doc.ToString());
+                    docxml.LoadXml(doc is XmlNode ? ((XmlNode)doc).OuterXml : doc.ToString()); // un XmlDocument llega como su DocumentElement
                 }
                 string campo = Parametro(false, tarea, "campo-salida", "contenido");
                 string xpd = Parametro(false, tarea, "xpath-firma", "/*/*[last()]");

@@ -60,7 +60,7 @@ namespace Belterel
                     {
                         using (MemoryStream memorystream = new MemoryStream())
                         {
-                            doc.Save(memorystream);
+                            if (archivosalida != "") using (FileStream guardado = File.OpenRead(archivosalida)) guardado.CopyTo(memorystream); else doc.Save(memorystream); // PDFsharp 6 guarda un documento una sola vez
                             if (codificacion == "base64") resultado.Campos[salida] = Convert.ToBase64String(memorystream.ToArray()); else resultado.Campos[salida] = memorystream.ToArray();
                         }
                     }

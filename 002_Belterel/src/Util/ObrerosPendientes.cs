@@ -74,20 +74,6 @@ namespace Belterel
         public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
     }
 
-    class Nvdl : IObrero
-    {
-        public string Nombre => "nvdl";
-        public string Descripcion => "sin implementar";
-        public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
-    }
-
-    class XadesEpes : IObrero
-    {
-        public string Nombre => "xades-epes";
-        public string Descripcion => "sin implementar";
-        public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
-    }
-
     class SFTPDownload : IObrero
     {
         public string Nombre => "sftp-download";
@@ -112,13 +98,6 @@ namespace Belterel
     class DianEnviarNomina : IObrero
     {
         public string Nombre => "dian-enviar-nomina";
-        public string Descripcion => "sin implementar";
-        public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
-    }
-
-    class BaseX : IObrero
-    {
-        public string Nombre => "basex";
         public string Descripcion => "sin implementar";
         public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
     }

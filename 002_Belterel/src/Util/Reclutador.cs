@@ -43,6 +43,9 @@ namespace Belterel
 
         public static void ReclutarTodos()
         {
+            // PDFsharp no encuentra fuentes por sí mismo fuera de Windows: los obreros de PDF usan la que trae el paquete.
+            if (PdfSharp.Fonts.GlobalFontSettings.FontResolver == null)
+                PdfSharp.Fonts.GlobalFontSettings.FontResolver = new PdfSharp.Snippets.Font.FailsafeFontResolver();
             Reclutador.Reclutar(new DefinirVariables());
             Reclutador.Reclutar(new CargarVariables());
             Reclutador.Reclutar(new CargarConfig());

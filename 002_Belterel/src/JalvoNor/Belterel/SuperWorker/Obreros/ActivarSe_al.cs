@@ -69,7 +69,7 @@ namespace Belterel
 
 			if (valor.GetType().Equals(typeof(XmlDocument)))
 			{
-				IO ioin = new IOContent(((XmlDocument)valor).DocumentElement.InnerXml);
+				IO ioin = new IOContent(((XmlDocument)valor).DocumentElement.OuterXml);
 				DBNode cxmlnodo = new DBNode(ioin);
 
 				valnodo = cxmlnodo;
