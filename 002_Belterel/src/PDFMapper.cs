@@ -105,7 +105,7 @@ namespace Belterel
 			}
 			if (page > doc.getDocumentCatalog().getAllPages().size())
 			{
-                result.Add("error", "El número de página solicitado excede el número páginas del documento");
+                result["error"] = "El número de página solicitado excede el número páginas del documento";
                 return;
             }
             if (page < 0) page = doc.getDocumentCatalog().getAllPages().size() + page + 1;
