@@ -264,6 +264,8 @@ namespace Belterel.Tests
                 Assert.Equal("no", Motor.Ultima(Motor.Ejecutar("doc-validar", "contenido", alterado)).Campos["contenido"]);
                 Assert.Equal(EstadoRespuesta.Error, Motor.Ejecutar("doc-validar", "contenido", alterado, "exigir", "si").Estado);
             }
+            string otraPolitica = firmados[2].OuterXml.Replace("politica.example/v1", "politica.example/v2");
+            Assert.Equal("no", Motor.Ultima(Motor.Ejecutar("doc-validar", "contenido", otraPolitica)).Campos["contenido"]);
             var sinPolitica = Motor.Ejecutar("doc-xades-epes", "contenido", Factura);
             Assert.Equal(EstadoRespuesta.Error, sinPolitica.Estado);
             Assert.Contains("Falta el parámetro politica-hash", Errores(sinPolitica));
