@@ -9,14 +9,14 @@ namespace java.awt
     /// <summary>Rectángulo con origen arriba a la izquierda, como en Java.</summary>
     public class Rectangle
     {
-        public int x, y, width, height;
+        internal int x, y, width, height;
 
         public Rectangle(int x, int y, int width, int height)
         {
             this.x = x; this.y = y; this.width = width; this.height = height;
         }
 
-        public bool contains(double px, double py) => px >= x && px < x + width && py >= y && py < y + height;
+        internal bool contains(double px, double py) => px >= x && px < x + width && py >= y && py < y + height;
     }
 }
 
