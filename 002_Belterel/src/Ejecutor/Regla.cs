@@ -123,6 +123,7 @@ namespace Belterel
             string[] entradas = regla.CamposContrato["entradas"].Split(',');
             foreach (string entrada in entradas)
             {
+                if (entrada == "") continue;
                 if (!solicitud.Campos.Diccionario.ContainsKey(entrada))
                 {
                     solicitud.Campos[entrada] = System.Environment.GetEnvironmentVariable(entrada);

@@ -15,9 +15,9 @@ namespace Belterel
         public static string AtenderPeticion(NameValueCollection parametros, string contenido, string contentType)
         {
             Documento solicitud = new Documento(null);
+            solicitud.Campos["contenido"] = contenido;
             foreach (string clave in parametros.AllKeys)
                 solicitud.Campos[clave] = parametros[clave];
-            solicitud.Campos["contenido"] = contenido;
             if (contentType != null && contentType.Contains("json") && contenido.TrimStart().StartsWith("{"))
             {
                 foreach (var kv in JsonUtil.Parse<Dictionary<string, object>>(contenido))
