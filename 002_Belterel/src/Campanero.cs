@@ -35,11 +35,13 @@ namespace Belterel
         {
             string tipoNotificacion = ConfigurationManager.AppSettings["notificacion-medio"];
             string destinatarios = ConfigurationManager.AppSettings["notificacion-destino"];  // el número al que se envía el mensaje
+            var dict = IniUtil.ReadIni(System.IO.Path.Combine("..", "config", "notificar-error.ini"));
             if (tipoNotificacion != null && tipoNotificacion != "")
             {
-                Reclutar(tipoNotificacion, destinatarios, null);
+                string url;
+                dict.TryGetValue("cfg-" + tipoNotificacion, out url);
+                Reclutar(tipoNotificacion, destinatarios, url);
             }
-            var dict = IniUtil.ReadIni(@"..\config\notificar-error.ini");
             CargarIni(dict);
             dict = IniUtil.ReadIni(@"\\configserver.example\config\notificar-error.ini");
             CargarIni(dict);

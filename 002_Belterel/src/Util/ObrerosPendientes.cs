@@ -32,27 +32,6 @@ namespace Belterel
         public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
     }
 
-    class ObreroSOAP : IObrero
-    {
-        public string Nombre => "soap";
-        public string Descripcion => "sin implementar";
-        public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
-    }
-
-    class ObreroREST : IObrero
-    {
-        public string Nombre => "rest";
-        public string Descripcion => "sin implementar";
-        public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
-    }
-
-    class MensajeFCM : IObrero
-    {
-        public string Nombre => "mensaje-fcm";
-        public string Descripcion => "sin implementar";
-        public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
-    }
-
     class SepararArchivo : IObrero
     {
         public string Nombre => "separar-archivo";
@@ -84,13 +63,6 @@ namespace Belterel
     class XadesEpes : IObrero
     {
         public string Nombre => "xades-epes";
-        public string Descripcion => "sin implementar";
-        public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
-    }
-
-    class SFTPDownload : IObrero
-    {
-        public string Nombre => "sftp-download";
         public string Descripcion => "sin implementar";
         public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger) => throw new NotSupportedException("sin implementar");
     }

@@ -111,6 +111,7 @@ namespace Belterel
 					da.AnexarRespuesta(resp);
 				}
 			}
+			da.Estado = EstadoRespuesta.Completada;
 
 			return da;
 		}
