@@ -6,10 +6,11 @@
 set -e
 D=/tmp/belterel-red
 export DEBIAN_FRONTEND=noninteractive
-instalar() { command -v "$1" >/dev/null 2>&1 || { apt-get update -qq; apt-get -o DPkg::Lock::Timeout=900 install -y -qq "${@:2}" >/dev/null; }; }
-instalar dovecot dovecot-imapd dovecot-submissiond
-instalar sshd openssh-server
-instalar openssl openssl
+instalar() { [ -e "$1" ] || apt-get -o DPkg::Lock::Timeout=900 install -y -qq "${@:2}" >/dev/null || { apt-get update -qq; apt-get -o DPkg::Lock::Timeout=900 install -y -qq "${@:2}" >/dev/null; }; }
+instalar /usr/lib/dovecot/imap dovecot-imapd
+instalar /usr/lib/dovecot/submission dovecot-submissiond
+instalar /usr/sbin/sshd openssh-server
+instalar /usr/bin/openssl openssl
 esperar() { for i in $(seq 1 60); do (exec 3<>/dev/tcp/127.0.0.1/$1) 2>/dev/null && return 0; sleep 0.5; done; echo "no responde el puerto $1"; return 1; }
 responde() { (exec 3<>/dev/tcp/127.0.0.1/$1) 2>/dev/null; }
 mkdir -p $D/buzon $D/correo $D/sftp $D/llave $D/run
@@ -20,8 +21,9 @@ install -d -o belterel -g belterel $D/correo/belterel $D/correo/belterel/Maildir
 if [ ! -f $D/srv.pem ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -keyout $D/srv.key -out $D/srv.pem -days 3650 -subj /CN=localhost \
     -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" 2>/dev/null
-  cert-sync --quiet --user $D/srv.pem
 fi
+# Mono confía en el certificado del servidor; dos veces: si cambió, la primera borra el anterior, que tiene el mismo nombre de archivo
+cert-sync --quiet --user $D/srv.pem; cert-sync --quiet --user $D/srv.pem
 # SMTP sumidero
 if ! responde 18625; then
   cat > $D/sumidero.py <<'PY'

@@ -14,15 +14,12 @@ using Xunit;
 
 namespace Belterel.Tests
 {
-    /// <summary>
-    /// Obreros de red y correo contra servidores locales: los HTTP y TCP los levanta cada prueba (puertos 18640-18649);
-    /// SMTP, submission, IMAP y SFTP los levanta .ci/servidores-red.sh bajo /tmp/belterel-red.
-    /// </summary>
+    /// <summary>Obreros de red y correo: HTTP y TCP los levanta cada prueba (puertos 186xx); SMTP, IMAP y SFTP, .ci/servidores-red.sh.</summary>
     public class ObrerosRedTests
     {
         const string D = "/tmp/belterel-red";
 
-        /// <summary>Servidor HTTP de prueba: guarda cada petición ("METODO url", encabezados y cuerpo) y responde con la función dada.</summary>
+        /// <summary>Servidor HTTP: guarda cada petición ("METODO url", encabezados, cuerpo) y responde con la función dada.</summary>
         sealed class Escucha : IDisposable
         {
             readonly HttpListener l = new HttpListener();
@@ -99,12 +96,25 @@ namespace Belterel.Tests
         [Fact]
         public void HttpsConCertificadoDeClienteGetYPost()
         {
-            string p12 = Certificado();
+            string p12 = Certificado(), t = Path.GetDirectoryName(p12);
             using (var e = new Escucha(18640, ServicioItems))
             {
                 Motor.Regla("red-https", string.Format(PasosHttp, "https"));
                 RevisarHttp(e, Motor.Ejecutar("red-https", "id", "7", "ruta-certificado", p12, "clave-certificado", "clave"));
             }
+            // un servidor TLS que exige el certificado de cliente y lo muestra en su respuesta
+            var tls = Process.Start(new ProcessStartInfo("openssl", $"s_server -accept 18646 -cert {D}/srv.pem -key {D}/srv.key -Verify 1 -CAfile {t}/c.pem -www")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            try
+            {
+                Thread.Sleep(1000);
+                Motor.Regla("red-https-tls", "<paso nombre=\"p\" obrero=\"https\"><url>https://127.0.0.1:18646/</url><exigir-cert>no</exigir-cert></paso>");
+                var r = Motor.Ejecutar("red-https-tls", "ruta-certificado", p12, "clave-certificado", "clave");
+                Assert.Equal(EstadoRespuesta.Completada, r.Estado);
+                Assert.Contains("Client certificate", Motor.Ultima(r).Campos["contenido"].ToString());
+                Assert.Contains("CN=cliente", Motor.Ultima(r).Campos["contenido"].ToString());
+            }
+            finally { tls.Kill(); }
         }
 
         [Fact]
@@ -299,14 +309,16 @@ namespace Belterel.Tests
         [Fact]
         public void CorreoErrores()
         {
+            const string S = "<servidor>127.0.0.1</servidor><puerto>18626</puerto><ssl>true</ssl><usuario>belterel@localhost</usuario>",
+                M = "<de>a@example.com</de><para>b@example.com</para><asunto>x</asunto>";
             var casos = new[]
             {
                 Tuple.Create("enviar-correo", "<servidor>127.0.0.1</servidor><puerto>18625</puerto><de>a@example.com</de><asunto>x</asunto>", "'para'"),
-                Tuple.Create("enviar-correo", "<servidor>127.0.0.1</servidor><puerto>18625</puerto><de>a@example.com</de><para>b@example.com</para><asunto>x</asunto><adjuntar-campo>xml</adjuntar-campo>", "'tipo-adjunto'"),
-                Tuple.Create("enviar-correo-seguro", "<puerto>18626</puerto><de>a@example.com</de><para>b@example.com</para><asunto>x</asunto>", "'servidor'"),
-                Tuple.Create("enviar-correo-seguro", "<servidor>127.0.0.1</servidor><puerto>18626</puerto><ssl>true</ssl><validcert>false</validcert><usuario>belterel@localhost</usuario><clave>mala</clave><de>a@example.com</de><para>b@example.com</para><asunto>x</asunto>", "uthentication"),
-                // sin validcert=false el certificado propio del servidor no se acepta
-                Tuple.Create("enviar-correo-seguro", "<servidor>127.0.0.1</servidor><puerto>18626</puerto><ssl>true</ssl><usuario>belterel@localhost</usuario><clave>clave</clave><de>a@example.com</de><para>b@example.com</para><asunto>x</asunto>", "SSL"),
+                Tuple.Create("enviar-correo", "<servidor>127.0.0.1</servidor><puerto>18625</puerto><adjuntar-campo>xml</adjuntar-campo>" + M, "'tipo-adjunto'"),
+                Tuple.Create("enviar-correo-seguro", "<puerto>18626</puerto>" + M, "'servidor'"),
+                Tuple.Create("enviar-correo-seguro", S + "<validcert>false</validcert><clave>mala</clave>" + M, "uthentication"),
+                // sin validcert=false no se acepta el certificado propio del servidor
+                Tuple.Create("enviar-correo-seguro", S + "<clave>clave</clave>" + M, "SSL"),
             };
             foreach (var c in casos)
             {
