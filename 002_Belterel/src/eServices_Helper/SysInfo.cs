@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 
 namespace Belterel
 {
@@ -9,7 +10,9 @@ namespace Belterel
         /// </summary>
         public static ulong DiskFree(string carpeta)
         {
-            return (ulong)new DriveInfo(Path.GetPathRoot(Path.GetFullPath(carpeta))).AvailableFreeSpace;
+            // La unidad es el punto de montaje más largo que contiene la carpeta (en Linux la raíz de la ruta siempre es "/")
+            string ruta = Path.GetFullPath(carpeta);
+            return (ulong)DriveInfo.GetDrives().Where(d => ruta.StartsWith(d.Name)).OrderBy(d => d.Name.Length).Last().AvailableFreeSpace;
         }
     }
 }
