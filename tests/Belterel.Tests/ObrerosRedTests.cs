@@ -68,6 +68,16 @@ namespace Belterel.Tests
 
         static Tuple<int, string> R(int estado, string cuerpo) => Tuple.Create(estado, cuerpo);
 
+        static IRespuesta Correr(string regla, string pasos, params object[] campos) { Motor.Regla(regla, pasos); return Motor.Ejecutar(regla, campos); }
+
+        /// <summary>El paso termina en Error y su campo error contiene el texto.</summary>
+        static void Falla(string pasos, string texto, params object[] campos)
+        {
+            var r = Correr("red-error", pasos, campos);
+            Assert.Equal(EstadoRespuesta.Error, r.Estado);
+            Assert.Contains(texto, Motor.Ultima(r).Campos["error"].ToString());
+        }
+
         // ---------- https / rest ----------
 
         const string PasosHttp =
@@ -99,8 +109,7 @@ namespace Belterel.Tests
             string p12 = Certificado(), t = Path.GetDirectoryName(p12);
             using (var e = new Escucha(18640, ServicioItems))
             {
-                Motor.Regla("red-https", string.Format(PasosHttp, "https"));
-                RevisarHttp(e, Motor.Ejecutar("red-https", "id", "7", "ruta-certificado", p12, "clave-certificado", "clave"));
+                RevisarHttp(e, Correr("red-https", string.Format(PasosHttp, "https"), "id", "7", "ruta-certificado", p12, "clave-certificado", "clave"));
             }
             // un servidor TLS que exige el certificado de cliente y lo muestra en su respuesta
             var tls = Process.Start(new ProcessStartInfo("openssl", $"s_server -accept 18646 -cert {D}/srv.pem -key {D}/srv.key -Verify 1 -CAfile {t}/c.pem -www")
@@ -108,8 +117,7 @@ namespace Belterel.Tests
             try
             {
                 Thread.Sleep(1000);
-                Motor.Regla("red-https-tls", "<paso nombre=\"p\" obrero=\"https\"><url>https://127.0.0.1:18646/</url><exigir-cert>no</exigir-cert></paso>");
-                var r = Motor.Ejecutar("red-https-tls", "ruta-certificado", p12, "clave-certificado", "clave");
+                var r = Correr("red-https-tls", "<paso nombre=\"p\" obrero=\"https\"><url>https://127.0.0.1:18646/</url><exigir-cert>no</exigir-cert></paso>", "ruta-certificado", p12, "clave-certificado", "clave");
                 Assert.Equal(EstadoRespuesta.Completada, r.Estado);
                 Assert.Contains("Client certificate", Motor.Ultima(r).Campos["contenido"].ToString());
                 Assert.Contains("CN=cliente", Motor.Ultima(r).Campos["contenido"].ToString());
@@ -122,8 +130,7 @@ namespace Belterel.Tests
         {
             using (var e = new Escucha(18640, ServicioItems))
             {
-                Motor.Regla("red-rest", string.Format(PasosHttp, "rest"));
-                RevisarHttp(e, Motor.Ejecutar("red-rest", "id", "7"));
+                RevisarHttp(e, Correr("red-rest", string.Format(PasosHttp, "rest"), "id", "7"));
             }
         }
 
@@ -135,16 +142,11 @@ namespace Belterel.Tests
                 foreach (var obrero in new[] { "rest", "https" })
                 {
                     string cert = obrero == "https" ? "<ruta-certificado>" + Certificado() + "</ruta-certificado><clave-certificado>clave</clave-certificado>" : "";
-                    Motor.Regla("red-http-404", $"<paso nombre=\"p\" obrero=\"{obrero}\"><url>http://127.0.0.1:18640/otra</url>{cert}</paso>");
-                    var r = Motor.Ejecutar("red-http-404");
-                    Assert.Equal(EstadoRespuesta.Error, r.Estado);
-                    Assert.Contains("no existe", Motor.Ultima(r).Campos["error"].ToString());
-                    Motor.Regla("red-http-404", $"<paso nombre=\"p\" obrero=\"{obrero}\"><url>http://127.0.0.1:18640/otra</url><exigir-ok>no</exigir-ok>{cert}</paso>");
-                    Assert.Equal(EstadoRespuesta.Completada, Motor.Ejecutar("red-http-404").Estado);
+                    Falla($"<paso nombre=\"p\" obrero=\"{obrero}\"><url>http://127.0.0.1:18640/otra</url>{cert}</paso>", "no existe");
+                    Assert.Equal(EstadoRespuesta.Completada, Correr("red-http-404", $"<paso nombre=\"p\" obrero=\"{obrero}\"><url>http://127.0.0.1:18640/otra</url><exigir-ok>no</exigir-ok>{cert}</paso>").Estado);
                 }
                 // https exige un certificado de cliente
-                Motor.Regla("red-https-sincert", "<paso nombre=\"p\" obrero=\"https\"><url>http://127.0.0.1:18640/items</url></paso>");
-                Assert.Equal(EstadoRespuesta.Error, Motor.Ejecutar("red-https-sincert").Estado);
+                Assert.Equal(EstadoRespuesta.Error, Correr("red-https-sincert", "<paso nombre=\"p\" obrero=\"https\"><url>http://127.0.0.1:18640/items</url></paso>").Estado);
                 Assert.Equal(4, e.Peticiones.Count);
             }
         }
@@ -194,14 +196,12 @@ namespace Belterel.Tests
             {
                 foreach (string paso in new[] { "<paso nombre=\"p\" obrero=\"soap\">", $"<paso nombre=\"p\" obrero=\"soap-wsse\"><ruta-certificado>{p12}</ruta-certificado><clave-certificado>clave</clave-certificado>" })
                 {
-                    Motor.Regla("red-soap-falla", paso + $"<plantilla>{plantilla}</plantilla><url>http://127.0.0.1:18641/svc</url></paso>");
-                    var r = Motor.Ejecutar("red-soap-falla", "falla", "si");
+                    var r = Correr("red-soap-falla", paso + $"<plantilla>{plantilla}</plantilla><url>http://127.0.0.1:18641/svc</url></paso>", "falla", "si");
                     Assert.Equal(EstadoRespuesta.Error, r.Estado);
                     Assert.Equal("Cliente desconocido", Motor.Ultima(r).Campos["error"]);
                     Assert.Contains("faultstring", Motor.Ultima(r).Campos["contenido"].ToString());
                 }
-                Motor.Regla("red-soap-sinurl", $"<paso nombre=\"p\" obrero=\"soap\"><plantilla>{plantilla}</plantilla></paso>");
-                Assert.Equal(EstadoRespuesta.Error, Motor.Ejecutar("red-soap-sinurl").Estado);
+                Assert.Equal(EstadoRespuesta.Error, Correr("red-soap-sinurl", $"<paso nombre=\"p\" obrero=\"soap\"><plantilla>{plantilla}</plantilla></paso>").Estado);
                 Motor.Regla("red-soapwsse-sincert", $"<paso nombre=\"p\" obrero=\"soap-wsse\"><plantilla>{plantilla}</plantilla><url>http://127.0.0.1:18641/svc</url></paso>");
                 Assert.Contains("certificado", Motor.Ultima(Motor.Ejecutar("red-soapwsse-sincert")).Errores);
                 Assert.Equal(2, e.Peticiones.Count);
@@ -237,19 +237,10 @@ namespace Belterel.Tests
         {
             using (var e = new Escucha(18642, p => R(401, "clave invalida")))
             {
-                var casos = new Dictionary<string, string>
-                {
-                    ["<token>tk1</token>"] = "clave-servidor",
-                    ["<clave-servidor>x</clave-servidor>"] = "token o un tema",
-                    ["<clave-servidor>x</clave-servidor><token>tk1</token>"] = "clave invalida",
-                };
-                foreach (var c in casos)
-                {
-                    Motor.Regla("red-fcm-error", "<paso nombre=\"p\" obrero=\"mensaje-fcm\"><url>http://127.0.0.1:18642/fcm/send</url>" + c.Key + "</paso>");
-                    var r = Motor.Ejecutar("red-fcm-error");
-                    Assert.Equal(EstadoRespuesta.Error, r.Estado);
-                    Assert.Contains(c.Value, Motor.Ultima(r).Campos["error"].ToString());
-                }
+                const string P = "<paso nombre=\"p\" obrero=\"mensaje-fcm\"><url>http://127.0.0.1:18642/fcm/send</url>";
+                Falla(P + "<token>tk1</token></paso>", "clave-servidor");
+                Falla(P + "<clave-servidor>x</clave-servidor></paso>", "token o un tema");
+                Falla(P + "<clave-servidor>x</clave-servidor><token>tk1</token></paso>", "clave invalida");
             }
         }
 
@@ -320,13 +311,7 @@ namespace Belterel.Tests
                 // sin validcert=false no se acepta el certificado propio del servidor
                 Tuple.Create("enviar-correo-seguro", S + "<clave>clave</clave>" + M, "SSL"),
             };
-            foreach (var c in casos)
-            {
-                Motor.Regla("red-correo-error", $"<paso nombre=\"p\" obrero=\"{c.Item1}\">{c.Item2}</paso>");
-                var r = Motor.Ejecutar("red-correo-error");
-                Assert.Equal(EstadoRespuesta.Error, r.Estado);
-                Assert.Contains(c.Item3, Motor.Ultima(r).Campos["error"].ToString());
-            }
+            foreach (var c in casos) Falla($"<paso nombre=\"p\" obrero=\"{c.Item1}\">{c.Item2}</paso>", c.Item3);
         }
 
         // ---------- imap ----------
@@ -408,13 +393,8 @@ namespace Belterel.Tests
         [Fact]
         public void TcpSendFaltanHostOCuerpo()
         {
-            foreach (string p in new[] { "<puerto>18643</puerto><cuerpo>x</cuerpo>", "<host>127.0.0.1</host><puerto>18643</puerto>" })
-            {
-                Motor.Regla("red-tcp-error", $"<paso nombre=\"p\" obrero=\"tcp-send\">{p}</paso>");
-                var r = Motor.Ejecutar("red-tcp-error");
-                Assert.Equal(EstadoRespuesta.Error, r.Estado);
-                Assert.StartsWith("Falta el parámetro", Motor.Ultima(r).Campos["error"].ToString());
-            }
+            Falla("<paso nombre=\"p\" obrero=\"tcp-send\"><puerto>18643</puerto><cuerpo>x</cuerpo></paso>", "Falta el parámetro host");
+            Falla("<paso nombre=\"p\" obrero=\"tcp-send\"><host>127.0.0.1</host><puerto>18643</puerto></paso>", "Falta el parámetro cuerpo");
         }
 
         // ---------- sftp-download ----------
@@ -428,8 +408,7 @@ namespace Belterel.Tests
             string remota = D + "/sftp/" + Guid.NewGuid().ToString("N"), local = Motor.Temporal();
             Directory.CreateDirectory(remota);
             foreach (string n in new[] { "a.txt", "b.txt", "c.log" }) File.WriteAllText(Path.Combine(remota, n), "dato " + n);
-            Motor.Regla("red-sftp", PasoSftp + "<carpeta-remota>{{remota}}</carpeta-remota><carpeta>{{local}}</carpeta><filtro>*.txt</filtro></paso>");
-            var r = Motor.Ejecutar("red-sftp", "remota", remota, "local", local);
+            var r = Correr("red-sftp", PasoSftp + "<carpeta-remota>{{remota}}</carpeta-remota><carpeta>{{local}}</carpeta><filtro>*.txt</filtro></paso>", "remota", remota, "local", local);
             Assert.Equal(EstadoRespuesta.Completada, r.Estado);
             Assert.Equal(new[] { "a.txt", "b.txt" }, Motor.Ultima(r).Anexos.Cast<IRespuesta>().Select(a => a.Campos["archivo"].ToString()).OrderBy(n => n));
             Assert.Equal(new[] { "a.txt", "b.txt" }, Directory.GetFiles(local).Select(Path.GetFileName).OrderBy(n => n));
@@ -441,21 +420,10 @@ namespace Belterel.Tests
         {
             string remota = D + "/sftp/" + Guid.NewGuid().ToString("N"), local = Motor.Temporal();
             Directory.CreateDirectory(remota);
-            Motor.Regla("red-sftp-vacia", PasoSftp + $"<carpeta-remota>{remota}</carpeta-remota><carpeta>{local}</carpeta></paso>");
-            Assert.Equal(EstadoRespuesta.Inoperante, Motor.Ejecutar("red-sftp-vacia").Estado);
-            var casos = new Dictionary<string, string>
-            {
-                [PasoSftp + $"<carpeta-remota>{remota}</carpeta-remota></paso>"] = "Falta el parámetro carpeta",
-                [PasoSftp + $"<carpeta-remota>{remota}/no</carpeta-remota><carpeta>{local}</carpeta></paso>"] = "No such file",
-                [$"<paso nombre=\"bajar\" obrero=\"sftp-download\"><servidor>127.0.0.1</servidor><puerto>18622</puerto><usuario>belterel</usuario><carpeta>{local}</carpeta></paso>"] = "llave privada",
-            };
-            foreach (var c in casos)
-            {
-                Motor.Regla("red-sftp-error", c.Key);
-                var r = Motor.Ejecutar("red-sftp-error");
-                Assert.Equal(EstadoRespuesta.Error, r.Estado);
-                Assert.Contains(c.Value, Motor.Ultima(r).Campos["error"].ToString());
-            }
+            Assert.Equal(EstadoRespuesta.Inoperante, Correr("red-sftp-vacia", PasoSftp + $"<carpeta-remota>{remota}</carpeta-remota><carpeta>{local}</carpeta></paso>").Estado);
+            Falla(PasoSftp + $"<carpeta-remota>{remota}</carpeta-remota></paso>", "Falta el parámetro carpeta");
+            Falla(PasoSftp + $"<carpeta-remota>{remota}/no</carpeta-remota><carpeta>{local}</carpeta></paso>", "No such file");
+            Falla($"<paso nombre=\"bajar\" obrero=\"sftp-download\"><servidor>127.0.0.1</servidor><puerto>18622</puerto><usuario>belterel</usuario><carpeta>{local}</carpeta></paso>", "llave privada");
         }
 
         // ---------- Campanero ----------
