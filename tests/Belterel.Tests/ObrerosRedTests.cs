@@ -391,10 +391,12 @@ namespace Belterel.Tests
         }
 
         [Fact]
-        public void TcpSendFaltanHostOCuerpo()
+        public void TcpSendFaltanHostOCuerpoONoHayQuienEscuche()
         {
             Falla("<paso nombre=\"p\" obrero=\"tcp-send\"><puerto>18643</puerto><cuerpo>x</cuerpo></paso>", "Falta el parámetro host");
             Falla("<paso nombre=\"p\" obrero=\"tcp-send\"><host>127.0.0.1</host><puerto>18643</puerto></paso>", "Falta el parámetro cuerpo");
+            // nadie escucha en el puerto
+            Falla("<paso nombre=\"p\" obrero=\"tcp-send\"><host>127.0.0.1</host><puerto>18649</puerto><cuerpo>x</cuerpo></paso>", "refused");
         }
 
         // ---------- sftp-download ----------

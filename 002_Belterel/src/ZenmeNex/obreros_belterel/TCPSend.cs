@@ -76,6 +76,7 @@ namespace Belterel
             catch (Exception ex)
             {
                 log.Error(Nombre, ex, "");
+                throw;
             }
             return stringRecibido;
         }
