@@ -433,11 +433,7 @@ namespace Belterel.Tests
         [Fact]
         public void CampaneroAlertaPorSmsALosDestinosConfigurados()
         {
-            var ajustes = ConfigurationManager.AppSettings;
-            typeof(System.Collections.Specialized.NameObjectCollectionBase)
-                .GetProperty("IsReadOnly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(ajustes, false);
-            ajustes["notificacion-medio"] = "sms";
-            ajustes["notificacion-destino"] = "3001112233,3004445566";
+            // notificacion-medio y notificacion-destino vienen del App.config de las pruebas
             string ini = Path.GetFullPath(Path.Combine("..", "config", "notificar-error.ini"));
             Directory.CreateDirectory(Path.GetDirectoryName(ini));
             File.WriteAllText(ini, "cfg-sms=http://127.0.0.1:18644/sms?numero={{numero}}&texto={{mensaje}}\n");
@@ -453,8 +449,6 @@ namespace Belterel.Tests
             finally
             {
                 File.Delete(ini);
-                ajustes.Remove("notificacion-medio");
-                ajustes.Remove("notificacion-destino");
             }
         }
     }
