@@ -28,8 +28,7 @@ namespace Belterel
                     texto = solicitud.Campos[campoentrada].ToString();
                 string campo = Parametro(false, tarea, "campo-salida", "contenido");
                 string formato = Parametro(false, tarea, "formato", "text/json");
-                object cont = solicitud.Campos[campoentrada];
-                if (cont == null || cont == (object)"")
+                if (texto == "")
                 {
                     throw new ArgumentNullException(campoentrada);
                 }

@@ -80,7 +80,7 @@ namespace Belterel
                 else if (funcion == "htmlencode")
                     salida = WebUtility.HtmlEncode(str);
                 else if (funcion == "hex" || funcion == "hexencode")
-                    salida = BitConverter.ToString(Encoding.UTF8.GetBytes(str));
+                    salida = BitConverter.ToString(Encoding.UTF8.GetBytes(str)).Replace("-", "");
                 else
                 {
                     salida = str;

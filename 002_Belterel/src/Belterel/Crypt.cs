@@ -73,7 +73,7 @@ namespace Belterel
                     else if (codificacionSalida == "base64s")
                         salida = System.Convert.ToBase64String(s).TrimEnd('=');
                     else if (codificacionSalida == "hex")
-                        salida = System.BitConverter.ToString(s);
+                        salida = System.BitConverter.ToString(s).Replace("-", "");
                     else if (codificacionSalida == "bin")
                         salida = s;
                     else

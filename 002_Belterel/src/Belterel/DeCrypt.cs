@@ -85,7 +85,7 @@ namespace Belterel
                     else if (codificacionSalida == "base64s")
                         resultado = System.Convert.ToBase64String(salida).TrimEnd('=');
                     else if (codificacionSalida == "hex")
-                        resultado = System.BitConverter.ToString(salida);
+                        resultado = System.BitConverter.ToString(salida).Replace("-", "");
                     else if (codificacionSalida == "bin")
                         resultado = salida;
                     else if (codificacionSalida == "")
@@ -231,7 +231,7 @@ namespace Belterel
             cipher.Padding = System.Security.Cryptography.PaddingMode.Zeros;
             cipher.Mode = System.Security.Cryptography.CipherMode.CBC;
 
-            using (ICryptoTransform cryptor = cipher.CreateDecryptor(keyBytes, null))
+            using (ICryptoTransform cryptor = cipher.CreateDecryptor(keyBytes, new byte[16]))
             {
                 byte[] arrDecrypted = cryptor.TransformFinalBlock(src, 0, src.Length);
                 cryptor.Dispose();

@@ -30,7 +30,7 @@ namespace Belterel
                 string campo = Parametro(false, tarea, "campo-entrada", "");
                 string campoSalida = Parametro(false, tarea, "campo-salida", "resultado");
                 object[] parametros = new object[1];
-                if (campo != "") parametros[0] = Parametro(false, tarea, campo, ""); else parametros[0] = null;
+                if (campo != "") parametros[0] = solicitud.Campos[campo]; else parametros[0] = null;
                 object resultado = Process(ruta, clase, metodo, parametros);
                 r.Campos[campoSalida] = resultado;
                 r.Estado = EstadoRespuesta.Completada;

@@ -40,6 +40,7 @@ namespace Belterel
                 if (existearchivo)
                 {
                     log.Info("Buscar", "Archivo encontrado");
+                    resultado.Campos[campo] = archivo;
                     if (exigir == "evitar")
                         resultado.Estado = EstadoRespuesta.Error;
                     else 

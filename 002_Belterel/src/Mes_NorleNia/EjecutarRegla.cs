@@ -55,7 +55,7 @@ namespace Belterel
                         nuevasol = new Documento(null, entradas);
                         break;
                     case "todas":
-                        nuevasol = solicitud;
+                        nuevasol = new Documento(solicitud);
 
                         break;
                     default:

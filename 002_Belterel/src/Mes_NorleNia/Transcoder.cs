@@ -39,7 +39,7 @@ namespace Belterel
                 Object contenidooutput;
                 if (codificacionsalida == "base64") contenidooutput = Convert.ToBase64String(continput);
                 else if (codificacionsalida == "base64s") contenidooutput = Convert.ToBase64String(continput).TrimEnd('=');
-                else if (codificacionsalida == "hex") contenidooutput = BitConverter.ToString(continput);
+                else if (codificacionsalida == "hex") contenidooutput = BitConverter.ToString(continput).Replace("-", "");
                 else if (codificacionsalida == "bin") contenidooutput = continput;
                 else { contenidooutput = System.Text.Encoding.GetEncoding(codificacionsalida).GetString(continput); }
                 log.Info("Salida", contenidooutput.GetType().FullName);

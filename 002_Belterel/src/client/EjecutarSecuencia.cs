@@ -16,7 +16,7 @@ namespace Belterel
             try
             {
                 string rutaReglas = System.Configuration.ConfigurationManager.AppSettings["ruta-reglas"];
-                if (rutaReglas == null) rutaReglas = @"..\reglas";
+                if (rutaReglas == null) rutaReglas = System.IO.Path.Combine("..", "reglas");
 
                 Ejecutivo ejecutivo = new Ejecutivo(rutaReglas, "", "", "");
 

@@ -63,7 +63,7 @@ namespace Belterel
 
                 if (hashfun != null)
                 {
-                    var hashCode = hashfun.ComputeHash(Encoding.ASCII.GetBytes(texto));
+                    var hashCode = hashfun.ComputeHash(Encoding.UTF8.GetBytes(texto));
                     StringBuilder sb = new StringBuilder(hashCode.Length * 2);
                     foreach (byte b in hashCode)
                     {

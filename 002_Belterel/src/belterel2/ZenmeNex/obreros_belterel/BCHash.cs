@@ -90,7 +90,7 @@ namespace Belterel
         public static string ApplyHash(string input, Digest hash)
         {
             // Convert the input string to a byte array and compute the hash.
-            byte[] data = System.Text.Encoding.ASCII.GetBytes(input);
+            byte[] data = System.Text.Encoding.UTF8.GetBytes(input);
             hash.update(data, 0, data.Length);
 
             byte[] hashed = new byte[hash.getDigestSize()];
