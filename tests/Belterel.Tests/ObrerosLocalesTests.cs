@@ -113,9 +113,11 @@ namespace Belterel.Tests
                 P("guardar-archivo", "<plantilla>" + c + "/plantilla.txt</plantilla><ruta>" + c + "/{{nombre}}.txt</ruta><campo-archivo>archivo</campo-archivo>", "plantilla") +
                 P("guardar-archivo", "<campo>dato</campo><ruta>" + c + "/b64.bin</ruta><codificacion-contenido>base64</codificacion-contenido>", "base64") +
                 P("guardar-variables", "<ruta>" + c + "/vars.json</ruta><campo>nombre</campo>") +
+                P("guardar-variables", "<ruta>locales-vars.bin</ruta><campo>dato</campo><codificacion>base64</codificacion>", "vars-base64") +
                 P("leer-archivo", "<ruta>" + c + "/Ana.txt</ruta><campo-salida>texto</campo-salida>", "texto") +
                 P("leer-archivo", "<ruta>" + c + "/b64.bin</ruta><formato-salida>base64</formato-salida>", "leido64") +
-                P("leer-archivo", "<ruta>" + c + "/b64.bin</ruta><formato-salida>bin</formato-salida>", "bin") +
+                P("leer-archivo", "<ruta>locales-vars.bin</ruta><formato-salida>bin</formato-salida>", "bin") +
+                P("guardar-archivo", "<ruta>" + c + "/copia.bin</ruta><campo>contenido</campo><codificacion-contenido>bin</codificacion-contenido>", "guardar-bin") +
                 P("leer-archivo", "<ruta>" + c + "/secreto.cfg</ruta><codificacion>config</codificacion>", "config") +
                 P("esperar", "<tiempo>50</tiempo>"));
             var r = Motor.Ejecutar("locales-archivos", "nombre", "Ana", "dato", "AQID");
@@ -125,6 +127,7 @@ namespace Belterel.Tests
             Assert.Equal("Hola Ana", Paso(r, "texto")["texto"]);
             Assert.Equal("AQID", Paso(r, "leido64")["contenido"]);
             Assert.Equal(new byte[] { 1, 2, 3 }, Paso(r, "bin")["contenido"]);
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(c, "copia.bin")));
             Assert.Equal("oculto", Paso(r, "config")["contenido"]);
         }
 

@@ -58,7 +58,7 @@ namespace Belterel
             ruta = Mustache.Aplicar(ruta, solicitud.Campos.Diccionario);
             log.Info(Nombre, "Guardando en archivo binario " + ruta);
 
-            Directory.CreateDirectory(Path.GetDirectoryName(ruta));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ruta)));
             File.WriteAllBytes(ruta, (byte[])cont);
             
             log.Info(Nombre, "Exitoso!");
@@ -111,7 +111,7 @@ namespace Belterel
                 string campoarchivo = tarea.Campos["campo-archivo"].ToString();
                 if (campoarchivo != "")
                     respuesta.Campos[campoarchivo] = ruta;
-                Directory.CreateDirectory(Path.GetDirectoryName(ruta));
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ruta)));
                 if (codificacion == "base64")
                 {
                     File.WriteAllBytes(ruta, Convert.FromBase64String(salida));

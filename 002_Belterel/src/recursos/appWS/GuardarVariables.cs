@@ -38,10 +38,10 @@ namespace Belterel
                 {
                     cont = solicitud.Campos.Serializar();
                 } else {
-                    cont = JsonUtil.Serialize( solicitud.Campos[campo]);
+                    cont = codificacion == "base64" ? solicitud.Campos[campo].ToString() : JsonUtil.Serialize( solicitud.Campos[campo]);
                 }
 
-                Directory.CreateDirectory(Path.GetDirectoryName(ruta));
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ruta)));
                 if (codificacion == "base64")
                 {
                     File.WriteAllBytes((ruta), Convert.FromBase64String(cont));
