@@ -180,16 +180,25 @@ namespace Belterel.Tests
         }
 
         [Fact]
-        public void BuscarSinCoincidenciaSegunExigir()
+        public void BuscarYBuscarArchivoSegunExigir()
         {
-            Motor.Regla("locales-buscar-si", P("buscar", "<texto>abc</texto><expresion>z</expresion><exigir>si</exigir>"));
-            Motor.Regla("locales-buscar-evitar", P("buscar", "<texto>abc</texto><expresion>b</expresion><exigir>evitar</exigir>"));
-            Motor.Regla("locales-buscar-otro", P("buscar", "<texto>abc</texto><expresion>z</expresion><exigir>quizas</exigir>") + P("definir-variables", "<x>1</x>"));
-            Assert.Contains("Paso fallido buscar", Motor.Ejecutar("locales-buscar-si").Errores);
-            Assert.Equal(EstadoRespuesta.Error, Motor.Ejecutar("locales-buscar-evitar").Estado);
-            var otro = Motor.Ejecutar("locales-buscar-otro");
-            Assert.Equal(EstadoRespuesta.Inoperante, otro.Estado);
-            Assert.Single(otro.Anexos);
+            string c = Motor.Temporal();
+            File.WriteAllText(Path.Combine(c, "hay.txt"), "");
+            var casos = new (string obrero, string parametros, EstadoRespuesta estado)[] {
+                ("buscar", "<texto>abc</texto><expresion>z</expresion><exigir>si</exigir>", EstadoRespuesta.Error),
+                ("buscar", "<texto>abc</texto><expresion>b</expresion><exigir>evitar</exigir>", EstadoRespuesta.Error),
+                ("buscar", "<texto>abc</texto><expresion>z</expresion><exigir>quizas</exigir>", EstadoRespuesta.Inoperante),
+                ("buscar-archivo", "<ruta>" + c + "/nada.txt</ruta><exigir>si</exigir>", EstadoRespuesta.Error),
+                ("buscar-archivo", "<ruta>" + c + "/nada.txt</ruta>", EstadoRespuesta.Inoperante),
+                ("buscar-archivo", "<ruta>" + c + "/hay.txt</ruta><exigir>evitar</exigir>", EstadoRespuesta.Error),
+                ("buscar-archivo", "<ruta>" + c + "/nada.txt</ruta><exigir>evitar</exigir>", EstadoRespuesta.Completada) };
+            for (int i = 0; i < casos.Length; i++)
+            {
+                Motor.Regla("locales-exigir-" + i, P(casos[i].obrero, casos[i].parametros) + P("definir-variables", "<x>1</x>"));
+                var r = Motor.Ejecutar("locales-exigir-" + i);
+                Assert.Equal(casos[i].estado, r.Estado);
+                Assert.Equal(casos[i].estado == EstadoRespuesta.Completada ? 2 : 1, r.Anexos.Count);
+            }
         }
 
         [Fact]
@@ -217,22 +226,6 @@ namespace Belterel.Tests
             Assert.Equal(new[] { "lote1.zip", "lote2.zip" }, lotes.Anexos.Select(a => a.Campos["destino"].ToString()));
             Assert.Equal(new[] { "c.log" }, Directory.GetFiles(copia).Select(Path.GetFileName));
             Assert.False(File.Exists(Path.Combine(c, "c.log")));
-        }
-
-        [Fact]
-        public void BuscarArchivoSegunExigir()
-        {
-            string c = Motor.Temporal();
-            File.WriteAllText(Path.Combine(c, "hay.txt"), "");
-            foreach (var caso in new[] { "si-falta:si:nada.txt", "no-falta:no:nada.txt", "evitar-hay:evitar:hay.txt", "evitar-falta:evitar:nada.txt" })
-            {
-                var p = caso.Split(':');
-                Motor.Regla("locales-archivo-" + p[0], P("buscar-archivo", "<ruta>" + c + "/" + p[2] + "</ruta><exigir>" + p[1] + "</exigir>"));
-            }
-            Assert.Equal(EstadoRespuesta.Error, Motor.Ejecutar("locales-archivo-si-falta").Estado);
-            Assert.Equal(EstadoRespuesta.Inoperante, Motor.Ejecutar("locales-archivo-no-falta").Estado);
-            Assert.Equal(EstadoRespuesta.Error, Motor.Ejecutar("locales-archivo-evitar-hay").Estado);
-            Assert.Equal(EstadoRespuesta.Completada, Motor.Ejecutar("locales-archivo-evitar-falta").Estado);
         }
 
         [Fact]
