@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Reflection;
 using System.Threading;
 
 namespace Belterel.Vigilantes
@@ -21,7 +22,7 @@ namespace Belterel.Vigilantes
 
             ManualResetEvent fin = new ManualResetEvent(false);
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; fin.Set(); };
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => fin.Set();
+            EsperarSigterm(fin);
             Thread entrada = new Thread(() => { while (Console.In.ReadLine() != null) { } fin.Set(); });
             entrada.IsBackground = true;
             entrada.Start();
@@ -30,6 +31,26 @@ namespace Belterel.Vigilantes
             supervisor.Detener();
             Console.WriteLine("Belterel detenido");
             return 0;
+        }
+
+        /// <summary>
+        /// Bajo Mono, SIGTERM termina el proceso sin pasar por ProcessExit: se espera con Mono.Unix.UnixSignal cuando Mono.Posix existe.
+        /// </summary>
+        static void EsperarSigterm(ManualResetEvent fin)
+        {
+            try
+            {
+                Assembly posix = Assembly.Load("Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+                Type senal = posix.GetType("Mono.Unix.UnixSignal");
+                object sigterm = Activator.CreateInstance(senal, Enum.Parse(posix.GetType("Mono.Unix.Native.Signum"), "SIGTERM"));
+                Thread espera = new Thread(() => { senal.GetMethod("WaitOne", Type.EmptyTypes).Invoke(sigterm, null); fin.Set(); });
+                espera.IsBackground = true;
+                espera.Start();
+            }
+            catch (Exception)
+            {
+                AppDomain.CurrentDomain.ProcessExit += (s, e) => fin.Set();
+            }
         }
     }
 }

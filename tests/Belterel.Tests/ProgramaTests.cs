@@ -15,28 +15,37 @@ namespace Belterel.Tests
     {
         static string Raiz => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
 
-        [Fact]
-        public void ArrancaAtiendeHttpYSeDetieneAlCerrarSuEntrada()
+        static Process Iniciar()
         {
             string carpeta = Path.Combine(Raiz, "001_belterelvigilantes");
             string exe = Path.Combine(carpeta, "bin", "Debug", "net48", "Belterel.Vigilantes.exe");
-            var inicio = new ProcessStartInfo("mono", "\"" + exe + "\"")
+            return Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"")
             {
                 WorkingDirectory = carpeta,
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
-            };
-            using (var programa = Process.Start(inicio))
+            });
+        }
+
+        static string Esperar(HttpClient http, string url)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                try { return http.GetStringAsync(url).Result; }
+                catch (AggregateException) { Thread.Sleep(200); }
+            }
+            return null;
+        }
+
+        [Fact]
+        public void ArrancaAtiendeHttpYSeDetieneAlCerrarSuEntrada()
+        {
+            using (var programa = Iniciar())
             using (var http = new HttpClient())
             {
                 string url = "http://127.0.0.1:8777/ejecutar/";
-                string get = null;
-                for (int i = 0; i < 300 && get == null; i++)
-                {
-                    try { get = http.GetStringAsync(url + "?regla=saludo&nombre=Ana%20Maria").Result; }
-                    catch (AggregateException) { Thread.Sleep(200); }
-                }
+                string get = Esperar(http, url + "?regla=saludo&nombre=Ana%20Maria");
                 Assert.Equal("Hola Ana Maria", get);
 
                 var formulario = new StringContent("regla=saludo&nombre=Luis+P", Encoding.UTF8, "application/x-www-form-urlencoded");
@@ -52,6 +61,19 @@ namespace Belterel.Tests
                 programa.StandardInput.Close();
                 Assert.True(programa.WaitForExit(20000));
                 Assert.Equal(0, programa.ExitCode);
+            }
+        }
+
+        [Fact]
+        public void SigtermDetieneLosVigilantesAntesDeSalir()
+        {
+            using (var programa = Iniciar())
+            using (var http = new HttpClient())
+            {
+                Assert.Equal("Hola Belterel!", Esperar(http, "http://127.0.0.1:8777/hello/"));
+                Process.Start("kill", "-TERM " + programa.Id).WaitForExit();
+                Assert.True(programa.WaitForExit(20000));
+                Assert.EndsWith("Belterel detenido", programa.StandardOutput.ReadToEnd().Trim());
             }
         }
     }
