@@ -94,7 +94,7 @@ namespace Belterel.Vigilantes
 
 		public string Nombre
 		{
-			get { return "Reloj"; }
+			get { return "inicio"; }
 		}
 
 		public string Descripcion

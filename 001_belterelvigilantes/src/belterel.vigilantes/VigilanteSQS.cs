@@ -93,7 +93,7 @@ namespace Belterel.Vigilantes
 			if (maxmensajes > 0) receiveMessageRequest.MaxNumberOfMessages = maxmensajes;
 		}
 
-		public async void Procesar ()
+		public async System.Threading.Tasks.Task Procesar ()
 		{
 			ReceiveMessageResponse response = await sqsClient.ReceiveMessageAsync(receiveMessageRequest);
 
@@ -122,7 +122,7 @@ namespace Belterel.Vigilantes
 				while (!terminado)
 				{
 					estado = EstadoVigilante.Procesando;
-					Procesar();
+					Procesar().Wait();
 					estado = EstadoVigilante.Esperando;
 					System.Threading.Thread.Sleep(1000);
 				}

@@ -74,7 +74,7 @@ namespace Belterel.Vigilantes
             {
                 Trace.WriteLine(req.ToString());
                 Stream s = new MemoryStream();
-                LogReader Lector = new LogReader(this.rutalog + "\\" + "historia.log");
+                LogReader Lector = new LogReader(Path.Combine(this.rutalog, DateTime.Now.ToString(ConfigurationManager.AppSettings["tipo-log"] ?? "yyyyMMdd"), "historia.log"));
                 Lector.Consultar("", DateTime.MinValue, DateTime.MaxValue, "text/json", s);
                 s.Position = 0;
                 using (var reader = new StreamReader(s, Encoding.UTF8))
