@@ -87,10 +87,11 @@ namespace Belterel.Tests
             string carpeta = Motor.Temporal();
             Supervisar(s =>
             {
-                for (int i = 0; i < 20 && Directory.GetFiles(carpeta).Length < 2; i++) Thread.Sleep(100);
-                Assert.Single(Directory.GetFiles(carpeta));
-                for (int i = 0; i < 100 && Directory.GetFiles(carpeta).Length < 2; i++) Thread.Sleep(100);
+                for (int i = 0; i < 100 && Directory.GetFiles(carpeta).Length < 1; i++) Thread.Sleep(50);
+                var reloj = Stopwatch.StartNew();
+                for (int i = 0; i < 200 && Directory.GetFiles(carpeta).Length < 2; i++) Thread.Sleep(50);
                 Assert.Equal(2, Directory.GetFiles(carpeta).Length);
+                Assert.InRange(reloj.Elapsed.TotalSeconds, 2.5, 6);
             }, "vigilantes-reloj", "<tipo>reloj</tipo><intervalo>3</intervalo>",
                Guardar(Path.Combine(carpeta, "{{format-date __fechaactual format=\"HHmmssfff\"}}.txt"), "reloj"));
         }
