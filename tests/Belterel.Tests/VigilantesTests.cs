@@ -57,7 +57,10 @@ namespace Belterel.Tests
 
         static string Conversar(int puerto, string envio, int lineas = 1)
         {
-            using (var cliente = new TcpClient("127.0.0.1", puerto))
+            var cliente = new TcpClient();
+            for (int i = 0; i < 50 && !cliente.Connected; i++) // el vigilante abre el puerto en su propio hilo
+                try { cliente.Connect("127.0.0.1", puerto); } catch (SocketException) { Thread.Sleep(100); }
+            using (cliente)
             {
                 var flujo = cliente.GetStream();
                 flujo.ReadTimeout = 20000;
@@ -124,16 +127,18 @@ namespace Belterel.Tests
             var inicio = new ProcessStartInfo("mono", "Belterel.Vigilantes.exe") { WorkingDirectory = programa, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
             inicio.EnvironmentVariables["MONO_PATH"] = bin;
             using (var proceso = Process.Start(inicio))
-            {
-                Assert.Equal(Path.Combine(vigilada, "viejo.txt"), Esperar(Path.Combine(salidas, "viejo.txt")));
-                File.WriteAllText(Path.Combine(vigilada, "nuevo.txt"), "n");
-                File.WriteAllText(Path.Combine(vigilada, "nuevo.csv"), "n");
-                Assert.Equal(Path.Combine(vigilada, "nuevo.txt"), Esperar(Path.Combine(salidas, "nuevo.txt")));
-                Thread.Sleep(500);
-                Assert.Equal(new[] { "nuevo.txt", "viejo.txt" }, Directory.GetFiles(salidas).Select(Path.GetFileName).OrderBy(x => x));
-                proceso.StandardInput.Close();
-                Assert.True(proceso.WaitForExit(20000));
-            }
+                try
+                {
+                    Assert.Equal(Path.Combine(vigilada, "viejo.txt"), Esperar(Path.Combine(salidas, "viejo.txt")));
+                    File.WriteAllText(Path.Combine(vigilada, "nuevo.txt"), "n");
+                    File.WriteAllText(Path.Combine(vigilada, "nuevo.csv"), "n");
+                    Assert.Equal(Path.Combine(vigilada, "nuevo.txt"), Esperar(Path.Combine(salidas, "nuevo.txt")));
+                    Thread.Sleep(500);
+                    Assert.Equal(new[] { "nuevo.txt", "viejo.txt" }, Directory.GetFiles(salidas).Select(Path.GetFileName).OrderBy(x => x));
+                    proceso.StandardInput.Close();
+                    Assert.True(proceso.WaitForExit(20000));
+                }
+                finally { if (!proceso.HasExited) proceso.Kill(); }
             string log = File.ReadAllText(Path.Combine(programa, "log", DateTime.Now.ToString("yyyyMMdd"), "vigilante-carpeta.log"));
             Assert.Contains("No se indicó el parámetro 'ruta'", log);
             Assert.Contains("No existe la carpeta vigilada " + Path.Combine(programa, "no-existe"), log);
@@ -145,9 +150,9 @@ namespace Belterel.Tests
             string salida = Path.Combine(Motor.Temporal(), "tcp.txt");
             Supervisar(s =>
             {
+                Assert.Equal("recibido directo\r\n", Conversar(18310, "directo"));
                 s.Ejecutivo.ProcesarSolicitud(new Documento(null, "regla", "vigilantes-tcp-enviar", "nombre", "Ana"));
                 Assert.Equal("recibido hola Ana", Esperar(salida));
-                Assert.Equal("recibido directo\r\n", Conversar(18310, "directo"));
                 Assert.Contains("Cargar: The given key 'puerto' was not present", Log("tcp"));
             }, "vigilantes-tcp", "<tipo>tcp</tipo><ip>127.0.0.1</ip><puerto>18310</puerto><campo-resultado>texto</campo-resultado>",
                Guardar(salida, "recibido {{contenido}}"),
