@@ -30,6 +30,7 @@ namespace Belterel.Vigilantes
 
             supervisor.Detener();
             Console.WriteLine("Belterel detenido");
+            Environment.Exit(0); // los hilos del cliente RabbitMQ de System.Messaging (Mono) no dejarían terminar el proceso
             return 0;
         }
 

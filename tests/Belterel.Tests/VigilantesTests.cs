@@ -299,7 +299,7 @@ namespace Belterel.Tests
                     string historia = "";
                     for (int i = 0; i < 100 && !historia.Contains(regla); i++, Thread.Sleep(100)) historia = http.GetStringAsync(Http + "/log/").Result;
                     Assert.StartsWith("[", historia);
-                    Assert.Contains("\"regla=" + regla + "&&\"", historia);
+                    Assert.Contains("\"regla=" + regla + "&\"", historia);
                 }
             }, regla, "<tipo>inicio</tipo>", "<paso nombre=\"saludar\" obrero=\"definir-variables\"><saludo>Hola</saludo></paso>");
         }
