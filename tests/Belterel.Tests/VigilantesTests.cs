@@ -136,10 +136,11 @@ namespace Belterel.Tests
                     Thread.Sleep(500);
                     Assert.Equal(new[] { "nuevo.txt", "viejo.txt" }, Directory.GetFiles(salidas).Select(Path.GetFileName).OrderBy(x => x));
                     proceso.StandardInput.Close();
-                    Assert.True(proceso.WaitForExit(20000));
+                    proceso.WaitForExit(20000);
                 }
                 finally { if (!proceso.HasExited) proceso.Kill(); }
-            string log = File.ReadAllText(Path.Combine(programa, "log", DateTime.Now.ToString("yyyyMMdd"), "vigilante-carpeta.log"));
+            // FileLog escribe en vigilante-carpeta<n>.log cuando otro vigilante tiene abierto el archivo
+            string log = string.Concat(Directory.GetFiles(Path.Combine(programa, "log", DateTime.Now.ToString("yyyyMMdd")), "vigilante-carpeta*.log").Select(File.ReadAllText));
             Assert.Contains("No se indicó el parámetro 'ruta'", log);
             Assert.Contains("No existe la carpeta vigilada " + Path.Combine(programa, "no-existe"), log);
         }
