@@ -93,7 +93,7 @@ namespace Belterel
             return sb.ToString();
         }
 
-        private static string WinSHA384(string semilla)
+        internal static string WinSHA384(string semilla)
         {
             string semillacude;
             using (SHA384Managed sha384 = new SHA384Managed())
@@ -174,7 +174,7 @@ namespace Belterel
             return valor;
         }
 
-        public decimal parse(string num, string nombre)
+        public static decimal parse(string num, string nombre)
         {
             decimal d=0.0M;
             if (!decimal.TryParse(num.Replace(',','.'),NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out d))

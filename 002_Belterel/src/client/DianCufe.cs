@@ -1,7 +1,5 @@
 using System;
 using System.Globalization;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace Belterel
 {
@@ -42,8 +40,8 @@ namespace Belterel
                     log.Info("PARSEDT", "No se puede interpretar la fecha");
                 }
 
-                string cufe = GenerarCUFE(NumFac, FecFac, HorFac, parse(ValFacStr, "valfac"), parse(ValImpuesto01Str, "valimp1"),
-                    parse(ValImpuesto04Str, "valimp2"), parse(ValImpuesto03Str, "valimp3"), parse(ValTotStr, "valtot"), NitOFE, NumAdq, ClTec, TipoAmbiente);
+                string cufe = GenerarCUFE(NumFac, FecFac, HorFac, DianCude.parse(ValFacStr, "valfac"), DianCude.parse(ValImpuesto01Str, "valimp1"),
+                    DianCude.parse(ValImpuesto04Str, "valimp2"), DianCude.parse(ValImpuesto03Str, "valimp3"), DianCude.parse(ValTotStr, "valtot"), NitOFE, NumAdq, ClTec, TipoAmbiente);
                 log.Info("cufe", cufe);
 
                 resp.Campos[CampoSalida] = cufe;
@@ -75,16 +73,7 @@ namespace Belterel
                 "03" + ValImp3.ToString("0.00", CultureInfo.InvariantCulture) +
                 ValTot.ToString("0.00", CultureInfo.InvariantCulture) +
                 NitOFE + NumAdq + ClTec + TipoAmbiente;
-            using (SHA384Managed sha384 = new SHA384Managed())
-            {
-                var hash = sha384.ComputeHash(Encoding.ASCII.GetBytes(semilla));
-                StringBuilder sb = new StringBuilder(hash.Length * 2);
-                foreach (byte b in hash)
-                {
-                    sb.Append(b.ToString("x2"));
-                }
-                return sb.ToString();
-            }
+            return DianCude.WinSHA384(semilla);
         }
 
         private string Parametro(bool requerido, Tarea tarea, string parametro, string defecto = "")
@@ -102,16 +91,6 @@ namespace Belterel
             valor = Mustache.Aplicar(valor, tarea.Solicitud.Campos.Diccionario);
             log.Debug(Nombre, parametro, parametro == "cltec" ? "****" : valor);
             return valor;
-        }
-
-        public decimal parse(string num, string nombre)
-        {
-            decimal d = 0.0M;
-            if (!decimal.TryParse(num.Replace(',', '.'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out d))
-            {
-                throw new FormatException("El parametro " + nombre + " no tiene un formato de numero correcto: " + num);
-            }
-            return d;
         }
     }
 }

@@ -1,7 +1,5 @@
 using System;
 using System.Globalization;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace Belterel
 {
@@ -41,7 +39,7 @@ namespace Belterel
                     log.Info("PARSEDT", "No se puede interpretar la fecha");
                 }
 
-                string cune = GenerarCUNE(NumNE, FecNE, HorNE, parse(ValDevStr, "valdev"), parse(ValDedStr, "valded"), parse(ValTolNEStr, "valtolne"),
+                string cune = GenerarCUNE(NumNE, FecNE, HorNE, DianCude.parse(ValDevStr, "valdev"), DianCude.parse(ValDedStr, "valded"), DianCude.parse(ValTolNEStr, "valtolne"),
                     NitNE, DocEmp, TipoXML, SWPin, TipAmb);
                 log.Info("cune", cune);
 
@@ -72,16 +70,7 @@ namespace Belterel
                 ValDed.ToString("0.00", CultureInfo.InvariantCulture) +
                 ValTolNE.ToString("0.00", CultureInfo.InvariantCulture) +
                 NitNE + DocEmp + TipoXML + SWPin + TipAmb;
-            using (SHA384Managed sha384 = new SHA384Managed())
-            {
-                var hash = sha384.ComputeHash(Encoding.ASCII.GetBytes(semilla));
-                StringBuilder sb = new StringBuilder(hash.Length * 2);
-                foreach (byte b in hash)
-                {
-                    sb.Append(b.ToString("x2"));
-                }
-                return sb.ToString();
-            }
+            return DianCude.WinSHA384(semilla);
         }
 
         private string Parametro(bool requerido, Tarea tarea, string parametro, string defecto = "")
@@ -99,16 +88,6 @@ namespace Belterel
             valor = Mustache.Aplicar(valor, tarea.Solicitud.Campos.Diccionario);
             log.Debug(Nombre, parametro, parametro == "swpin" ? "****" : valor);
             return valor;
-        }
-
-        public decimal parse(string num, string nombre)
-        {
-            decimal d = 0.0M;
-            if (!decimal.TryParse(num.Replace(',', '.'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out d))
-            {
-                throw new FormatException("El parametro " + nombre + " no tiene un formato de numero correcto: " + num);
-            }
-            return d;
         }
     }
 }
