@@ -159,10 +159,10 @@ namespace Belterel.Tests
             string tomar = "<paso nombre=\"tomar\" obrero=\"cola-recibir\"><cola>" + logica + "</cola><campo-etiqueta>etiqueta</campo-etiqueta></paso>" +
                 "<paso nombre=\"leer\" obrero=\"materializar\"/>" +
                 "<paso nombre=\"resumir\" obrero=\"definir-variables\"><resumen>{{etiqueta}} {{contenido.regla}} {{contenido.estadofinal}} " +
-                "{{contenido.lastpaso}} {{contenido.entrada.nombre}} {{{contenido.errores}}}</resumen></paso>";
+                "{{contenido.lastpaso}} {{contenido.errorenpaso}} {{contenido.entrada.nombre}} {{{contenido.errores}}}</resumen></paso>";
             Motor.Regla("colas-exp-leer", tomar);
-            Assert.Equal("colas-exp colas-exp Completada aviso Ana ", Resumen(Motor.Ejecutar("colas-exp-leer")));
-            Assert.StartsWith("colas-exp colas-exp Error aviso Luis aviso: Falta el parámetro mensaje", Resumen(Motor.Ejecutar("colas-exp-leer")));
+            Assert.Equal("colas-exp colas-exp Completada aviso  Ana ", Resumen(Motor.Ejecutar("colas-exp-leer")));
+            Assert.StartsWith("colas-exp colas-exp Error aviso aviso Luis aviso: Falta el parámetro mensaje", Resumen(Motor.Ejecutar("colas-exp-leer")));
 
             // La cola del último paso solo recibió su propio mensaje.
             string lado = "<paso nombre=\"tomar\" obrero=\"msmq-recibir\"><cola>" + lateral + "</cola></paso>";

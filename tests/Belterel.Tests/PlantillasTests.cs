@@ -20,6 +20,7 @@ namespace Belterel.Tests
             Motor.Regla("plantillas",
                 "<paso nombre=\"p\" obrero=\"definir-variables\">" +
                 "<pais>{{buscar t=\"paises\" i=codigo c=\"nombre\"}}</pais>" +
+                "<pais2>{{buscar \"paises\" codigo \"nombre\"}}</pais2>" +
                 "<fecha>{{format-date f format=\"yyyy-MM-dd\"}}</fecha>" +
                 "<hora>{{format-time h format=\"HH:mm\"}}</hora>" +
                 "<numero>{{format-number n format=\"0\"}}</numero>" +
@@ -32,6 +33,7 @@ namespace Belterel.Tests
                 "nit", "900373913", "json", Path.Combine(carpeta, "d.json"), "ini", Path.Combine(carpeta, "d.ini"), "s", "O'Hara");
             var c = Motor.Ultima(r).Campos;
             Assert.Equal("Mexico", c["pais"]);
+            Assert.Equal("Mexico", c["pais2"]);
             Assert.Equal("2024-12-25", c["fecha"]);
             Assert.Equal("14:35", c["hora"]);
             Assert.Equal("1234", c["numero"]);

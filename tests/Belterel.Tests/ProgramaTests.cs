@@ -15,10 +15,10 @@ namespace Belterel.Tests
     {
         static string Raiz => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
 
-        static Process Iniciar()
+        static Process Iniciar(string carpeta = null)
         {
-            string carpeta = Path.Combine(Raiz, "001_belterelvigilantes");
-            string exe = Path.Combine(carpeta, "bin", "Debug", "net48", "Belterel.Vigilantes.exe");
+            carpeta = carpeta ?? Path.Combine(Raiz, "001_belterelvigilantes");
+            string exe = Path.Combine(Raiz, "001_belterelvigilantes", "bin", "Debug", "net48", "Belterel.Vigilantes.exe");
             return Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"")
             {
                 WorkingDirectory = carpeta,
@@ -41,7 +41,13 @@ namespace Belterel.Tests
         [Fact]
         public void ArrancaAtiendeHttpYSeDetieneAlCerrarSuEntrada()
         {
-            using (var programa = Iniciar())
+            // la regla de ejemplo y una que termina en Error, en la carpeta de reglas de la carpeta de trabajo
+            string carpeta = Motor.Temporal(), reglas = Path.Combine(carpeta, "reglas");
+            Directory.CreateDirectory(reglas);
+            File.Copy(Path.Combine(Raiz, "001_belterelvigilantes", "reglas", "saludo.rx"), Path.Combine(reglas, "saludo.rx"));
+            File.WriteAllText(Path.Combine(reglas, "falla.rx"), "<regla xmlns=\"http://esquemas.example/schema/belterel.xsd\"><evento><tipo>http</tipo></evento>" +
+                "<secuencia><paso nombre=\"leer\" obrero=\"leer-archivo\"><ruta>/no/existe</ruta></paso></secuencia></regla>");
+            using (var programa = Iniciar(carpeta))
             using (var http = new HttpClient())
             {
                 string url = "http://127.0.0.1:8777/ejecutar/";
@@ -57,6 +63,7 @@ namespace Belterel.Tests
 
                 string sinEntrada = http.GetStringAsync(url + "?regla=saludo").Result;
                 Assert.Contains("Los siguientes campos no se indicaron en la solicitud: nombre", sinEntrada);
+                Assert.StartsWith("{\"estado\":\"Error\",\"errores\":\"leer: ", http.GetStringAsync(url + "?regla=falla").Result);
 
                 programa.StandardInput.Close();
                 Assert.True(programa.WaitForExit(20000));

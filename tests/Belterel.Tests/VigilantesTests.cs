@@ -80,8 +80,14 @@ namespace Belterel.Tests
             Supervisar(s =>
             {
                 Assert.Equal("inicio vigilantes-inicio", Esperar(salida));
+                Assert.Equal("vigilantes-inicio", Esperar(salida + ".c1"));
+                Thread.Sleep(500);
+                Assert.False(File.Exists(salida + ".c2")); // una contingencia sin continuar termina el flujo
                 Assert.Contains("inicio (", s.Info);
-            }, "vigilantes-inicio", "<tipo>inicio</tipo>", Guardar(salida, "inicio {{regla}}"));
+            }, "vigilantes-inicio", "<tipo>inicio</tipo>", Guardar(salida, "inicio {{regla}}") +
+               "<paso nombre=\"falla\" obrero=\"leer-archivo\"><ruta>/no/existe</ruta></paso>" +
+               "<contingencia nombre=\"c1\" obrero=\"guardar-archivo\"><campo>regla</campo><ruta>" + salida + ".c1</ruta></contingencia>" +
+               "<contingencia nombre=\"c2\" obrero=\"guardar-archivo\"><campo>regla</campo><ruta>" + salida + ".c2</ruta></contingencia>");
         }
 
         [Fact]
@@ -168,6 +174,8 @@ namespace Belterel.Tests
             {
                 Assert.Equal("xml <a><b>1</b></a>\r\nxml <c>2</c>\r\n", Conversar(18311, "<a><b>1</b></a><c>2</c>", 2));
                 Assert.Equal("xml <d>3</d>\r\n", Conversar(18311, "<d>3</d>"));
+                Assert.Equal("xml <p id=\"1\">1</p>\r\nxml <f:F xmlns:f=\"http://x/y\">2</f:F>\r\n",
+                    Conversar(18311, "<p id=\"1\">1</p><f:F xmlns:f=\"http://x/y\">2</f:F>", 2));
             }, "vigilantes-tcp-xml", "<tipo>tcp-xml</tipo><ip>127.0.0.1</ip><puerto>18311</puerto><campo-resultado>respuesta</campo-resultado>",
                "<paso nombre=\"responder\" obrero=\"definir-variables\"><respuesta>xml {{{contenido}}}</respuesta></paso>",
                "vigilantes-tcp-xml-sin-puerto", "<tipo>tcp-xml</tipo><ip>127.0.0.1</ip>", "");

@@ -122,18 +122,18 @@ namespace Belterel
                         {
                             newState = State.PI;
                         }
-                        else if (ctype == CharType.Slash)
+                        else if (ctype == CharType.Slash && tagActual == "")
                         {
                             newState = State.EndingTag;
                         }
                         else if (ctype == CharType.EndTag)
                         {
                             newState = State.Text;
-                            contenido = tagActual;
+                            contenido = tagActual.Split(' ', '\t', '\r', '\n')[0];
                             changed = true;
                             tagActual = "";
                         }
-                        else if (ctype != CharType.Space)
+                        else
                         {
                             tagActual = tagActual + c;
                         }

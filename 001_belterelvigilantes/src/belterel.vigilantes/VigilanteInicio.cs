@@ -29,7 +29,7 @@ namespace Belterel.Vigilantes
 
 		public void Procesar()
 		{
-			ejecutivo.Procesar(new Documento(null, "regla", nombreregla, "__fechaactual", DateTime.Now));
+			ejecutivo.ProcesarSolicitud(new Documento(null, "regla", nombreregla, "__fechaactual", DateTime.Now));
 
 
 		}

@@ -108,7 +108,7 @@ namespace Belterel.Vigilantes
 
 
 
-					IRespuesta r = ejecutivo.Procesar(new Documento(null, documento));
+					IRespuesta r = ejecutivo.ProcesarSolicitud(new Documento(null, documento));
 					
 					if (r.Estado != EstadoRespuesta.Error)
 					{

@@ -101,7 +101,7 @@ namespace Belterel.Vigilantes
 			{
 				try
 				{
-					ejecutivo.Procesar(new Documento(null, "regla", nombreregla, campomensaje, message.Body));
+					ejecutivo.ProcesarSolicitud(new Documento(null, "regla", nombreregla, campomensaje, message.Body));
 
 					if (borrar)
 						await sqsClient.DeleteMessageAsync(QueueUrl, message.ReceiptHandle);

@@ -64,7 +64,7 @@ namespace Belterel.Vigilantes
 				Dictionary<string, object> documento = new Dictionary<string, object>();
 				documento["regla"] = nombreregla;
 				documento[campomensaje] = mensaje.ToString();
-				IRespuesta r = ejecutivo.Procesar(new Documento(null, documento));
+				IRespuesta r = ejecutivo.ProcesarSolicitud(new Documento(null, documento));
 				if (r.Estado == EstadoRespuesta.Error)
 					log.Info("respuesta", "Error de procesamiento del mensaje");
 

@@ -120,7 +120,7 @@ namespace Belterel.Vigilantes
 						documento["regla"] = nombreregla;
 						documento[campomensaje] = xml;
 
-						IRespuesta r = ejecutivo.Procesar(new Documento(null, documento));
+						IRespuesta r = ejecutivo.ProcesarSolicitud(new Documento(null, documento));
 
 						Console.WriteLine("Belterel finished.");
 

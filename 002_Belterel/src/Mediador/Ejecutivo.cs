@@ -484,6 +484,7 @@ namespace Belterel
                     respuesta.Tarea = tarea;
                     respuestapaso = AtenderTarea(paso, tarea, actual, Log);
                     respuesta.AnexarRespuesta(respuestapaso);
+                    if (respuestapaso?.PasoError != null) respuesta.PasoError = respuestapaso.PasoError;
 
                 }
 

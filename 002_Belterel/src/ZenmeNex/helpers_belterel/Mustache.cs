@@ -14,11 +14,11 @@ namespace Belterel
 
         public static void LookupHelper(RenderContext context, IList<object> arguments, IDictionary<string, object> options, RenderBlock fn, RenderBlock inverse)
 		{
-            var tabla = options["t"];
+            var tabla = options != null && options.ContainsKey("t") ? options["t"] : null;
             if (tabla == null) tabla = arguments[0];
-            var campo = options["i"];
+            var campo = options != null && options.ContainsKey("i") ? options["i"] : null;
             if (campo == null) campo = arguments[1];
-            var clave = options["c"];
+            var clave = options != null && options.ContainsKey("c") ? options["c"] : null;
             if (clave == null) clave = arguments[2];
             context.Write(Buscador.Buscar(tabla.ToString(), campo.ToString(), clave.ToString()));
         }

@@ -24,10 +24,10 @@ namespace Belterel
                     solicitud.Campos[kv.Key] = kv.Value;
             }
             IRespuesta respuesta = ejecutivo.Value.ProcesarSolicitud(solicitud);
-            if (respuesta.Anexos.Count > 0)
-                return ((IRespuesta)respuesta.Anexos[respuesta.Anexos.Count - 1]).Serializar();
             if (respuesta.Estado == EstadoRespuesta.Error)
                 return JsonUtil.Serialize(new Dictionary<string, object> { { "estado", respuesta.Estado.ToString() }, { "errores", respuesta.Errores.Trim() } });
+            if (respuesta.Anexos.Count > 0)
+                return ((IRespuesta)respuesta.Anexos[respuesta.Anexos.Count - 1]).Serializar();
             return respuesta.Serializar();
         }
 
