@@ -68,6 +68,24 @@ namespace Belterel.Tests
 
         static Tuple<int, string> R(int estado, string cuerpo) => Tuple.Create(estado, cuerpo);
 
+        /// <summary>Corre la prueba contra un servidor HTTP/1.0 de Python (como python3 -m http.server) que responde a GET y POST
+        /// "CN del certificado de cliente" (o "-") y el cuerpo; con tls ("cert key ca.pem") exige un certificado de cliente.</summary>
+        static void ConPython(int puerto, string tls, Action prueba)
+        {
+            string py = Path.Combine(Motor.Temporal(), "srv.py");
+            File.WriteAllText(py, "import http.server as h, ssl, sys\nclass H(h.BaseHTTPRequestHandler):\n" +
+                "  def do_GET(s): s.responder(b'')\n  def do_POST(s): s.responder(s.rfile.read(int(s.headers['Content-Length'])))\n  def log_message(s, *a): pass\n" +
+                "  def responder(s, b):\n    c = s.connection.getpeercert() if len(sys.argv) > 2 else None\n" +
+                "    r = (dict(x[0] for x in c['subject'])['commonName'] if c else '-').encode() + b' ' + b\n" +
+                "    s.send_response(200); s.send_header('Content-Length', str(len(r))); s.end_headers(); s.wfile.write(r)\n" +
+                "x = h.HTTPServer(('127.0.0.1', int(sys.argv[1])), H)\nif len(sys.argv) > 2:\n" +
+                "  c = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER); c.load_cert_chain(sys.argv[2], sys.argv[3]); c.verify_mode = ssl.CERT_REQUIRED\n" +
+                "  c.load_verify_locations(sys.argv[4]); x.socket = c.wrap_socket(x.socket, server_side=True)\nx.serve_forever()\n");
+            var p = Process.Start(new ProcessStartInfo("python3", $"{py} {puerto} {tls}") { UseShellExecute = false });
+            try { Thread.Sleep(1000); prueba(); }
+            finally { p.Kill(); }
+        }
+
         static IRespuesta Correr(string regla, string pasos, params object[] campos) { Motor.Regla(regla, pasos); return Motor.Ejecutar(regla, campos); }
 
         /// <summary>El paso termina en Error y su campo error contiene el texto.</summary>
@@ -123,6 +141,10 @@ namespace Belterel.Tests
                 Assert.Contains("CN=cliente", Motor.Ultima(r).Campos["contenido"].ToString());
             }
             finally { tls.Kill(); }
+            // un POST con cuerpo también lleva el certificado a un servidor que lo exige
+            ConPython(18648, $"{D}/srv.pem {D}/srv.key {t}/c.pem", () => Assert.Equal("cliente hola 7", Motor.Ultima(Correr("red-https-post",
+                "<paso nombre=\"p\" obrero=\"https\"><url>https://127.0.0.1:18648/</url><metodo>POST</metodo><cuerpo>hola {{id}}</cuerpo><exigir-cert>no</exigir-cert></paso>",
+                "id", "7", "ruta-certificado", p12, "clave-certificado", "clave")).Campos["contenido"]));
         }
 
         [Fact]
