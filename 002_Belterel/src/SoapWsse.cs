@@ -114,7 +114,7 @@ namespace Belterel
                     byte[] data = System.Text.Encoding.UTF8.GetBytes(parametros);
                     stream.Write(data, 0, data.Length);
                 }
-                var response = (HttpWebResponse)request.GetResponse();
+                using var response = (HttpWebResponse)request.GetResponse();
                 log.Debug("SOAP", "Status", response.StatusDescription);
                 log.Debug("SOAP", "Response Headers", response.Headers.ToString());
                 var respuesta = new StreamReader(response.GetResponseStream());
@@ -125,7 +125,7 @@ namespace Belterel
             }
             catch (WebException err)
             {
-                HttpWebResponse errw = err.Response as HttpWebResponse;
+                using HttpWebResponse errw = err.Response as HttpWebResponse;
                 if (errw == null) throw;
                 log.Error("SOAP", err);
                 log.Debug("SOAP", "ERROR", salida);

@@ -86,6 +86,13 @@ namespace Belterel.Tests
             finally { p.Kill(); }
         }
 
+        /// <summary>Tres veces el mismo obrero contra el servidor HTTP/1.0: cada respuesta se cierra, o la tercera espera una conexión libre.</summary>
+        static void TresVeces(string paso, string esperado, params object[] campos)
+        {
+            for (int i = 0; i < 3; i++)
+                Assert.Equal(esperado, Motor.Ultima(Correr("red-http10", paso, campos)).Campos["contenido"]);
+        }
+
         static IRespuesta Correr(string regla, string pasos, params object[] campos) { Motor.Regla(regla, pasos); return Motor.Ejecutar(regla, campos); }
 
         /// <summary>El paso termina en Error y su campo error contiene el texto.</summary>
@@ -141,6 +148,7 @@ namespace Belterel.Tests
                 Assert.Contains("CN=cliente", Motor.Ultima(r).Campos["contenido"].ToString());
             }
             finally { tls.Kill(); }
+            ConPython(18647, "", () => TresVeces("<paso nombre=\"p\" obrero=\"https\"><url>http://127.0.0.1:18647/</url></paso>", "- ", "ruta-certificado", p12, "clave-certificado", "clave"));
             // un POST con cuerpo también lleva el certificado a un servidor que lo exige
             ConPython(18648, $"{D}/srv.pem {D}/srv.key {t}/c.pem", () => Assert.Equal("cliente hola 7", Motor.Ultima(Correr("red-https-post",
                 "<paso nombre=\"p\" obrero=\"https\"><url>https://127.0.0.1:18648/</url><metodo>POST</metodo><cuerpo>hola {{id}}</cuerpo><exigir-cert>no</exigir-cert></paso>",
@@ -154,6 +162,7 @@ namespace Belterel.Tests
             {
                 RevisarHttp(e, Correr("red-rest", string.Format(PasosHttp, "rest"), "id", "7"));
             }
+            ConPython(18647, "", () => TresVeces("<paso nombre=\"p\" obrero=\"rest\"><url>http://127.0.0.1:18647/</url></paso>", "- "));
         }
 
         [Fact]
@@ -195,11 +204,12 @@ namespace Belterel.Tests
             string plantilla = PlantillaSoap(), p12 = Certificado();
             using (var e = new Escucha(18641, ServicioSoap))
             {
-                Motor.Regla("red-soap",
+                string pasos =
                     $"<paso nombre=\"a\" obrero=\"soap\"><plantilla>{plantilla}</plantilla><url>http://127.0.0.1:18641/svc</url>" +
                     "<action>urn:Consultar</action><campo-salida>resultado</campo-salida></paso>" +
                     $"<paso nombre=\"b\" obrero=\"soap-wsse\"><plantilla>{plantilla}</plantilla><url>http://127.0.0.1:18641/svc</url>" +
-                    $"<action>urn:Consultar</action><ruta-certificado>{p12}</ruta-certificado><clave-certificado>clave</clave-certificado></paso>");
+                    $"<action>urn:Consultar</action><ruta-certificado>{p12}</ruta-certificado><clave-certificado>clave</clave-certificado></paso>";
+                Motor.Regla("red-soap", pasos);
                 var r = Motor.Ejecutar("red-soap", "clientes", new List<object> { "Ana", "Luis" });
                 Assert.Equal(EstadoRespuesta.Completada, r.Estado);
                 Assert.Contains("<ok>3</ok>", ((IRespuesta)r.Anexos[0]).Campos["resultado"].ToString());
@@ -207,6 +217,9 @@ namespace Belterel.Tests
                 string p = e.Siguiente();
                 Assert.Contains("SOAPAction: urn:Consultar", p);
                 Assert.Contains("<nombre>Ana</nombre><nombre>Luis</nombre>", p);
+                // soap y soap-wsse, tres veces cada uno contra el servidor HTTP/1.0
+                Motor.Regla("red-soap-10", pasos.Replace("18641", "18647"));
+                ConPython(18647, "", () => { for (int i = 0; i < 3; i++) Assert.Equal(EstadoRespuesta.Completada, Motor.Ejecutar("red-soap-10", "clientes", new List<object> { "Ana" }).Estado); });
             }
         }
 

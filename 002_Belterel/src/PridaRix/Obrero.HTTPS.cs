@@ -117,7 +117,7 @@ namespace Belterel
 
                 log.Info("Ejecutando peticion", metodo + " - " + url);
 
-                HttpWebResponse respuesta = (HttpWebResponse)peticion.GetResponse();
+                using HttpWebResponse respuesta = (HttpWebResponse)peticion.GetResponse();
                 encabrespuesta = respuesta.StatusCode + " - " + respuesta.StatusDescription + "\n" + respuesta.Headers.ToString();
 
                 if (formato.ToLower() != "bin")
@@ -149,7 +149,7 @@ namespace Belterel
             }
             catch (WebException x)
             {
-                HttpWebResponse response = x.Response as HttpWebResponse;
+                using HttpWebResponse response = x.Response as HttpWebResponse;
                 if(response == null)
                     throw;
 
