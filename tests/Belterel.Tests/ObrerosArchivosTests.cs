@@ -166,6 +166,8 @@ namespace Belterel.Tests
             Motor.Regla("archivos-valor-letras",
                 Paso("valor-letras", "<valor>{{total}}</valor><separador-decimal>,</separador-decimal>", "total") +
                 Paso("valor-letras", "<valor>2000000</valor><campo-salida>millones</campo-salida>", "millones") +
+                Paso("valor-letras", "<valor>1000000000000</valor><campo-salida>billon</campo-salida>", "billon") +
+                Paso("valor-letras", "<valor>2000000000000</valor><campo-salida>billones</campo-salida>", "billones") +
                 Paso("valor-letras", "<valor>21.01</valor><campo-salida>uno</campo-salida>", "uno") +
                 Paso("valor-letras", "<valor>1</valor><moneda>dólar,dólares</moneda><campo-salida>dolar</campo-salida>", "dolar"));
             var r = Motor.Ejecutar("archivos-valor-letras", "total", "1.250.300,45");
@@ -173,6 +175,8 @@ namespace Belterel.Tests
             var u = Motor.Ultima(r);
             Assert.Equal("un millón doscientos cincuenta mil trescientos pesos con cuarenta y cinco centavos", u.Campos["letras"]);
             Assert.Equal("dos millones de pesos", u.Campos["millones"]);
+            Assert.Equal("un billón de pesos", u.Campos["billon"]);
+            Assert.Equal("dos billones de pesos", u.Campos["billones"]);
             Assert.Equal("veintiún pesos con un centavo", u.Campos["uno"]);
             Assert.Equal("un dólar", u.Campos["dolar"]);
 

@@ -50,7 +50,7 @@ namespace Belterel
             long centavos = (long)((absoluto - entero) * 100);
 
             string letras = entero.ToWords(WordForm.Abbreviation, es);
-            if (letras.EndsWith("millón") || letras.EndsWith("millones"))
+            if (letras.EndsWith("millón") || letras.EndsWith("millones") || letras.EndsWith("billón") || letras.EndsWith("billones"))
                 letras += " de";
             letras += " " + Unidad(entero, moneda);
             if (centavos > 0)
