@@ -13,7 +13,7 @@ namespace Belterel
             IRespuesta respuesta = new Documento(solicitud);
             try
             {
-                string obreros = tarea.Campos["obreros"].ToString();
+                string obreros = Mustache.Aplicar(tarea.Campos["obreros"].ToString(), solicitud.Campos.Diccionario);
                 if (obreros == "") throw new Exception("Falta el parámetro obreros");
                 ISolicitud actual = solicitud;
                 foreach (string nombre in obreros.Split(','))

@@ -24,9 +24,9 @@ namespace Belterel.Tests
         public void JefeDelegaEnLosObrerosQueNombra()
         {
             Motor.Regla("jefe",
-                "<paso nombre=\"p\" obrero=\"jefe\"><obreros>definir-variables, buscar</obreros>" +
+                "<paso nombre=\"p\" obrero=\"jefe\"><obreros>definir-variables, {{otro}}</obreros>" +
                 "<texto>abc123</texto><expresion>\\d+</expresion><campo-salida>numero</campo-salida></paso>");
-            var r = Motor.Ejecutar("jefe");
+            var r = Motor.Ejecutar("jefe", "otro", "buscar");
             Assert.Equal(EstadoRespuesta.Completada, r.Estado);
             var c = Motor.Ultima(r).Campos;
             Assert.Equal("123", c["numero"]);
