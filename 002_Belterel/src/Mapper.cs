@@ -126,9 +126,9 @@ namespace Belterel
 			string fiel = "";
 			if (col < line.Length)
 			{
-				if (col + len < line.Length)
+				if (col + len <= line.Length)
 				{
-					fiel = line.Substring(col - 1, len - 1).Trim();
+					fiel = line.Substring(col - 1, len).Trim();
 				}
 				else
 					fiel = line.Substring(col - 1).Trim();

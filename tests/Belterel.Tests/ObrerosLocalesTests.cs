@@ -246,12 +246,12 @@ namespace Belterel.Tests
             string c = Motor.Temporal();
             File.WriteAllText(Path.Combine(c, "mapa.xml"),
                 "<Definicion><Mappings><PositionMap name=\"factura\">" +
-                "<ParamPos line=\"1\" col=\"1\" length=\"6\" param=\"numero\" type=\"TEXT\"/>" +
-                "<ParamPos line=\"1\" col=\"7\" length=\"11\" param=\"cliente\"/>" +
-                "<ParamPos label=\"NIT\" col=\"5\" length=\"15\" param=\"nit\" type=\"NIT\"/>" +
+                "<ParamPos line=\"1\" col=\"1\" length=\"5\" param=\"numero\" type=\"TEXT\"/>" +
+                "<ParamPos line=\"1\" col=\"7\" length=\"9\" param=\"cliente\"/>" +
+                "<ParamPos label=\"NIT\" col=\"5\" length=\"11\" param=\"nit\" type=\"NIT\"/>" +
                 "<ParamPos regex=\"\\d{4}-\\d{2}-\\d{2}\" param=\"fecha\" type=\"DATE\"/>" +
-                "<ParamPos zone=\"items\" col=\"1\" length=\"6\" param=\"codigo\"/>" +
-                "<ParamPos zone=\"items\" col=\"7\" length=\"10\" param=\"valor\" type=\"NUMBER\"/>" +
+                "<ParamPos zone=\"items\" col=\"1\" length=\"2\" param=\"codigo\"/>" +
+                "<ParamPos zone=\"items\" col=\"7\" length=\"8\" param=\"valor\" type=\"NUMBER\"/>" +
                 "</PositionMap></Mappings><Zones><Zone name=\"items\" begin=\"4\" end-on-blank=\"si\"/></Zones></Definicion>");
             File.WriteAllText(Path.Combine(c, "factura.txt"),
                 "F0001 ACME S.A.  \nNIT 900373913-4  \nFecha 2024-05-17\nA1    1.500,50 \nB2    20,00    \n\nfin\n");
