@@ -25,7 +25,7 @@ namespace Belterel
             try
             {
                 string campoentrada = Parametro(false, tarea, "campo-entrada", "contenido");
-                object doc = tarea.ObtenerCampoParametros(campoentrada);
+                object doc = tarea.Campos[campoentrada];
                 XmlDocument docxml;
                 if (doc is XmlDocument)
                 {
@@ -33,7 +33,7 @@ namespace Belterel
                 }
                 else
                 {
-                    docxml = new XmlDocument();
+                    docxml = new XmlDocument { PreserveWhitespace = true, XmlResolver = null };
                     docxml.LoadXml(doc is XmlNode ? ((XmlNode)doc).OuterXml : doc.ToString()); // un XmlDocument llega como su DocumentElement
                 }
                 string campo = Parametro(false, tarea, "campo-salida", "contenido");

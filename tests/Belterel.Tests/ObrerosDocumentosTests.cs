@@ -266,6 +266,11 @@ namespace Belterel.Tests
             }
             string otraPolitica = firmados[2].OuterXml.Replace("politica.example/v1", "politica.example/v2");
             Assert.Equal("no", Motor.Ultima(Motor.Ejecutar("doc-validar", "contenido", otraPolitica)).Campos["contenido"]);
+            // un documento con sangría, firmado con sus espacios, se valida como texto
+            var sangrado = new XmlDocument { PreserveWhitespace = true };
+            sangrado.LoadXml(Factura.Replace("><", ">\n  <"));
+            string conSangria = ((XmlDocument)Motor.Ultima(Motor.Ejecutar("doc-xmldsig", "contenido", sangrado)).Campos["contenido"]).OuterXml;
+            Assert.Equal("si", Motor.Ultima(Motor.Ejecutar("doc-validar", "contenido", conSangria)).Campos["contenido"]);
             var sinPolitica = Motor.Ejecutar("doc-xades-epes", "contenido", Factura);
             Assert.Equal(EstadoRespuesta.Error, sinPolitica.Estado);
             Assert.Contains("Falta el parámetro politica-hash", Errores(sinPolitica));
