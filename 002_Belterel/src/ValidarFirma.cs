@@ -34,7 +34,7 @@ namespace Belterel
                 else
                 {
                     docxml = new XmlDocument { PreserveWhitespace = true, XmlResolver = null };
-                    docxml.LoadXml(doc is XmlNode ? ((XmlNode)doc).OuterXml : doc.ToString()); // un XmlDocument llega como su DocumentElement
+                    docxml.LoadXml(doc is XmlNode ? ((XmlNode)doc).OuterXml : doc.ToString()); // un nodo XML (no documento) se carga por su OuterXml
                 }
                 string campo = Parametro(false, tarea, "campo-salida", "contenido");
                 string xpd = Parametro(false, tarea, "xpath-firma", "/*/*[last()]");
