@@ -57,7 +57,7 @@ namespace Belterel
                 {
                     var fields = new Dictionary<string, object>();
                     GetZoneFields(doc, node_zone, current_line, fields, cleanup, pagenum);
-                    var field = fields[controlfield].ToString();
+                    var field = fields.ContainsKey(controlfield) ? fields[controlfield].ToString() : "";
                     if (field.Trim() == "")
                     {
                         break;

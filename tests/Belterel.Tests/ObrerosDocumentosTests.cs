@@ -74,6 +74,12 @@ namespace Belterel.Tests
             var todo = (IDictionary<string, object>)Motor.Ultima(r).Campos["campos"];
             Assert.Equal(new[] { "0", "1234.50", "1234.50", "900123456" }, new[] { todo["total"], todo["total-2"], todo["total-3"], todo["nit-3"] });
             Assert.Equal(2, ((List<object>)todo["items"]).Count);
+
+            // Una página que el documento no tiene deja la zona vacía y el error de página
+            r = Motor.Ejecutar("doc-pdf-campos", "pg", "5");
+            Assert.Equal(EstadoRespuesta.Completada, r.Estado);
+            Assert.Equal("El número de página solicitado excede el número páginas del documento", Motor.Ultima(r).Campos["error"]);
+            Assert.Empty((List<object>)Motor.Ultima(r).Campos["items"]);
         }
 
         [Fact]
