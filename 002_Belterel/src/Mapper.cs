@@ -220,6 +220,7 @@ namespace Belterel
 				if (S[i] == sep)
 					ret += ".";
 			}
+			if (ret != "" && S.IndexOf('-') >= 0) ret = "-" + ret;
 			if (ret == "")
 				ret = "0";
 			return ret;

@@ -267,6 +267,11 @@ namespace Belterel.Tests
             Assert.Equal("2", campos["items-count"]);
             var items = ((System.Collections.IEnumerable)campos["items"]).Cast<System.Collections.Generic.Dictionary<string, object>>().ToList();
             Assert.Equal(new[] { "A1:1500.50", "B2:20.00" }, items.Select(i => i["codigo"] + ":" + i["valor"]));
+
+            // un valor negativo conserva el signo
+            File.WriteAllText(Path.Combine(c, "factura.txt"), "F0002 ACME S.A.  \n\n\nC3    -20,00   \n\n");
+            items = ((System.Collections.IEnumerable)Motor.Ultima(Motor.Ejecutar("locales-extraer")).Campos["items"]).Cast<System.Collections.Generic.Dictionary<string, object>>().ToList();
+            Assert.Equal("-20.00", items[0]["valor"]);
         }
 
         [Theory]
