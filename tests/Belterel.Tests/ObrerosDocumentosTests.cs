@@ -121,6 +121,13 @@ namespace Belterel.Tests
             using (var pdf = Leer(Motor.Ultima(r).Campos["contenido"]))
                 Assert.Equal(new[] { 0, 1, 0 }, pdf.GetPages().Select(p => p.GetImages().Count()));
 
+            // En stream, el PDF se puede leer después del paso
+            r = Motor.Ejecutar("doc-qr", "pdf", PdfEnBlanco(3), "nit", "900123456", "codificacion-salida", "stream");
+            var flujo = new MemoryStream();
+            ((Stream)Motor.Ultima(r).Campos["contenido"]).CopyTo(flujo);
+            using (var pdf = Leer(flujo.ToArray()))
+                Assert.Equal(new[] { 0, 1, 0 }, pdf.GetPages().Select(p => p.GetImages().Count()));
+
             // Sin imagen en el campo, el archivo de imagen es obligatorio
             Motor.Regla("doc-img-falta", Paso("escribir-imagen-pdf", "<archivo-entrada>{{pdf}}</archivo-entrada><x>1</x><y>1</y>"));
             r = Motor.Ejecutar("doc-img-falta", "pdf", PdfEnBlanco(1));

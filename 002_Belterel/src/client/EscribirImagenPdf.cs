@@ -63,7 +63,7 @@ namespace Belterel
                             using (MemoryStream ms = new MemoryStream())
                             {
                                 PDFNewDoc.Save(ms, true);
-                                resp.Campos[campoSalida] = ms;
+                                resp.Campos[campoSalida] = new MemoryStream(ms.ToArray());
                             }
                             break;
                         case "object":
