@@ -233,6 +233,18 @@ namespace Belterel.Tests
             Assert.Equal(new[] { "05", "" }, notas.Select(n => (string)n["_nota"]));
             r = Paso("datos-leer-notas", "leer-excel", "<archivo>" + libro + "</archivo><hoja>Datos</hoja>");
             Assert.Equal(2, JArray.Parse(r.Campos["contenido"].ToString()).Count);
+
+            // una celda en blanco en el encabezado no corre las columnas que siguen
+            string hueco = Path.Combine(carpeta, "hueco.xlsx");
+            using (var wb = new ClosedXML.Excel.XLWorkbook())
+            {
+                var ws = wb.Worksheets.Add("Hueco");
+                ws.Cell(1, 1).Value = "Nombre"; ws.Cell(1, 3).Value = "Edad"; ws.Cell(1, 4).Value = "Ciudad";
+                ws.Cell(2, 1).Value = "Ana"; ws.Cell(2, 3).Value = "30"; ws.Cell(2, 4).Value = "Cali";
+                wb.SaveAs(hueco);
+            }
+            var fila = (JObject)JArray.Parse(Paso("datos-leer-hueco", "leer-excel", "<archivo>" + hueco + "</archivo>").Campos["contenido"].ToString())[0];
+            Assert.Equal(new[] { "Ana", "30", "Cali" }, new[] { (string)fila["_Nombre"], (string)fila["_Edad"], (string)fila["_Ciudad"] });
         }
 
         [Fact]

@@ -137,6 +137,7 @@ namespace Belterel
                 {
                     var colname = "_" + ToAlphaNumericOnly(cell.Value.ToString());
 
+                    while (colnames.Count < CellReferenceToIndex(cell)) colnames.Add("_");
                     colnames.Add(colname);
                 }
                 foreach (var row in worksheet.RowsUsed().Where(x => x.RowNumber() > startrow))
@@ -183,6 +184,7 @@ namespace Belterel
                 {
                     var colname = "_" + ToAlphaNumericOnly(cell.Value.ToString());
 
+                    while (dataTable.Columns.Count < CellReferenceToIndex(cell)) dataTable.Columns.Add();
                     dataTable.Columns.Add(colname, typeof(string));
                 }
                 foreach (var row in worksheet.RowsUsed().Where(x => x.RowNumber() > startrow))
