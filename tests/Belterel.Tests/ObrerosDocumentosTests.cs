@@ -104,6 +104,13 @@ namespace Belterel.Tests
             using (var pdf = Leer(Motor.Ultima(r).Campos["contenido"]))
                 Assert.Equal(new[] { "Copia", "Copia", "" }, pdf.GetPages().Select(p => p.Text));
 
+            // Un fondo sin alto toma el alto de la página
+            Motor.Regla("doc-texto-fondo", Paso("escribir-texto-pdf", "<archivo-entrada>{{pdf}}</archivo-entrada><x>40</x><y>60</y><fondo>#FFFF00</fondo>"));
+            r = Motor.Ejecutar("doc-texto-fondo", "pdf", PdfEnBlanco(1), "texto", "Copia");
+            Assert.Equal(EstadoRespuesta.Completada, r.Estado);
+            using (var pdf = Leer(Motor.Ultima(r).Campos["contenido"]))
+                Assert.Equal("Copia", pdf.GetPage(1).Text);
+
             r = Motor.Ejecutar("doc-texto", "pdf", PdfEnBlanco(1));
             Assert.Equal(EstadoRespuesta.Error, r.Estado);
             Assert.Equal("Falta el parámetro texto", Motor.Ultima(r).Campos["error"]);

@@ -77,7 +77,7 @@ namespace Belterel
                         }
 
                         gfx.DrawRectangle(brush,
-                            new XRect(int.Parse(posx), int.Parse(posy) - int.Parse(altotexto), (anchotexto=="" ? page.Width : int.Parse(anchotexto)), (altotexto=="" ? page.Height : int.Parse(altotexto))) );
+                            new XRect(int.Parse(posx), int.Parse(posy) - (altotexto=="" ? page.Height : int.Parse(altotexto)), (anchotexto=="" ? page.Width : int.Parse(anchotexto)), (altotexto=="" ? page.Height : int.Parse(altotexto))) );
                     }
 
                     XFont font = new XFont(fuente, double.Parse(tamanofuente), XFontStyleEx.Regular);
