@@ -60,7 +60,7 @@ namespace Belterel
                             PdfSharp.Drawing.XColor color;
                             if (fondo.Substring(0, 1) == "#")
                             {
-                                int coloresrgb = int.Parse(fondo.Substring(1), System.Globalization.NumberStyles.HexNumber);
+                                int coloresrgb = int.Parse(fondo.Substring(1), System.Globalization.NumberStyles.HexNumber) | (fondo.Length == 7 ? unchecked((int)0xFF000000) : 0);
                                 color = PdfSharp.Drawing.XColor.FromArgb(coloresrgb);
                             }
                             else
