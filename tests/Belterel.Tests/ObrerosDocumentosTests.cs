@@ -216,6 +216,14 @@ namespace Belterel.Tests
             r = Motor.Ejecutar("doc-xsl", "xsl", xsl);
             Assert.Equal(EstadoRespuesta.Error, r.Estado);
             Assert.Contains("Falta el parámetro factura", Errores(r));
+
+            // Sin campo de entrada, el XML se lee del archivo
+            string xml = Path.Combine(Path.GetDirectoryName(xsl), "f.xml");
+            File.WriteAllText(xml, "<f:F xmlns:f=\"urn:fac\"><f:Item>Arandela</f:Item></f:F>");
+            Motor.Regla("doc-xsl-archivo", Paso("xsl", "<campo-entrada>{{campo}}</campo-entrada><archivo-plantilla>{{xsl}}</archivo-plantilla>"));
+            r = Motor.Ejecutar("doc-xsl-archivo", "xsl", xsl, "archivo", xml);
+            Assert.Equal(EstadoRespuesta.Completada, r.Estado);
+            Assert.EndsWith("<items><i>Arandela</i></items>", Motor.Ultima(r).Campos["contenido"].ToString());
         }
 
         [Fact]

@@ -38,7 +38,7 @@ namespace Belterel
                 salida = Parametro(false, tarea, "campo-salida", "contenido");
 
                 var valido = new XmlDocument();
-                valido.LoadXml(contentrada);
+                if (archentrada != "") valido.Load(archentrada); else valido.LoadXml(contentrada);
                 var transform = new XmlDocument();
 
                 var sb = new StringBuilder();
