@@ -153,6 +153,11 @@ namespace Belterel.Tests
                 byte[] img = Convert.FromBase64String(Motor.Ultima(r).Campos["contenido"].ToString());
                 Assert.StartsWith(f.Value, BitConverter.ToString(img).Replace("-", ""));
             }
+            // Otro formato de código de barras
+            var code = Motor.Ejecutar("doc-zxing", "mensaje", "900123456", "f", "png", "formato", "CODE_128");
+            var leido = new ZXing.BarcodeReader().Decode(new System.Drawing.Bitmap(new MemoryStream(Convert.FromBase64String(Motor.Ultima(code).Campos["contenido"].ToString()))));
+            Assert.Equal(ZXing.BarcodeFormat.CODE_128, leido.BarcodeFormat);
+            Assert.Equal("900123456", leido.Text);
             var e = Motor.Ejecutar("doc-zxing", "f", "png");
             Assert.Equal(EstadoRespuesta.Error, e.Estado);
             Assert.Contains("Falta el parámetro mensaje", Errores(e));

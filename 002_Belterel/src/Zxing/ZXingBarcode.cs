@@ -19,7 +19,7 @@ namespace Belterel
             get { return "Genera un código de barras usando ZXing.Net"; }
         }
 
-        private byte[] Generar(string mensaje, int ancho, int alto, ImageFormat fmt)
+        private byte[] Generar(string mensaje, int ancho, int alto, ImageFormat fmt, string formato)
         {
             string mensaje1 = mensaje;
             int ancho1 = ancho;
@@ -27,7 +27,7 @@ namespace Belterel
             int margen = 0;
             ZXing.BarcodeWriterPixelData barcodeWriter1 = new ZXing.BarcodeWriterPixelData()
             {
-                Format = ZXing.BarcodeFormat.QR_CODE,
+                Format = formato.ToLower() == "qr" ? ZXing.BarcodeFormat.QR_CODE : (ZXing.BarcodeFormat)Enum.Parse(typeof(ZXing.BarcodeFormat), formato, true),
                 Options = new ZXing.QrCode.QrCodeEncodingOptions
                 {
                     Height = alto1,
@@ -85,7 +85,7 @@ namespace Belterel
        
                 }
 
-                byte[] r = Generar(msg, int.Parse(ancho), int.Parse(alto), fmt);
+                byte[] r = Generar(msg, int.Parse(ancho), int.Parse(alto), fmt, formato);
                 if (salida == "bin") respuesta.Campos[campo] = r;
                 else respuesta.Campos[campo] = Convert.ToBase64String(r);                
                 respuesta.Estado = EstadoRespuesta.Completada;
