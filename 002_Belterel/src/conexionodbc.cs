@@ -1,5 +1,6 @@
 using Nustache.Core;
 using System;
+using System.Collections.Generic;
 using System.Data.Odbc;
 
 namespace Belterel
@@ -31,6 +32,7 @@ namespace Belterel
 
                 // Captura de información
                 object args;
+                List<object> valores = new List<object>();
                 if (campoParametros != "")
                     args = solicitud.Campos[campoParametros];
                 else
@@ -39,11 +41,11 @@ namespace Belterel
                 string sqlFinal;
 
                 if (rutaPlantillaSQL != "")
-                    sqlFinal = Render.FileToString(rutaPlantillaSQL, args);
+                    sqlFinal = Mustache.AplicarSql(System.IO.File.ReadAllText(rutaPlantillaSQL), args, "?", valores);
                 else
-                    sqlFinal = sql;
+                    sqlFinal = Mustache.AplicarSql(sql, tarea.Solicitud.Campos.Diccionario, "?", valores);
 
-                sqlFinal = sqlFinal.Replace("\n", " ").Replace("\r", " ").Replace("\t", " ");
+                sqlFinal = sqlFinal.Replace("\r\n", "\n").Replace("\r", "\n").Replace("\t", " ");
                 log.Debug("SQL", "SQL", sqlFinal);
 
                 using (OdbcConnection conn = new OdbcConnection(odbc))
@@ -51,6 +53,7 @@ namespace Belterel
                     conn.Open();
 
                     OdbcCommand comm = new OdbcCommand(sqlFinal, conn);
+                    for (int i = 0; i < valores.Count; i++) comm.Parameters.AddWithValue("p" + i, valores[i]);
                     if (seleccion == "si")
                     {
                         OdbcDataReader dr = comm.ExecuteReader();
@@ -113,7 +116,7 @@ namespace Belterel
                     valor = defecto;
                 }
             }
-            valor = Mustache.Aplicar(valor, tarea.Solicitud.Campos.Diccionario);
+            if (parametro != "sql") valor = Mustache.Aplicar(valor, tarea.Solicitud.Campos.Diccionario);
             log.Debug(Nombre, parametro, parametro == "cs" || parametro == "odbc" ? "***" : valor);
             return valor;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
 using System.Xml;
@@ -14,7 +15,7 @@ namespace Belterel
 
         public string Descripcion => "Ejecuta una consulta SQL a un servidor MS SQL Server.";
 
-        public IRespuesta Consultar(ISolicitud solicitud, string sql, Paso paso)
+        public IRespuesta Consultar(ISolicitud solicitud, string sql, Paso paso, List<object> valores)
         {
             log.Info("CONSULTAR", "Procesando consulta de Seleccion");
 
@@ -30,6 +31,7 @@ namespace Belterel
                     log.Debug(Nombre, "sql", sql);
                     using (SqlCommand comm = new SqlCommand(sql, conn))
                     {
+                        for (int i = 0; i < valores.Count; i++) comm.Parameters.AddWithValue("@p" + i, valores[i]);
                         SqlDataReader dr = comm.ExecuteReader();
                         respuestas.Estado = EstadoRespuesta.Inoperante;
                         while (dr.Read())
@@ -86,7 +88,7 @@ namespace Belterel
             }
         }
 
-        public IRespuesta ConsultaXml(ISolicitud solicitud, string sql, Tarea tarea)
+        public IRespuesta ConsultaXml(ISolicitud solicitud, string sql, Tarea tarea, List<object> valores)
         {
             log.Info("CONSULTAXML", "Procesando consulta XML");
             IRespuesta indice = new Documento(solicitud);
@@ -101,6 +103,7 @@ namespace Belterel
 
                 using (SqlCommand comm = new SqlCommand(sql, conn))
                 {
+                    for (int i = 0; i < valores.Count; i++) comm.Parameters.AddWithValue("@p" + i, valores[i]);
                     XmlReader queryXML = comm.ExecuteXmlReader();
 
                     XmlDocument resultadoConsulta = new XmlDocument();
@@ -118,7 +121,7 @@ namespace Belterel
             return indice;
         }
 
-        public IRespuesta Ejecutar(ISolicitud solicitud, string sql)
+        public IRespuesta Ejecutar(ISolicitud solicitud, string sql, List<object> valores)
         {
             log.Info("EJECUTAR", "Ejecutando consulta de actualizacion");
 
@@ -132,6 +135,7 @@ namespace Belterel
 
                 using (SqlCommand comm = new SqlCommand(sql, conn))
                 {
+                    for (int i = 0; i < valores.Count; i++) comm.Parameters.AddWithValue("@p" + i, valores[i]);
                     int filas = comm.ExecuteNonQuery();
                     indice.Estado = EstadoRespuesta.Completada;
                     if (!(filas > 0))
@@ -149,14 +153,15 @@ namespace Belterel
             log = logger;
 
             cs = Parametro(true, tarea, "cs");
-            string sql = Parametro(true, tarea, "sql");
+            List<object> valores = new List<object>();
+            string sql = Mustache.AplicarSql(Parametro(true, tarea, "sql"), tarea.Solicitud.Campos.Diccionario, "@p{0}", valores);
             string seleccion = Parametro(false, tarea, "seleccion", "SI").ToUpper();
             if (seleccion == "NO")
-                return Ejecutar(solicitud, sql);
+                return Ejecutar(solicitud, sql, valores);
             else if (seleccion == "XML")
-                return ConsultaXml(solicitud, sql, tarea);
+                return ConsultaXml(solicitud, sql, tarea, valores);
             else
-                return Consultar(solicitud, sql, tarea.PasoOrigen);
+                return Consultar(solicitud, sql, tarea.PasoOrigen, valores);
         }
 
         private string Parametro(bool requerido, Tarea tarea, string parametro, string defecto = "")
@@ -173,7 +178,7 @@ namespace Belterel
                     valor = defecto;
                 }
             }
-            valor = Mustache.Aplicar(valor, tarea.Solicitud.Campos.Diccionario);
+            if (parametro != "sql") valor = Mustache.Aplicar(valor, tarea.Solicitud.Campos.Diccionario);
             log.Debug(Nombre, parametro, parametro == "cs" ? "***" : valor);
             return valor;
         }

@@ -83,6 +83,13 @@ namespace Belterel.Tests
             r = Paso("datos-mysql-archivo", "mysql", "<cs>" + Cs + "</cs><archivo-consulta>" + archivo + "</archivo-consulta><campo-parametros>filtro</campo-parametros>",
                 "filtro", new Dictionary<string, object> { { "texto", marca } });
             Assert.Equal(new[] { marca, marca }, Columna(r, "texto"));
+
+            // los valores llegan a la base como parámetros, tal como vienen
+            string nota = "O'Brien & C:\\notas\\" + marca.Substring(0, 4);
+            Paso("datos-mysql-insertar", "mysql", "<cs>" + Cs + "</cs><sql>INSERT INTO datos_notas (texto) VALUES ('{{t}}'), ('{{t}}')</sql><seleccion>no</seleccion>", "t", nota);
+            r = Paso("datos-mysql-archivo", "mysql", "<cs>" + Cs + "</cs><archivo-consulta>" + archivo + "</archivo-consulta><campo-parametros>filtro</campo-parametros>",
+                "filtro", new Dictionary<string, object> { { "texto", nota } });
+            Assert.Equal(new[] { nota, nota }, Columna(r, "texto"));
         }
 
         [Fact]
@@ -109,6 +116,9 @@ namespace Belterel.Tests
 
             r = Paso("datos-odbc", "conexion-odbc", "<cs>" + Odbc + "</cs><sql>SELECT nombre FROM datos_clientes WHERE id = {{id}}</sql>", "id", "3");
             Assert.Equal("Marta", r.Campos["nombre"]);
+            // un comentario de línea deja el resto de la consulta; el valor llega como parámetro
+            r = Paso("datos-odbc-eco", "conexion-odbc", "<cs>" + Odbc + "</cs><sql>-- eco\nSELECT '{{t}}' AS eco</sql>", "t", "O'Brien C:\\");
+            Assert.Equal("O'Brien C:\\", r.Campos["eco"]);
 
             r = Paso("datos-odbc-cambio", "conexion-odbc", "<odbc>" + Odbc + "</odbc><sql>UPDATE datos_clientes SET visitas = visitas + 1 WHERE ciudad = 'Cali'</sql><seleccion>no</seleccion>");
             Assert.Equal(2, r.Campos["sqlResult"]);
@@ -135,6 +145,10 @@ namespace Belterel.Tests
             Assert.Equal(new[] { "AQL6", "YQBiAA==" }, Columna(r, "__archivo"));
             Assert.Equal(new[] { ".bin", ".bin" }, Columna(r, "__extension"));
             Assert.IsType<DateTime>(r.Anexos[0].Campos["__fecha"]);
+            // el marcador :1 antes de un campo de la solicitud
+            Paso("datos-oracle-blob", "oracle-blob", "<cs>" + Cs + "</cs><sql>UPDATE datos_archivos SET datos = :1 WHERE nombre = '{{nombre}}'</sql>",
+                "nombre", nombre, "contenido", new byte[] { 7 });
+            Assert.Equal(new[] { "Bw==", "Bw==" }, Columna(Paso("datos-oracle", "oracle", consulta, "nombre", nombre), "__archivo"));
 
             r = Paso("datos-oracle-cambio", "oracle", "<cs>" + Cs + "</cs><sql>DELETE FROM datos_archivos WHERE nombre = '{{nombre}}'</sql><seleccion>NO</seleccion>", "nombre", nombre);
             Assert.Equal(EstadoRespuesta.Completada, r.Estado);
@@ -164,6 +178,11 @@ namespace Belterel.Tests
             Assert.Equal(EstadoRespuesta.Completada, r.Estado);
             r = Paso("datos-oracle-texto", "oracle", "<cs>" + Cs + "</cs><sql>SELECT texto FROM datos_archivos WHERE nombre = '{{nombre}}'</sql>", "nombre", nombre);
             Assert.Equal("Código: ñandú", r.Campos["texto"]);
+            string otro = "O'Brien\\" + nombre;
+            Paso("datos-oracle-clob", "oracle-clob", "<cs>" + Cs + "</cs><sql>INSERT INTO datos_archivos (nombre, texto) VALUES ('{{nombre}}', :1)</sql><campo-entrada>nota</campo-entrada>",
+                "nombre", otro, "nota", "x");
+            r = Paso("datos-oracle-texto", "oracle", "<cs>" + Cs + "</cs><sql>SELECT nombre FROM datos_archivos WHERE nombre = '{{nombre}}'</sql>", "nombre", otro);
+            Assert.Equal(otro, r.Campos["nombre"]);
 
             r = Paso("datos-clob-sin-sql", "oracle-clob", "<cs>" + Cs + "</cs>", "contenido", "x");
             Assert.Equal(EstadoRespuesta.Error, r.Estado);

@@ -38,16 +38,18 @@ namespace Belterel
                 string normalizar = Parametro(false, tarea, "normalizar", "no");
                 string salida = Parametro(false, tarea, "campo-salida", "registro");
                 object pars;
+                List<object> valores = new List<object>();
                 if (campoparametros != "") pars = solicitud.Campos[campoparametros]; else pars = solicitud.Campos.Diccionario;  
                 string template;
-                if (sqlarchivo != "") template = Render.FileToString(sqlarchivo, pars); else template = sql;
-                template = template.Replace("\n", " ").Replace("\r", " ").Replace("\t", " ");
+                if (sqlarchivo != "") template = Mustache.AplicarSql(System.IO.File.ReadAllText(sqlarchivo), pars, "?", valores); else template = Mustache.AplicarSql(sql, tarea.Solicitud.Campos.Diccionario, "?", valores);
+                template = template.Replace("\r\n", "\n").Replace("\r", "\n").Replace("\t", " ");
                 log.Debug("SQL", "SQL", template);
                 using (var cnn = new OleDbConnection(cs))
                 {
 
                     cnn.Open();
                     OleDbCommand cmd = new OleDbCommand(template, cnn);
+                    for (int i = 0; i < valores.Count; i++) cmd.Parameters.AddWithValue("p" + i, valores[i]);
                     if (seleccion == "si")
                     {
                         OleDbDataReader dr = cmd.ExecuteReader();
@@ -121,7 +123,7 @@ namespace Belterel
                     r = defecto;
                 }
             }
-            r = Mustache.Aplicar(r, tarea.Solicitud.Campos.Diccionario);
+            if (parametro != "sql") r = Mustache.Aplicar(r, tarea.Solicitud.Campos.Diccionario);
             log.Debug(this.Nombre, parametro, parametro == "cs" ? "********" : r);
             return r;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Oracle.ManagedDataAccess.Client;
 using Oracle.ManagedDataAccess.Types;
 
@@ -30,11 +31,12 @@ namespace Belterel
             IRespuesta resultado = new Documento(solicitud);
             String entrada = Parametro(false, tarea, "campo-entrada", "contenido");
             String cs = Parametro(true, tarea, "cs");
-            String sql = Parametro(true, tarea, "sql");
+            List<object> valores = new List<object>();
+            String sql = Mustache.AplicarSql(Parametro(true, tarea, "sql"), tarea.Solicitud.Campos.Diccionario, ":p{0}", valores, true);
             String salida = Parametro(false, tarea, "campo-salida", "contenido");
             try
             {
-                string r = this.Adjuntar(cs, sql, solicitud.Campos[entrada]);
+                string r = this.Adjuntar(cs, sql, solicitud.Campos[entrada], valores);
                 resultado.Estado = EstadoRespuesta.Completada;
             }
             catch (Exception ex)
@@ -51,7 +53,7 @@ namespace Belterel
             System.Buffer.BlockCopy(str.ToCharArray(), 0, bytes, 0, bytes.Length);
             return bytes;
         }
-        private String Adjuntar(string cs, string sql, Object documento)
+        private String Adjuntar(string cs, string sql, Object documento, List<object> valores)
         {
             // Open Oracle database connection
             using (OracleConnection conn =
@@ -81,7 +83,8 @@ namespace Belterel
 
                     Oracle.ManagedDataAccess.Types.OracleBlob b = new Oracle.ManagedDataAccess.Types.OracleBlob(conn, false);
                     b.Write(foliototalbytes, 0, foliototalbytes.Length);
-                    cmd.Parameters.Add(":1", OracleDbType.Blob, b, System.Data.ParameterDirection.Input);
+                    foreach (object valor in valores)
+                        cmd.Parameters.Add(valor == null ? ":1" : ":p", valor == null ? OracleDbType.Blob : OracleDbType.Varchar2, valor ?? b, System.Data.ParameterDirection.Input);
                     log.Debug(Nombre, "Ejecutando SQL", sql);
                     int resultado = cmd.ExecuteNonQuery();
                 }
@@ -103,7 +106,7 @@ namespace Belterel
                 }
                 valor = defecto;
             }
-            valor = Mustache.Aplicar(valor, tarea.Solicitud.Campos.Diccionario);
+            if (parametro != "sql") valor = Mustache.Aplicar(valor, tarea.Solicitud.Campos.Diccionario);
             log.Debug(Nombre, parametro, parametro == "cs" ? "****" : valor);
             return valor;
         }

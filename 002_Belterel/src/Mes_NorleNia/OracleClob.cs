@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using Oracle.ManagedDataAccess.Client;
 
@@ -32,8 +33,9 @@ namespace Belterel
             {
                 String entrada = Parametro(false, tarea, "campo-entrada", "contenido");
                 String cs = Parametro(true, tarea, "cs");
-                String sql = Parametro(true, tarea, "sql");
-                this.Adjuntar(cs, sql, solicitud.Campos[entrada]);
+                List<object> valores = new List<object>();
+                String sql = Mustache.AplicarSql(Parametro(true, tarea, "sql"), tarea.Solicitud.Campos.Diccionario, ":p{0}", valores, true);
+                this.Adjuntar(cs, sql, solicitud.Campos[entrada], valores);
                 resultado.Estado = EstadoRespuesta.Completada;
             }
             catch (Exception ex)
@@ -45,7 +47,7 @@ namespace Belterel
             return resultado;
         }
 
-        private void Adjuntar(string cs, string sql, Object documento)
+        private void Adjuntar(string cs, string sql, Object documento, List<object> valores)
         {
             using (OracleConnection conn = new OracleConnection(cs))
             {
@@ -63,7 +65,8 @@ namespace Belterel
 
                     Oracle.ManagedDataAccess.Types.OracleClob c = new Oracle.ManagedDataAccess.Types.OracleClob(conn);
                     c.Write(texto.ToCharArray(), 0, texto.Length);
-                    cmd.Parameters.Add(":1", OracleDbType.Clob, c, System.Data.ParameterDirection.Input);
+                    foreach (object valor in valores)
+                        cmd.Parameters.Add(valor == null ? ":1" : ":p", valor == null ? OracleDbType.Clob : OracleDbType.Varchar2, valor ?? c, System.Data.ParameterDirection.Input);
                     log.Debug(Nombre, "Ejecutando SQL", sql);
                     cmd.ExecuteNonQuery();
                 }
@@ -82,7 +85,7 @@ namespace Belterel
                 }
                 valor = defecto;
             }
-            valor = Mustache.Aplicar(valor, tarea.Solicitud.Campos.Diccionario);
+            if (parametro != "sql") valor = Mustache.Aplicar(valor, tarea.Solicitud.Campos.Diccionario);
             log.Debug(Nombre, parametro, parametro == "cs" ? "****" : valor);
             return valor;
         }

@@ -40,6 +40,7 @@ namespace Belterel
                   string camposalida = Parametro(false, tarea, "campo-salida", "registro");
 
                 object parametros;
+                List<object> valores = new List<object>();
                 if (campoparametros != "")
                     parametros = solicitud.Campos[campoparametros];
                 else
@@ -47,17 +48,18 @@ namespace Belterel
 
                 string consulta;
                 if (archivoconsulta != "")
-                    consulta = Nustache.Core.Render.FileToString(archivoconsulta, parametros);
+                    consulta = Mustache.AplicarSql(System.IO.File.ReadAllText(archivoconsulta), parametros, "@p{0}", valores);
                 else
-                    consulta = sql;
+                    consulta = Mustache.AplicarSql(sql, tarea.Solicitud.Campos.Diccionario, "@p{0}", valores);
 
-                consulta = consulta.Replace("\n", " ").Replace("\r", " ").Replace("\t", " ");
+                consulta = consulta.Replace("\r\n", "\n").Replace("\r", "\n").Replace("\t", " ");
 
                 log.Debug("SQL", "SQL", consulta);
                 using (MySqlConnection conn = new MySqlConnection(cs))
                 {
                     conn.Open();
                     MySqlCommand cmd = new MySqlCommand(consulta, conn);
+                    for (int i = 0; i < valores.Count; i++) cmd.Parameters.AddWithValue("@p" + i, valores[i]);
                     if (seleccion == "si")
                     {
                         MySqlDataReader dr = cmd.ExecuteReader();
@@ -138,7 +140,7 @@ namespace Belterel
                 else
                     result = defecto;
             }
-            result = Mustache.Aplicar(result, tarea.Solicitud.Campos.Diccionario);
+            if (parametro != "sql") result = Mustache.Aplicar(result, tarea.Solicitud.Campos.Diccionario);
             log.Debug(Nombre, parametro, parametro == "cs" ? "****" : result);
 
             return result;

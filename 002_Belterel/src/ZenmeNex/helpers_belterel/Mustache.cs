@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
 using Cliver;
 using Nustache.Core;
 
@@ -11,6 +13,10 @@ namespace Belterel
     {
 		[ThreadStatic]
         static object initial_data;
+        [ThreadStatic]
+        static List<object> valores_sql;
+        const char MarcaSql = '\u0001';
+        static readonly Regex EtiquetaSql = new Regex(@"\{\{\{?\s*&?\s*([^\s{}#^/!>=&][^\s{}]*)([^{}]*?)\}?\}\}");
 
         public static void LookupHelper(RenderContext context, IList<object> arguments, IDictionary<string, object> options, RenderBlock fn, RenderBlock inverse)
 		{
@@ -198,6 +204,15 @@ namespace Belterel
             }
         }
 
+        /// <summary>
+        /// Un valor de una plantilla SQL (AplicarSql): escribe la marca y guarda el valor, que llega a la base como parámetro
+        /// </summary>
+        static void SQLValor(RenderContext context, IList<object> arguments, IDictionary<string, object> options, RenderBlock fn, RenderBlock inverse)
+        {
+            valores_sql.Add(arguments != null && arguments.Count > 0 ? arguments[0] : null);
+            context.Write(MarcaSql.ToString());
+        }
+
 
         static void RegisterHelpers()
         {
@@ -222,6 +237,8 @@ namespace Belterel
                 Helpers.Register("belterel", new Helper(EjecutarRegla));
             if (!Helpers.Contains("sql-quote"))
                 Helpers.Register("sql-quote", new Helper(SQLEscape));
+            if (!Helpers.Contains("sql-valor"))
+                Helpers.Register("sql-valor", new Helper(SQLValor));
         }
 
         public static string Aplicar(string template, object data)
@@ -230,6 +247,67 @@ namespace Belterel
             initial_data = data;
             var result = Nustache.Core.Render.StringToString(template, data);
 			return result;
+        }
+
+        /// <summary>
+        /// Aplicar una plantilla SQL: cada {{campo}}, {{{campo}}} o {{sql-quote campo}} queda como un marcador del proveedor
+        /// (marcador con su número: "@p{0}", "?", ":p{0}") y su valor va a valores, en el orden del texto. Un literal '...' o "..."
+        /// que lleva campos (también N'...') queda entero como un marcador, con su texto como valor; en un comentario -- o /* */ el campo no va.
+        /// Con propios, cada marcador :nombre que la plantilla ya trae (el :1 de oracle-blob y oracle-clob) toma su lugar en valores con null.
+        /// </summary>
+        public static string AplicarSql(string template, object data, string marcador, List<object> valores, bool propios = false)
+        {
+            RegisterHelpers();
+            initial_data = data;
+            var anteriores = valores_sql;
+            var campos = valores_sql = new List<object>();
+            string texto;
+            try
+            {
+                texto = Nustache.Core.Render.StringToString(EtiquetaSql.Replace(template, MarcarValor), data);
+            }
+            finally { valores_sql = anteriores; }
+            var sql = new StringBuilder();
+            int k = 0;
+            for (int i = 0; i < texto.Length; i++)
+            {
+                char c = texto[i], sig = i + 1 < texto.Length ? texto[i + 1] : ' ';
+                if (c == '\'' || c == '"')
+                {
+                    var literal = new StringBuilder();
+                    bool conValor = false;
+                    int fin = i + 1;
+                    for (; fin < texto.Length && (texto[fin] != c || (fin + 1 < texto.Length && texto[fin + 1] == c)); fin++)
+                        if (texto[fin] == c) literal.Append(texto[fin++]);
+                        else if (texto[fin] == MarcaSql) { literal.Append(Convert.ToString(campos[k++])); conValor = true; }
+                        else literal.Append(texto[fin]);
+                    if (conValor && fin < texto.Length && i > 0 && (texto[i - 1] == 'N' || texto[i - 1] == 'n') && (i == 1 || !char.IsLetterOrDigit(texto[i - 2]) && texto[i - 2] != '_')) sql.Length--; // N'...'
+                    if (conValor && fin < texto.Length) { sql.Append(string.Format(marcador, valores.Count)); valores.Add(literal.ToString()); }
+                    else sql.Append(texto, i, Math.Min(fin + 1, texto.Length) - i);
+                    i = fin;
+                }
+                else if ((c == '-' && sig == '-') || (c == '/' && sig == '*'))
+                {
+                    int fin = c == '-' ? texto.IndexOf('\n', i) : texto.IndexOf("*/", i + 2) + 1;
+                    for (fin = fin <= 0 ? texto.Length - 1 : fin; i <= fin; i++)
+                        if (texto[i] == MarcaSql) k++; else sql.Append(texto[i]);
+                    i--;
+                }
+                else if (c == MarcaSql) { sql.Append(string.Format(marcador, valores.Count)); valores.Add(campos[k++] ?? DBNull.Value); }
+                else
+                {
+                    if (propios && c == ':' && (char.IsLetterOrDigit(sig) || sig == '_')) valores.Add(null);
+                    sql.Append(c);
+                }
+            }
+            return sql.ToString();
+        }
+
+        static string MarcarValor(Match m)
+        {
+            string nombre = m.Groups[1].Value, resto = m.Groups[2].Value.Trim();
+            if (nombre == "sql-quote" && resto != "") return "{{sql-valor " + resto + "}}";
+            return resto != "" || nombre == "else" || Helpers.Contains(nombre) ? m.Value : "{{sql-valor " + nombre + "}}";
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Nustache.Core;
 using Oracle.ManagedDataAccess.Client;
@@ -13,7 +14,7 @@ namespace Belterel
         public string Nombre { get { return "oracle"; } }
         public string Descripcion { get { return "Ejecuta una consulta SQL a un servidor Oracle. Soporta extracción de BLOBS en Base64"; } }
 
-        public IRespuesta Ejecutar(ISolicitud solicitud, string sql)
+        public IRespuesta Ejecutar(ISolicitud solicitud, string sql, List<object> valores)
         {
             IRespuesta resultado = new Documento(solicitud);
             using (OracleConnection connection = new OracleConnection(cs))
@@ -25,6 +26,7 @@ namespace Belterel
                 log.Debug(Nombre, "Ejecutando SQL", sql);
                 using (OracleCommand cmd = new OracleCommand(sql, connection))
                 {
+                    for (int i = 0; i < valores.Count; i++) cmd.Parameters.Add(":p" + i, OracleDbType.Varchar2, valores[i], System.Data.ParameterDirection.Input);
                     int registrosAfectados = cmd.ExecuteNonQuery();
                     resultado.Estado = EstadoRespuesta.Completada;
                     if (registrosAfectados <= 0)
@@ -37,7 +39,7 @@ namespace Belterel
         }
 
 
-        public IRespuesta Consultar(ISolicitud solicitud, string sql, Paso paso)
+        public IRespuesta Consultar(ISolicitud solicitud, string sql, Paso paso, List<object> valores)
         {
             IRespuesta resultado = new Documento(solicitud);
             using (OracleConnection connection = new OracleConnection(cs))
@@ -49,6 +51,7 @@ namespace Belterel
                log.Debug(Nombre, "sql", sql);
                 using (OracleCommand cmd = new OracleCommand(sql,connection))
                 {
+                    for (int i = 0; i < valores.Count; i++) cmd.Parameters.Add(":p" + i, OracleDbType.Varchar2, valores[i], System.Data.ParameterDirection.Input);
                     OracleDataReader r = cmd.ExecuteReader();
                     if(paso.Campos["abortar-vacia"].ToString().ToLower() == "no")
                         resultado.Estado = EstadoRespuesta.Completada;
@@ -124,11 +127,12 @@ namespace Belterel
 
                 string isql = RequerirCampo(tarea, "sql");
 
-                string sql = Render.StringToString(isql, solicitud.Campos.Diccionario);
+                List<object> valores = new List<object>();
+                string sql = Mustache.AplicarSql(isql, solicitud.Campos.Diccionario, ":p{0}", valores);
                 if(tarea.Campos["seleccion"].ToString().ToUpper() == "NO")
-                    return Ejecutar(solicitud, sql);
+                    return Ejecutar(solicitud, sql, valores);
                 else
-                    return Consultar(solicitud,sql, tarea.PasoOrigen);
+                    return Consultar(solicitud,sql, tarea.PasoOrigen, valores);
             }
             catch (Exception e)
             {
@@ -145,7 +149,7 @@ namespace Belterel
             object v = t.Campos[nombre];
             if (v != null)
             {
-                string result = Mustache.Aplicar(v.ToString(), t.Solicitud.Campos.Diccionario);
+                string result = v.ToString();
                 log.Info(nombre, result);
                 return result;
             }
