@@ -99,7 +99,7 @@ namespace org.basex.query
     /// </summary>
     public class QueryProcessor : IDisposable
     {
-        static readonly Regex Prologo = new Regex(@"^\s*declare\s+(namespace\s+([\w.-]+)\s*=\s*[""']([^""']*)[""']|variable\s+\$\s*([\w.-]*)\s+external(\s*:=\s*\(\s*\))?)\s*;");
+        static readonly Regex Prologo = new Regex(@"^\s*declare\s+(namespace\s+([\w.-]+)\s*=\s*[""']([^""']*)[""']|variable\s+\$\s*([\w.-]+)\s+external(\s*:=\s*\(\s*\))?)\s*;");
         readonly string expresion;
         readonly Contexto contexto = new Contexto();
         XPathNavigator documento;

@@ -288,6 +288,9 @@ namespace Belterel.Tests
             r = Motor.Ejecutar("doc-senal", "factura", Factura, "q", "//f:Numero");
             Assert.Equal("<f:Numero xmlns:f=\"urn:fac\">F-1</f:Numero>", Motor.Ultima(r).Campos["alerta"]);
 
+            Motor.Regla("doc-senal-sin", Paso("activar-señal", "<campo-entrada>factura</campo-entrada><señal>alerta</señal><consulta>count(//*)</consulta>"));
+            Assert.Equal(EstadoRespuesta.Completada, Motor.Ejecutar("doc-senal-sin", "factura", Factura).Estado);
+
             r = Motor.Ejecutar("doc-senal", "factura", Factura, "q", "//f:Numero[");
             Assert.Equal(EstadoRespuesta.Error, r.Estado);
             Assert.NotEqual("", Motor.Ultima(r).Campos["__error"]);

@@ -163,7 +163,7 @@ namespace Belterel
 
 			string variablest = "";
 			foreach (string variable in variables.Split(','))
-				variablest = variablest + "declare variable $" + variable + " external := ();";
+				if (variable.Trim() != "") variablest = variablest + "declare variable $" + variable + " external := ();";
 
 			consulta = variablest + consulta;
 
