@@ -153,7 +153,7 @@ namespace Oracle.ManagedDataAccess.Client
 
 namespace Oracle.ManagedDataAccess.Types
 {
-    public class OracleBlob
+    public class OracleBlob : IDisposable
     {
         readonly MemoryStream datos = new MemoryStream();
 
@@ -161,14 +161,16 @@ namespace Oracle.ManagedDataAccess.Types
         internal OracleBlob(byte[] valor) { datos.Write(valor, 0, valor.Length); }
         public void Write(byte[] buffer, int offset, int count) => datos.Write(buffer, offset, count);
         public byte[] Value => datos.ToArray();
+        public void Dispose() { }
     }
 
-    public class OracleClob
+    public class OracleClob : IDisposable
     {
         readonly StringBuilder datos = new StringBuilder();
 
         public OracleClob(Client.OracleConnection conn) { }
         public void Write(char[] buffer, int offset, int count) => datos.Append(buffer, offset, count);
         public string Value => datos.ToString();
+        public void Dispose() { }
     }
 }

@@ -87,6 +87,7 @@ namespace Belterel
                         cmd.Parameters.Add(valor == null ? ":1" : ":p", valor == null ? OracleDbType.Blob : OracleDbType.Varchar2, valor ?? b, System.Data.ParameterDirection.Input);
                     log.Debug(Nombre, "Ejecutando SQL", sql);
                     int resultado = cmd.ExecuteNonQuery();
+                    b.Dispose();
                 }
                 // Close the database connection
                 conn.Close();

@@ -69,6 +69,7 @@ namespace Belterel
                         cmd.Parameters.Add(valor == null ? ":1" : ":p", valor == null ? OracleDbType.Clob : OracleDbType.Varchar2, valor ?? c, System.Data.ParameterDirection.Input);
                     log.Debug(Nombre, "Ejecutando SQL", sql);
                     cmd.ExecuteNonQuery();
+                    c.Dispose();
                 }
                 conn.Close();
             }
