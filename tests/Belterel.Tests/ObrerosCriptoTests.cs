@@ -60,6 +60,18 @@ namespace Belterel.Tests
             Assert.Equal("mensaje secreto ñ", c["de-aeshex"]);
             Assert.Equal(128, ((byte[])c["rsa"]).Length);
             Assert.Equal("mensaje secreto ñ", c["de-rsa"]);
+
+            // Con las codificaciones por defecto la ida y vuelta funciona, y ni el texto ni lo descifrado quedan en el log.
+            string secreto = Guid.NewGuid().ToString("N");
+            Motor.Regla("cripto-defecto", P("crypt", "<algoritmo>aes</algoritmo><texto>{{{dato}}}</texto><llave>" + Llave + "</llave><campo-salida>cifrado</campo-salida>") +
+                P("decrypt", "<algoritmo>aes</algoritmo><campo-entrada>cifrado</campo-entrada><llave>" + Llave + "</llave>"));
+            r = Motor.Ejecutar("cripto-defecto", "dato", secreto);
+            Completada(r);
+            Assert.Equal(secreto, Motor.Ultima(r).Campos["contenido"]);
+            string log = System.IO.File.ReadAllText(System.IO.Directory.GetFiles(System.IO.Path.Combine(System.IO.Path.GetFullPath("log"), DateTime.Now.ToString("yyyyMMdd")), "cripto-defecto*" + secreto + "*.log").Single());
+            Assert.DoesNotContain("Texto: " + secreto, log);
+            Assert.DoesNotContain("texto: " + secreto, log);
+            Assert.DoesNotContain("Salida: " + secreto, log);
         }
 
         [Fact]

@@ -26,13 +26,13 @@ namespace Belterel
                 string texto = Parametro(campoEntrada == "", tarea, "texto", "");
                 string llave = Parametro(true, tarea, "llave", "");
                 string campoSalida = Parametro(false, tarea, "campo-salida", "contenido");
-                string codificacionSalida = Parametro(false, tarea, "codificacion-salida", "utf-8");
+                string codificacionSalida = Parametro(false, tarea, "codificacion-salida", "base64");
 
                 object valor;
                 object salida=null;
                 if (texto != "")
                 {
-                    log.Info("Usando Texto", texto);
+                    log.Info("Usando Texto", "****");
                     valor = texto;
                 }
                 else
@@ -107,7 +107,7 @@ namespace Belterel
                 p = defecto;
             }
             p = Mustache.Aplicar(p, tarea.Solicitud.Campos.Diccionario);
-            log.Debug(Nombre, parametro, parametro == "llave" ? "****" : p);
+            log.Debug(Nombre, parametro, parametro == "llave" || parametro == "texto" ? "****" : p);
             return p;
         }
 

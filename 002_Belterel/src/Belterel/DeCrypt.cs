@@ -24,7 +24,7 @@ namespace Belterel
             {
                 string algoritmo = Parametro(false, tarea, "algoritmo", "");
                 string campoEntrada = Parametro(false, tarea, "campo-entrada", "");
-                string codificacionEntrada = Parametro(false, tarea, "codificacion-entrada", "utf-8");
+                string codificacionEntrada = Parametro(false, tarea, "codificacion-entrada", "base64");
                 string texto = Parametro(campoEntrada == "", tarea, "texto", "");
                 string llave = Parametro(true, tarea, "llave", "");
                 string campoSalida = Parametro(false, tarea, "campo-salida", "contenido");
@@ -98,7 +98,7 @@ namespace Belterel
                     resultado = valor.ToString();
                     log.Info("ADVERTENCIA", "No se encontró al algortimo especificado");
                 }
-                log.Info("Salida", resultado.ToString());
+                log.Info("Salida", "****");
 
                 r.Campos[campoSalida] = resultado;
                 r.Estado = EstadoRespuesta.Completada;
