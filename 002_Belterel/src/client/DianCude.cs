@@ -44,7 +44,7 @@ namespace Belterel
                 else
                 {
                     FecDoc = default(DateTime);
-                    log.Info("PARSEDT", "No se puede interpretar la fecha");
+                    throw new FormatException("El parametro fecdoc no tiene un formato de fecha correcto: " + FecDocStr);
                 }
                 DateTime HorDocT;
                 if (ptht != null)
@@ -123,7 +123,7 @@ namespace Belterel
                 ValTot.ToString("0.00", CultureInfo.InvariantCulture)+
                 NitOFE+ NumAdq + SWPin+ TipoAmbiente;
             string sha384;
-            if (Metodo=="bc ")      // Usando BouncyCastle
+            if (Metodo=="bc")      // Usando BouncyCastle
                 sha384 = BCSHA384(semilla);
             else                    // Usando .Net
                 sha384 = WinSHA384(semilla);

@@ -37,7 +37,7 @@ namespace Belterel
                 else
                 {
                     FecFac = default(DateTime);
-                    log.Info("PARSEDT", "No se puede interpretar la fecha");
+                    throw new FormatException("El parametro fecfac no tiene un formato de fecha correcto: " + FecFacStr);
                 }
 
                 string cufe = GenerarCUFE(NumFac, FecFac, HorFac, DianCude.parse(ValFacStr, "valfac"), DianCude.parse(ValImpuesto01Str, "valimp1"),

@@ -36,7 +36,7 @@ namespace Belterel
                 else
                 {
                     FecNE = default(DateTime);
-                    log.Info("PARSEDT", "No se puede interpretar la fecha");
+                    throw new FormatException("El parametro fecne no tiene un formato de fecha correcto: " + FecNEStr);
                 }
 
                 string cune = GenerarCUNE(NumNE, FecNE, HorNE, DianCude.parse(ValDevStr, "valdev"), DianCude.parse(ValDedStr, "valded"), DianCude.parse(ValTolNEStr, "valtolne"),
