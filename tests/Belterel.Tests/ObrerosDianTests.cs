@@ -130,6 +130,16 @@ namespace Belterel.Tests
             r = Motor.Ejecutar("dian-codigos");
             Assert.Equal(EstadoRespuesta.Error, r.Estado);
             Assert.Contains("Falta el parámetro numfac", r.Errores);
+
+            // Una fecha que no se puede interpretar es un error, no un código con el año 1.
+            foreach (var (obrero, fecha) in new[] { ("dian-cude", "fecdoc"), ("dian-cufe", "fecfac"), ("dian-cune", "fecne") })
+            {
+                Motor.Regla("dian-fecha-" + obrero, Paso("c", obrero, "<" + fecha + ">mañana</" + fecha + ">"));
+                r = Motor.Ejecutar("dian-fecha-" + obrero, "numdoc", "N", "numfac", "N", "numne", "N", "valdoc", "1", "valfac", "1", "valdev", "1", "valtot", "1", "valtolne", "1",
+                    "nitofe", "9", "nitne", "9", "numadq", "8", "docemp", "8", "swpin", "1", "cltec", "k", "ambiente", "2");
+                Assert.Equal(EstadoRespuesta.Error, r.Estado);
+                Assert.Contains("El parametro " + fecha + " no tiene un formato de fecha correcto: mañana", r.Errores);
+            }
         }
 
         [Fact]
@@ -219,6 +229,32 @@ namespace Belterel.Tests
                 Assert.Equal(EstadoRespuesta.Error, r.Estado);
                 Assert.Contains("no está firmado", string.Join(" ", (string[])Motor.Ultima(r).Campos["error-dian"]));
             }
+
+            // Un estado vacío (la DIAN aún no termina de procesar) es un error, no un estado sin definir.
+            var l = new System.Net.HttpListener();
+            l.Prefixes.Add("http://127.0.0.1:19012/");
+            l.Start();
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                while (l.IsListening)
+                    try
+                    {
+                        var c = l.GetContext();
+                        new StreamReader(c.Request.InputStream).ReadToEnd();
+                        byte[] b = Encoding.UTF8.GetBytes("<s:Envelope xmlns:s=\"http://www.w3.org/2003/05/soap-envelope\"><s:Body><R><SendTestSetAsyncResult><ZipKey>z-" + u +
+                            "</ZipKey></SendTestSetAsyncResult><GetStatusZipResult/></R></s:Body></s:Envelope>");
+                        c.Response.OutputStream.Write(b, 0, b.Length);
+                        c.Response.Close();
+                    }
+                    catch { }
+            });
+            foreach (string regla in new[] { "dian-prueba", "dian-sinc" })
+            {
+                r = Motor.Ejecutar(regla, Comun("archivo", Path.Combine(Dir, u, "s3.xml"), "testid", "set-4", "url", "http://127.0.0.1:19012/"));
+                Assert.Equal(EstadoRespuesta.Error, Motor.Ultima(r).Estado);
+                Assert.Contains("La DIAN no devolvió el estado del envío z-" + u, r.Errores);
+            }
+            l.Close();
         }
 
         [Fact]

@@ -42,7 +42,7 @@ namespace Belterel
 
                     mesdian.vpfe.UploadDocumentResponse res = mesdian.Envio.EnviarPrueba(url, dianCert, rutaArchivo, testId);
                     int msespera = 2000;
-                    int.TryParse(espera, out msespera);
+                    if (!int.TryParse(espera, out msespera)) msespera = 2000;
                     System.Threading.Thread.Sleep(msespera);
 
                     log.Info("PRUEBAS", "Solicitando respuesta " + res.ZipKey);
@@ -56,6 +56,8 @@ namespace Belterel
                     else
                     {
                         log.Info("PRUEBAS", "Respuesta vacía");
+                        r.ReportarError(Nombre, "La DIAN no devolvió el estado del envío " + res.ZipKey);
+                        r.Estado = EstadoRespuesta.Error;
                     }
                 }
 

@@ -39,7 +39,7 @@ namespace Belterel
                 log.Info("PRUEBAS", "Enviando "+rutaarchivo);
                 UploadDocumentResponse respupl = Envio.EnviarPrueba(url,cert , rutaarchivo,  testid);
                 int espera = 2000;
-                int.TryParse(tiempoespera, out espera);
+                if (!int.TryParse(tiempoespera, out espera)) espera = 2000;
                 Thread.Sleep(espera);
                 log.Info("PRUEBAS", "Solicitando respuesta "+respupl.ZipKey);
                 vpfe.DianResponse[] statuses = Envio.ConsultarEstado(url, cert, respupl.ZipKey);
@@ -51,6 +51,8 @@ namespace Belterel
                 else
                 {
                     log.Info("PRUEBAS", "Respuesta vacía");
+                    result.ReportarError(Nombre, "La DIAN no devolvió el estado del envío " + respupl.ZipKey);
+                    result.Estado = EstadoRespuesta.Error;
                 }
                 if (respuestaDian != null)
                 {
