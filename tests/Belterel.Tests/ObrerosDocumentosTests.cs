@@ -209,6 +209,7 @@ namespace Belterel.Tests
                 Assert.Equal(BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(c["wsse-guid"].ToString()))).Replace("-", ""), nonce);
                 Assert.Equal(Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(nonce + creado + "secreto"))), c["wsse-noncepwd-b64"]);
             }
+            Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\.\d{3}[+-]\d\d:\d\d$", creado);
             var r = Motor.Ejecutar("doc-wsse");
             Assert.Equal(EstadoRespuesta.Error, r.Estado);
             Assert.Contains("Falta el parámetro pwd", Errores(r));
@@ -245,13 +246,16 @@ namespace Belterel.Tests
             foreach (var r in new[] {
                 Motor.Ejecutar("doc-xmldsig", "contenido", Factura),
                 Motor.Ejecutar("doc-xmldsig", "contenido", Factura.Replace("<f:Numero>", "<f:Numero Id=\"n\">"), "ref", "#n", "c14n", "http://www.w3.org/2001/10/xml-exc-c14n#"),
-                Motor.Ejecutar("doc-xades-epes", "contenido", Factura, "politica-hash", "dMoMvtcG5aIzgYo0tIsSQeVJBDnUnfSOfBpxXrmor0Y=") })
+                Motor.Ejecutar("doc-xades-epes", "contenido", Factura, "politica-hash", "dMoMvtcG5aIzgYo0tIsSQeVJBDnUnfSOfBpxXrmor0Y="),
+                Motor.Ejecutar("doc-xmldsig", "contenido", Factura, "c14n", "http://www.w3.org/TR/2001/REC-xml-c14n-20010315") })
             {
                 Assert.Equal(EstadoRespuesta.Completada, r.Estado);
                 Assert.Equal("si", Motor.Ultima(r).Campos["valida"]);
                 firmados.Add((XmlDocument)Motor.Ultima(r).Campos["contenido"]);
             }
             Assert.Contains("SecurityTokenReference", firmados[1].OuterXml);
+            string serie = new System.Security.Cryptography.X509Certificates.X509Certificate2(certificado.Value, "clave").SerialNumber;
+            Assert.Equal(System.Numerics.BigInteger.Parse("0" + serie, System.Globalization.NumberStyles.HexNumber).ToString(), firmados[1].SelectSingleNode("//*[local-name()='X509SerialNumber']").InnerText);
             var ns = new XmlNamespaceManager(new NameTable());
             ns.AddNamespace("x", "http://uri.etsi.org/01903/v1.3.2#");
             Assert.Equal("dMoMvtcG5aIzgYo0tIsSQeVJBDnUnfSOfBpxXrmor0Y=", firmados[2].SelectSingleNode("//x:SigPolicyHash/*[2]", ns).InnerText);

@@ -32,7 +32,7 @@ namespace Belterel
             try
             {
                 string pass = Parametro(true, tarea, "pwd", "");
-                string fmt = Parametro(false, tarea, "fmt", "yyyy-MM-ddTHH:mm:ss.fffz" );
+                string fmt = Parametro(false, tarea, "fmt", "yyyy-MM-ddTHH:mm:ss.fffzzz" );
                 DateTime now = DateTime.Now;
                 string created = now.ToString(fmt);
                 string guid = Guid.NewGuid().ToString();

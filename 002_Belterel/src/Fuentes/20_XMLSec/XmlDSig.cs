@@ -107,7 +107,7 @@ namespace Belterel
             XmlElement dsserial = doc.CreateElement("ds", "X509SerialNumber", "http://www.w3.org/2000/09/xmldsig#");
             try
             {
-                dsserial.InnerText = Convert.ToInt64(cert.SerialNumber, 16).ToString();
+                dsserial.InnerText = System.Numerics.BigInteger.Parse("0" + cert.SerialNumber, System.Globalization.NumberStyles.HexNumber).ToString();
             } catch (Exception) { // No era hexadecimal
                 dsserial.InnerText = cert.SerialNumber;
             }
@@ -124,8 +124,8 @@ namespace Belterel
             if (c14nalg != "")
             {
                 signedXml.SignedInfo.CanonicalizationMethod = c14nalg;
-                XmlDsigExcC14NTransform tx = (XmlDsigExcC14NTransform)signedXml.SignedInfo.CanonicalizationMethodObject;
-                tx.InclusiveNamespacesPrefixList = prefijos;
+                XmlDsigExcC14NTransform tx = signedXml.SignedInfo.CanonicalizationMethodObject as XmlDsigExcC14NTransform;
+                if (tx != null) tx.InclusiveNamespacesPrefixList = prefijos;
             }
             Reference r = new Reference(xref);
             if (c14nalg == "http://www.w3.org/2001/10/xml-exc-c14n#")
