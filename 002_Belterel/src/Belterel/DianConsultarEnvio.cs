@@ -42,6 +42,7 @@ namespace Belterel
                 {
                     dres = mesdian.Envio.ConsultarEstadoCufe(url, dianCert, cufe);
                 }
+                if (dres == null) throw new Exception("Falta el parámetro zipkey o cufe");
                 var jsonSerialiser = new JavaScriptSerializer();
 
                 

@@ -67,8 +67,8 @@ namespace Belterel
 				else
 				{
 					// Si no lleva la respuesta devolver el error!!!
-					resultado.Campos["error"] = string.Join("\n", resp.ErrorMessage);
-					resultado.ReportarError(Nombre, string.Join("\n", resp.ErrorMessage));
+					resultado.Campos["error"] = "La DIAN no devolvió respuesta para " + trackid;
+					resultado.ReportarError(Nombre, "La DIAN no devolvió respuesta para " + trackid);
 					resultado.Estado = EstadoRespuesta.Error;
 				}
 			}
