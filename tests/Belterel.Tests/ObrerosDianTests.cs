@@ -240,9 +240,9 @@ namespace Belterel.Tests
                     try
                     {
                         var c = l.GetContext();
-                        new StreamReader(c.Request.InputStream).ReadToEnd();
-                        byte[] b = Encoding.UTF8.GetBytes("<s:Envelope xmlns:s=\"http://www.w3.org/2003/05/soap-envelope\"><s:Body><R><SendTestSetAsyncResult><ZipKey>z-" + u +
-                            "</ZipKey></SendTestSetAsyncResult><GetStatusZipResult/></R></s:Body></s:Envelope>");
+                        bool porCufe = new StreamReader(c.Request.InputStream).ReadToEnd().Contains("wcf:GetStatus>");
+                        byte[] b = Encoding.UTF8.GetBytes("<s:Envelope xmlns:s=\"http://www.w3.org/2003/05/soap-envelope\"><s:Body>" + (porCufe ? "<s:Fault><s:Reason><s:Text>No autorizado " + u +
+                            "</s:Text></s:Reason></s:Fault>" : "<R><SendTestSetAsyncResult><ZipKey>z-" + u + "</ZipKey></SendTestSetAsyncResult><GetStatusZipResult/></R>") + "</s:Body></s:Envelope>");
                         c.Response.OutputStream.Write(b, 0, b.Length);
                         c.Response.Close();
                     }
@@ -254,6 +254,9 @@ namespace Belterel.Tests
                 Assert.Equal(EstadoRespuesta.Error, Motor.Ultima(r).Estado);
                 Assert.Contains("La DIAN no devolvió el estado del envío z-" + u, r.Errores);
             }
+            // Una consulta que la DIAN rechaza (SOAP Fault) informa su motivo.
+            Motor.Regla("dian-consultar", Paso("estado", "dian-consultar-envio", "<cufe>c-" + u + "</cufe>"));
+            Assert.Contains("dian-consultar-envio: No autorizado " + u, Motor.Ejecutar("dian-consultar", Comun("url", "http://127.0.0.1:19012/")).Errores);
             l.Close();
         }
 

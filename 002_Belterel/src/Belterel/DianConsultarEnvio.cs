@@ -72,7 +72,7 @@ namespace Belterel
             catch (mesdian.ErrorEnvio ex)
             {
                 log.Error("CONSULTAR ESTADO", ex, "");
-                r.ReportarError(Nombre, ex.Respuesta.ErrorMessageList.ToString());
+                r.ReportarError(Nombre, ex.Errores());
                 r.Estado = EstadoRespuesta.Error;
             }
             catch (Exception ex)
