@@ -42,6 +42,7 @@ namespace Belterel
                 {
                     dres = mesdian.Envio.ConsultarEstadoCufe(url, dianCert, cufe);
                 }
+                if (dres == null) throw new Exception("Falta el parámetro zipkey o cufe");
                 var jsonSerialiser = new JavaScriptSerializer();
 
                 
@@ -71,7 +72,7 @@ namespace Belterel
             catch (mesdian.ErrorEnvio ex)
             {
                 log.Error("CONSULTAR ESTADO", ex, "");
-                r.ReportarError(Nombre, ex.Respuesta.ErrorMessageList.ToString());
+                r.ReportarError(Nombre, ex.Errores());
                 r.Estado = EstadoRespuesta.Error;
             }
             catch (Exception ex)
