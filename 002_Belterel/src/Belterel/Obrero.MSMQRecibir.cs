@@ -57,7 +57,7 @@ namespace Belterel
                     log.Debug(Nombre, "ID", msg.Id);
                     if (campoidmensaje != "") resultado.Campos[campoidmensaje] = msg.Id;
 
-                    if (eliminar == "si") myQueue.Receive();
+                    if (eliminar == "si") myQueue.ReceiveById(msg.Id, TimeSpan.FromSeconds(1));
                     resultado.Estado = EstadoRespuesta.Completada;
                 }
 
