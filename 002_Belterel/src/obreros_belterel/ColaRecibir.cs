@@ -33,7 +33,7 @@ namespace Belterel
         /// <param name="tarea"></param>
         void AdaptarTarea(Tarea tarea)
         {
-            var cola = tarea.Campos["cola"].ToString();
+            var cola = Mustache.Aplicar(tarea.Campos["cola"].ToString(), tarea.Solicitud.Campos.Diccionario);
             Informador.AdaptarConfig(tarea.Campos.Diccionario, tarea.Campos.DiccionarioInterno, "colas", cola);
         }
 
