@@ -110,6 +110,9 @@ namespace Belterel
                 }
                 p = p.padre;
             }
+            if (madre != null)
+                foreach (var k in madre.Diccionario)
+                    if (!c.ContainsKey(k.Key) || c[k.Key] == null || c[k.Key].ToString() == "") c[k.Key] = k.Value;
 
             return c;
         }
