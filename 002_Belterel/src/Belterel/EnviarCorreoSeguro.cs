@@ -65,7 +65,7 @@ namespace Belterel
                 if (adjuntarcampo!="" && tipoadjunto=="") throw new Exception("No se especificó el campo 'tipo-adjunto'");
                 string adjuntararchivos = Parametro(tarea, "adjuntar-archivos", "");
                 // Preparar Correo
-                MailMessage mail = new MailMessage();
+                using MailMessage mail = new MailMessage();
                 mail.From = new MailAddress(de);
 
                 foreach (string p in para.Split(','))
@@ -123,7 +123,7 @@ namespace Belterel
                     {
                         client.Connect(servidor, int.Parse(puerto), MailKit.Security.SecureSocketOptions.None);
                     }
-                    client.Authenticate(usuario, clave);
+                    if (usuario != "") client.Authenticate(usuario, clave);
                     client.Send(MimeMessage.CreateFromMailMessage(mail));
                     client.Disconnect(true);
                 }
