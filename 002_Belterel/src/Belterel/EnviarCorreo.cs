@@ -62,7 +62,7 @@ namespace Belterel
                 if (adjuntarcampo!="" && tipoadjunto=="") throw new Exception("No se especificó el campo 'tipo-adjunto'");
                 string adjuntararchivos = Parametro(tarea, "adjuntar-archivos", "");
                 // Preparar Correo
-                MailMessage mail = new MailMessage();
+                using MailMessage mail = new MailMessage();
                 SmtpClient SmtpServer = new SmtpClient(servidor);
                 mail.From = new MailAddress(de);
                 foreach (string p in para.Split(','))
@@ -85,8 +85,8 @@ namespace Belterel
                 {
                     SmtpServer.UseDefaultCredentials = false;
                     SmtpServer.Credentials = new System.Net.NetworkCredential(usuario, clave);
-                    SmtpServer.EnableSsl = bool.Parse(ssl);
                 }
+                SmtpServer.EnableSsl = bool.Parse(ssl);
                 
                 foreach (string af in adjuntararchivos.Split(','))
                 {
