@@ -82,10 +82,11 @@ namespace Belterel
 						{
 							var fileName = RemoveInvalidFileNameChars(attachment.ContentDisposition?.FileName ?? attachment.ContentType.Name);
 
-							resp.Campos[campoarchivo] = fileName;
 
 							if (Regex.Matches(fileName, filtroadjuntos).Count > 0)
 							{
+								if (resp.Campos.DiccionarioInterno.ContainsKey(campocontenido)) { resp.Estado = EstadoRespuesta.Completada; da.AnexarRespuesta(resp); resp = new Documento(resp.ConvertirEnSolicitud()); }
+								resp.Campos[campoarchivo] = fileName;
 								using (var ms = new MemoryStream())
 								{
 									if (attachment is MessagePart)
