@@ -53,28 +53,6 @@ namespace Belterel
                 if (tipo != "")
                     peticion.ContentType = tipo;
 
-                if (cuerpo == "" && cuerpoarch != "")
-                    cuerpo = File.ReadAllText(cuerpoarch);
-
-                if (cuerpo != "")
-                {
-                    object datos;
-                    if (campoentrada == "")
-                        datos = solicitud.Campos.Diccionario;
-                    else
-                        datos = tarea.ObtenerCampoParametros(campoentrada);
-
-                    string payload = Mustache.Aplicar(cuerpo, datos);
-
-                    log.Info("PAYLOAD", payload);
-                    using (Stream requestStream = peticion.GetRequestStream())
-                    {
-                        byte[] bytePayload = System.Text.Encoding.UTF8.GetBytes(payload);
-
-                        requestStream.Write(bytePayload, 0, bytePayload.Length);
-                    }
-                }
-
                 // Configurar encabezados
 
                 if (encabezados is IDictionary<string, object>)
@@ -96,6 +74,28 @@ namespace Belterel
                     peticion.PreAuthenticate = true;
                     peticion.UseDefaultCredentials = true;
                     peticion.Credentials = CredentialCache.DefaultNetworkCredentials;
+                }
+
+                if (cuerpo == "" && cuerpoarch != "")
+                    cuerpo = File.ReadAllText(cuerpoarch);
+
+                if (cuerpo != "")
+                {
+                    object datos;
+                    if (campoentrada == "")
+                        datos = solicitud.Campos.Diccionario;
+                    else
+                        datos = tarea.ObtenerCampoParametros(campoentrada);
+
+                    string payload = Mustache.Aplicar(cuerpo, datos);
+
+                    log.Info("PAYLOAD", payload);
+                    using (Stream requestStream = peticion.GetRequestStream())
+                    {
+                        byte[] bytePayload = System.Text.Encoding.UTF8.GetBytes(payload);
+
+                        requestStream.Write(bytePayload, 0, bytePayload.Length);
+                    }
                 }
 
                 log.Info("Ejecutando peticion", metodo + " - " + url);
