@@ -309,8 +309,8 @@ namespace Belterel
 
                         }
 
-                        resultado.Estado = estado;
-                        RegistrarResultado(inicial, resultado);
+                        (resultado ?? respuesta).Estado = estado;
+                        RegistrarResultado(inicial, resultado ?? respuesta);
 
                         observador.FinRegla(regla_actual.Nombre, respuesta.Errores + Environment.NewLine + respuesta.Mensajes + Environment.NewLine + respuesta.Advertencias, respuesta);
 
