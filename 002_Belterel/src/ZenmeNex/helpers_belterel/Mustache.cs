@@ -100,7 +100,7 @@ namespace Belterel
             if (arguments != null && arguments.Count > 0 && arguments[0] != null)
             {
                 int[] vpesos = { 3, 7, 13, 17, 19, 23, 29, 37, 41, 43, 47, 53, 59, 67, 71 };
-                string vnum = arguments[0].ToString();
+                string vnum = arguments[0].ToString().Replace(".", "").Replace(",", "").Replace(" ", "");
                 int vlen = vnum.Length;     //Se halla la longitud del numero recibido
                 int vacu = 0;            //acumulador
                 for (short i = 0; i < vlen; i++)
