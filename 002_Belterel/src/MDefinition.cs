@@ -81,7 +81,7 @@ namespace Belterel
 		{
 			string xpath_expr = "/*/Options/Option[@name='encoding']";
 			var node = new MNode(Document, xpath_expr);
-			return node.Attributes["value"];
+			return node.Attributes.ContainsKey("value") ? node.Attributes["value"] : null;
 		}
 
 		/// <summary>
@@ -91,7 +91,7 @@ namespace Belterel
 		{
 			string xpath_expr = "/*/Options/Option[@name='decimal-separator']";
 			var node = new MNode(Document, xpath_expr);
-			return node.Attributes["value"];
+			return node.Attributes.ContainsKey("value") ? node.Attributes["value"] : null;
 		}
 	}
 }
