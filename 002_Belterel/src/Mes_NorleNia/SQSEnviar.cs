@@ -73,7 +73,7 @@ namespace Belterel
 
         private void EnviarMensaje(String url, String accesskey, String secret, String mensaje)
         {
-            var client = new AmazonSQSClient(accesskey, secret, getRegionFromSQSURL(url));
+            using var client = new AmazonSQSClient(accesskey, secret, getRegionFromSQSURL(url));
             var sendMessageRequest = new Amazon.SQS.Model.SendMessageRequest();
             sendMessageRequest.QueueUrl = url;
             sendMessageRequest.MessageBody = mensaje;

@@ -78,7 +78,7 @@ namespace Belterel
 
         private string RecibirMensaje(String url, String accesskey, String secret, bool borrar)
         {
-            var client = new AmazonSQSClient(accesskey, secret, getRegionFromSQSURL(url));
+            using var client = new AmazonSQSClient(accesskey, secret, getRegionFromSQSURL(url));
             var request = new Amazon.SQS.Model.ReceiveMessageRequest();
             request.QueueUrl = url;
             var response = client.ReceiveMessage(request);

@@ -55,7 +55,7 @@ namespace Belterel
             IPAddress ipAddress = IPAddress.Parse(host);
             IPEndPoint remoteEP = new IPEndPoint(ipAddress, int.Parse(port));
 
-            Socket sender = new Socket(ipAddress.AddressFamily,
+            using Socket sender = new Socket(ipAddress.AddressFamily,
                                        SocketType.Stream, ProtocolType.Tcp);
             string stringRecibido = "";
             try
