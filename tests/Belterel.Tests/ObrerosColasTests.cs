@@ -90,6 +90,15 @@ namespace Belterel.Tests
             Assert.Single(vacia.Anexos);
             Assert.DoesNotContain("No Message Available", vacia.Errores);
             Assert.Equal("", ((IRespuesta)vacia.Anexos[0]).Campos["contenido"]);
+
+            // Dos lectores a la vez: cada uno borra el mensaje que vio; ninguno se pierde ni se lee dos veces.
+            for (int i = 0; i < 10; i++) Motor.Ejecutar("colas-msmq-enviar", "nombre", "N" + i);
+            var leidos = new System.Collections.Concurrent.ConcurrentBag<string>();
+            Func<bool> leer = () => { var x = Motor.Ejecutar("colas-msmq-recibir"); if (x.Estado != EstadoRespuesta.Completada) return false; leidos.Add(Resumen(x)); return true; };
+            System.Threading.Tasks.Parallel.For(0, 2, h => { for (int i = 0; i < 8; i++) leer(); });
+            while (leer()) { }
+            Assert.Equal(20, new System.Collections.Generic.HashSet<string>(leidos).Count);
+            Assert.Equal(20, leidos.Count);
         }
 
         [Fact]
@@ -141,6 +150,13 @@ namespace Belterel.Tests
             string cruda = ".\\private$\\colas-cruda-" + Id;
             Assert.Equal(EstadoRespuesta.Completada, Motor.Ejecutar("colas-cola-enviar", "nombre", "Eva", "destino", cruda).Estado);
             Assert.Equal(":2-Eva", Resumen(Recibir("colas-cola-recibir", tomar.Replace(logica, cruda))));
+
+            // La etiqueta toma un campo de la solicitud, y cola-recibir arma el nombre de la cola con los campos, como cola-enviar.
+            Motor.Regla("colas-cola-campo", "<paso nombre=\"uno\" obrero=\"cola-enviar\"><cola>{{destino}}</cola><mensaje>{\"n\":3,\"nombre\":\"{{nombre}}\"}</mensaje></paso>");
+            Assert.Equal(EstadoRespuesta.Completada, Motor.Ejecutar("colas-cola-campo", "nombre", "Ana", "destino", logica, "prioridad", "media").Estado);
+            string destino = "<paso nombre=\"d\" obrero=\"definir-variables\"><destino>" + logica + "</destino></paso>" + tomar.Replace(logica, "{{destino}}");
+            Assert.Equal("pedido-alta:1-Eva", Resumen(Recibir("colas-cola-recibir", destino))); // el paso "uno" del envío de Eva
+            Assert.Equal("pedido-media:3-Ana", Resumen(Recibir("colas-cola-recibir", destino)));
         }
 
         [Fact]
