@@ -330,6 +330,12 @@ namespace Belterel.Tests
             Assert.StartsWith("X-Para: ana@example.com,luis@example.com,jefe@example.com", m);
             Assert.Contains("with ESMTPSA", m);
             foreach (string s in new[] { "Hola Luis", "a.txt", "b.txt", "factura.xml" }) Assert.Contains(s, m);
+
+            // Sin usuario no se autentica: el sumidero, sin AUTH, recibe el correo.
+            string otra = Guid.NewGuid().ToString("N");
+            Motor.Regla("red-correo-seguro", PasoCorreo("enviar-correo-seguro", "<puerto>18625</puerto>"));
+            Assert.Equal(EstadoRespuesta.Completada, Motor.Ejecutar("red-correo-seguro", "marca", otra, "xml", "<f>3</f>").Estado);
+            Assert.Single(Buzon(otra));
         }
 
         [Fact]
@@ -345,6 +351,8 @@ namespace Belterel.Tests
                 Tuple.Create("enviar-correo-seguro", S + "<validcert>false</validcert><clave>mala</clave>" + M, "uthentication"),
                 // sin validcert=false no se acepta el certificado propio del servidor
                 Tuple.Create("enviar-correo-seguro", S + "<clave>clave</clave>" + M, "SSL"),
+                // ssl sin usuario: el sumidero no ofrece STARTTLS y el correo no sale en claro
+                Tuple.Create("enviar-correo", "<servidor>127.0.0.1</servidor><puerto>18625</puerto><ssl>true</ssl>" + M, "secure"),
             };
             foreach (var c in casos) Falla($"<paso nombre=\"p\" obrero=\"{c.Item1}\">{c.Item2}</paso>", c.Item3);
         }
@@ -380,6 +388,12 @@ namespace Belterel.Tests
             Assert.Equal("dato f2.xml", Encoding.UTF8.GetString((byte[])m[0].Campos["contenido"]));
             Assert.Equal("dato f1.xml", Encoding.UTF8.GetString((byte[])m[1].Campos["contenido"]));
             Assert.Contains("ana@example.com", m[1].Campos["remitente"].ToString());
+
+            // Varios adjuntos que cumplen el filtro: una respuesta por adjunto, cada una con su nombre y su contenido.
+            string otra = Guid.NewGuid().ToString("N");
+            Entregar("Factura " + otra, "g1.xml", "g2.xml", "g3.pdf");
+            var g = Motor.Ultima(Motor.Ejecutar("red-imap", "marca", otra)).Anexos.Cast<IRespuesta>();
+            Assert.Equal(new[] { "g1.xml=dato g1.xml", "g2.xml=dato g2.xml" }, g.Select(a => a.Campos["archivo"] + "=" + Encoding.UTF8.GetString((byte[])a.Campos["contenido"])));
         }
 
         [Fact]
