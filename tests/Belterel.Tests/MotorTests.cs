@@ -60,6 +60,13 @@ namespace Belterel.Tests
             var r = Motor.Ejecutar("flujo-sin-recuperar");
             Assert.Equal(EstadoRespuesta.Error, r.Estado);
             Assert.Equal(new[] { "falla", "sigue" }, r.Anexos.Select(a => ((IRespuesta)a).Tarea.PasoOrigen.Nombre));
+
+            // Sin error ningún paso aplica: no es un fallo, tampoco por Procesar.
+            Motor.Regla("flujo-solo-contingencia", "<contingencia nombre=\"c\" obrero=\"definir-variables\"><x>1</x></contingencia>");
+            Assert.Equal(EstadoRespuesta.Pendiente, Motor.Ejecutar("flujo-solo-contingencia").Estado);
+            var p = new Ejecutivo(Motor.RutaReglas, "^flujo-solo-contingencia$").Procesar(new Documento(null, "regla", "flujo-solo-contingencia"));
+            Assert.Equal(EstadoRespuesta.Pendiente, p.Estado);
+            Assert.Empty(p.Anexos);
         }
 
         [Fact]

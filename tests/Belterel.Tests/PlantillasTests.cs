@@ -42,6 +42,10 @@ namespace Belterel.Tests
             Assert.Equal("de ini", c["ini"]);
             Assert.Equal("hola Ana", c["otra"]);
             Assert.Equal("O''Hara", c["sql"]);
+
+            // dian-dv con un NIT escrito con separadores de miles
+            Motor.Regla("plantilla-dv", "<paso nombre=\"p\" obrero=\"definir-variables\"><dv>{{dian-dv nit}}</dv></paso>");
+            Assert.Equal("4", Motor.Ultima(Motor.Ejecutar("plantilla-dv", "nit", "900.373.913")).Campos["dv"]);
         }
 
         [Fact]
