@@ -41,12 +41,14 @@ namespace Belterel.Tests
         [Fact]
         public void ArrancaAtiendeHttpYSeDetieneAlCerrarSuEntrada()
         {
-            // la regla de ejemplo y una que termina en Error, en la carpeta de reglas de la carpeta de trabajo
+            // la regla de ejemplo, una que termina en Error y un reloj cuyo intervalo falla, en la carpeta de reglas de la carpeta de trabajo
             string carpeta = Motor.Temporal(), reglas = Path.Combine(carpeta, "reglas");
             Directory.CreateDirectory(reglas);
             File.Copy(Path.Combine(Raiz, "001_belterelvigilantes", "reglas", "saludo.rx"), Path.Combine(reglas, "saludo.rx"));
             File.WriteAllText(Path.Combine(reglas, "falla.rx"), "<regla xmlns=\"http://esquemas.example/schema/belterel.xsd\"><evento><tipo>http</tipo></evento>" +
                 "<secuencia><paso nombre=\"leer\" obrero=\"leer-archivo\"><ruta>/no/existe</ruta></paso></secuencia></regla>");
+            File.WriteAllText(Path.Combine(reglas, "reloj.rx"), "<regla xmlns=\"http://esquemas.example/schema/belterel.xsd\"><evento><tipo>reloj</tipo><intervalo>-1</intervalo></evento>" +
+                "<secuencia><paso nombre=\"saludar\" obrero=\"definir-variables\"><saludo>Hola</saludo></paso></secuencia></regla>");
             using (var programa = Iniciar(carpeta))
             using (var http = new HttpClient())
             {

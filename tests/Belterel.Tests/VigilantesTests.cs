@@ -101,6 +101,11 @@ namespace Belterel.Tests
                 for (int i = 0; i < 200 && Directory.GetFiles(carpeta).Length < 2; i++) Thread.Sleep(50);
                 Assert.Equal(2, Directory.GetFiles(carpeta).Length);
                 Assert.InRange(reloj.Elapsed.TotalSeconds, 2.5, 6);
+                Thread.Sleep(200);
+                s.Ejecutando = false;
+                s.Ejecutando = true; // vuelve a correr la regla al iniciar
+                for (int i = 0; i < 40 && Directory.GetFiles(carpeta).Length < 3; i++) Thread.Sleep(50);
+                Assert.Equal(3, Directory.GetFiles(carpeta).Length);
             }, "vigilantes-reloj", "<tipo>reloj</tipo><intervalo>3</intervalo>",
                Guardar(Path.Combine(carpeta, "{{format-date __fechaactual format=\"HHmmssfff\"}}.txt"), "reloj"));
         }

@@ -45,7 +45,7 @@ namespace Belterel.Vigilantes
 			catch (Exception e)
 			{
 				estado = EstadoVigilante.Error;
-				throw;
+				if (!terminado) Log.Error("HiloPrincipal", e);
 			}
 		}
 

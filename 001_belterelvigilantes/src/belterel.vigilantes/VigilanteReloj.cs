@@ -119,7 +119,14 @@ namespace Belterel.Vigilantes
 				while (!terminado)
 				{
 					estado = EstadoVigilante.Procesando;
-					Procesar();
+					try
+					{
+						Procesar();
+					}
+					catch (Exception e)
+					{
+						Log.Error("Procesar", e);
+					}
 
 					estado = EstadoVigilante.Esperando;
 					proximaEjecucion = System.DateTime.Now.AddSeconds(Intervalo);
@@ -131,12 +138,14 @@ namespace Belterel.Vigilantes
 			catch (Exception e)
 			{
 				estado = EstadoVigilante.Error;
-				throw;
+				if (!terminado) Log.Error("HiloPrincipal", e);
 			}
 		}
 
 		public void Iniciar()
 		{
+			if (hilo != null && terminado) hilo.Abort(); // el hilo detenido que aún no termina no sigue junto al nuevo
+			terminado = false;
 			estado = EstadoVigilante.Esperando;
 			hilo = new System.Threading.Thread(HiloPrincipal);
 			hilo.Start();
