@@ -198,6 +198,15 @@ namespace Belterel.Tests
                 s.Ejecutivo.ProcesarSolicitud(new Documento(null, "regla", "vigilantes-msmq-enviar", "cola", cola, "etiqueta", "e2", "mensaje", "{\"a\":\"uno\"}"));
                 Assert.Equal("e2 uno {\"a\":\"uno\"}", Esperar(salida));
                 Assert.Contains("respuesta: Invalid JSON string", Log("msmq"));
+                Thread.Sleep(500); // el vigilante espera en Peek
+                s.Ejecutando = false;
+                s.Ejecutando = true;
+                s.Ejecutivo.ProcesarSolicitud(new Documento(null, "regla", "vigilantes-msmq-enviar", "cola", cola, "etiqueta", "e3", "mensaje", "{\"a\":\"tres\"}"));
+                for (int i = 0; i < 100 && Esperar(salida) != "e3 tres {\"a\":\"tres\"}"; i++) Thread.Sleep(100);
+                Assert.Equal("e3 tres {\"a\":\"tres\"}", Esperar(salida));
+                s.Ejecutivo.ProcesarSolicitud(new Documento(null, "regla", "vigilantes-msmq-enviar", "cola", cola, "etiqueta", "e4", "mensaje", "{\"a\":\"cuatro\"}"));
+                for (int i = 0; i < 100 && Esperar(salida) != "e4 cuatro {\"a\":\"cuatro\"}"; i++) Thread.Sleep(100);
+                Assert.Equal("e4 cuatro {\"a\":\"cuatro\"}", Esperar(salida)); // un solo hilo: ningún mensaje se retira sin correr la regla
             }, "vigilantes-msmq", "<tipo>msmq</tipo><cola>" + cola + "</cola><materializar>si</materializar>",
                Guardar(salida, "{{etiqueta}} {{a}} {{{contenido}}}"),
                "vigilantes-msmq-enviar", "", EnviarMsmq);
@@ -233,6 +242,11 @@ namespace Belterel.Tests
                 cola.FetchAttributes();
                 Assert.Equal(0, cola.ApproximateMessageCount);
                 Assert.Contains("respuesta: Invalid JSON string", Log("azureqs"));
+                s.Ejecutando = false;
+                s.Ejecutando = true;
+                cola.AddMessage(new CloudQueueMessage("{\"a\":\"tres\"}"));
+                for (int i = 0; i < 100 && Esperar(salida) != "tres {\"a\":\"tres\"}"; i++) Thread.Sleep(100);
+                Assert.Equal("tres {\"a\":\"tres\"}", Esperar(salida));
             }, "vigilantes-azure", "<tipo>azure-qs</tipo><cs>UseDevelopmentStorage=true</cs><cola>" + nombre + "</cola><materializar>si</materializar>",
                Guardar(salida, "{{a}} {{{contenido}}}"));
             cola.Delete();

@@ -123,7 +123,14 @@ namespace Belterel.Vigilantes
 				while (!terminado)
 				{
 					estado = EstadoVigilante.Procesando;
-					Procesar();
+					try
+					{
+						Procesar();
+					}
+					catch (System.Exception e)
+					{
+						log.Error("procesar", e);
+					}
 					estado = EstadoVigilante.Esperando;
 					System.Threading.Thread.Sleep(200);
 				}
@@ -138,6 +145,7 @@ namespace Belterel.Vigilantes
 
 		public void Iniciar()
 		{
+			terminado = false;
 			estado = EstadoVigilante.Esperando;
 			hilo = new System.Threading.Thread(HiloPrincipal);
 			hilo.Start();

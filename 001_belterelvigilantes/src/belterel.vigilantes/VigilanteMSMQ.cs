@@ -135,7 +135,14 @@ namespace Belterel.Vigilantes
 				while (!terminado)
 				{
 					estado = EstadoVigilante.Procesando;
-					Procesar();
+					try
+					{
+						Procesar();
+					}
+					catch (System.Exception e)
+					{
+						log.Error("procesar", e);
+					}
 					estado = EstadoVigilante.Esperando;
 					System.Threading.Thread.Sleep(200);
 				}
@@ -150,6 +157,8 @@ namespace Belterel.Vigilantes
 
 		public void Iniciar()
 		{
+			if (hilo != null && terminado) hilo.Abort(); // el hilo detenido que aún no termina no sigue junto al nuevo
+			terminado = false;
 			estado = EstadoVigilante.Esperando;
 			hilo = new System.Threading.Thread(HiloPrincipal);
 			hilo.Start();
