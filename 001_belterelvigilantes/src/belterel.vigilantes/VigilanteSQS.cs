@@ -141,6 +141,7 @@ namespace Belterel.Vigilantes
 
 		public void Iniciar()
 		{
+			terminado = false;
 			estado = EstadoVigilante.Esperando;
 			hilo = new System.Threading.Thread(HiloPrincipal);
 			hilo.Start();
