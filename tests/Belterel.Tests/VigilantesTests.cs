@@ -55,7 +55,7 @@ namespace Belterel.Tests
 
         static string Log(string nombre) => File.ReadAllText(Path.Combine("log", DateTime.Now.ToString("yyyyMMdd"), nombre + ".log"));
 
-        static string Conversar(int puerto, string envio, int lineas = 1)
+        static string Conversar(int puerto, string envio, int lineas = 1, string resto = null)
         {
             var cliente = new TcpClient();
             for (int i = 0; i < 50 && !cliente.Connected; i++) // el vigilante abre el puerto en su propio hilo
@@ -64,12 +64,13 @@ namespace Belterel.Tests
             {
                 var flujo = cliente.GetStream();
                 flujo.ReadTimeout = 20000;
-                byte[] datos = Encoding.ASCII.GetBytes(envio);
+                byte[] datos = Encoding.UTF8.GetBytes(envio);
                 flujo.Write(datos, 0, datos.Length);
-                var leido = new StringBuilder();
+                if (resto != null) { Thread.Sleep(200); datos = Encoding.UTF8.GetBytes(resto); flujo.Write(datos, 0, datos.Length); } // un mensaje en dos segmentos
+                var leido = new MemoryStream();
                 byte[] b = new byte[1];
-                while (leido.ToString().Split('\n').Length <= lineas && flujo.Read(b, 0, 1) > 0) leido.Append((char)b[0]);
-                return leido.ToString();
+                while (Encoding.UTF8.GetString(leido.ToArray()).Split('\n').Length <= lineas && flujo.Read(b, 0, 1) > 0) leido.WriteByte(b[0]);
+                return Encoding.UTF8.GetString(leido.ToArray());
             }
         }
 
@@ -163,11 +164,13 @@ namespace Belterel.Tests
             Supervisar(s =>
             {
                 Assert.Equal("recibido directo\r\n", Conversar(18310, "directo"));
+                Assert.Equal("recibido hola Ana\r\n", Conversar(18310, "hola ", 1, "Ana"));
+                Assert.Equal("recibido año 5 €\r\n", Conversar(18310, "año 5 €"));
                 s.Ejecutivo.ProcesarSolicitud(new Documento(null, "regla", "vigilantes-tcp-enviar", "nombre", "Ana"));
                 Assert.Equal("recibido hola Ana", Esperar(salida));
                 Assert.Contains("Cargar: The given key 'puerto' was not present", Log("tcp"));
             }, "vigilantes-tcp", "<tipo>tcp</tipo><ip>127.0.0.1</ip><puerto>18310</puerto><campo-resultado>texto</campo-resultado>",
-               Guardar(salida, "recibido {{contenido}}"),
+               Guardar(salida, "recibido {{{contenido}}}"),
                "vigilantes-tcp-enviar", "", "<paso nombre=\"enviar\" obrero=\"tcp-send\"><host>127.0.0.1</host><puerto>18310</puerto><cuerpo>hola {{nombre}}</cuerpo></paso>",
                "vigilantes-tcp-sin-puerto", "<tipo>tcp</tipo><ip>127.0.0.1</ip>", "");
         }

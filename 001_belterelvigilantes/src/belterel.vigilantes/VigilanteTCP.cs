@@ -53,17 +53,17 @@ namespace Belterel.Vigilantes
 			{
 				NetworkStream stream = client.GetStream();
 				byte[] bytes = new byte[8192];
-				StringBuilder mensaje = new StringBuilder();
+				System.IO.MemoryStream mensaje = new System.IO.MemoryStream();
 				do
 				{
 					int leidos = stream.Read(bytes, 0, bytes.Length);
 					if (leidos == 0) break;
-					mensaje.Append(Encoding.ASCII.GetString(bytes, 0, leidos));
-				} while (stream.DataAvailable);
+					mensaje.Write(bytes, 0, leidos);
+				} while (client.Client.Poll(500000, SelectMode.SelectRead)); // tcp-send no cierra su envío: el mensaje termina tras medio segundo sin datos nuevos
 
 				Dictionary<string, object> documento = new Dictionary<string, object>();
 				documento["regla"] = nombreregla;
-				documento[campomensaje] = mensaje.ToString();
+				documento[campomensaje] = Encoding.UTF8.GetString(mensaje.ToArray());
 				IRespuesta r = ejecutivo.ProcesarSolicitud(new Documento(null, documento));
 				if (r.Estado == EstadoRespuesta.Error)
 					log.Info("respuesta", "Error de procesamiento del mensaje");
@@ -81,7 +81,7 @@ namespace Belterel.Vigilantes
 				else
 					s = r.Serializar();
 
-				byte[] msg = Encoding.ASCII.GetBytes(s + "\r\n");
+				byte[] msg = Encoding.UTF8.GetBytes(s + "\r\n");
 				stream.Write(msg, 0, msg.Length);
 				log.Debug("result", "", s);
 			}
