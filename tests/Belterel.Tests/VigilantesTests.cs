@@ -184,6 +184,10 @@ namespace Belterel.Tests
                 Assert.Equal("xml <d>3</d>\r\n", Conversar(18311, "<d>3</d>"));
                 Assert.Equal("xml <p id=\"1\">1</p>\r\nxml <f:F xmlns:f=\"http://x/y\">2</f:F>\r\n",
                     Conversar(18311, "<p id=\"1\">1</p><f:F xmlns:f=\"http://x/y\">2</f:F>", 2));
+                s.Ejecutando = false;
+                Assert.Throws<SocketException>(() => new TcpClient().Connect("127.0.0.1", 18311));
+                s.Ejecutando = true;
+                Assert.Equal("xml <n>año</n>\r\n", Conversar(18311, "<n>año</n>"));
             }, "vigilantes-tcp-xml", "<tipo>tcp-xml</tipo><ip>127.0.0.1</ip><puerto>18311</puerto><campo-resultado>respuesta</campo-resultado>",
                "<paso nombre=\"responder\" obrero=\"definir-variables\"><respuesta>xml {{{contenido}}}</respuesta></paso>",
                "vigilantes-tcp-xml-sin-puerto", "<tipo>tcp-xml</tipo><ip>127.0.0.1</ip>", "");

@@ -61,6 +61,8 @@ namespace Belterel
         public XmlDocument GetByToken()
         {
             byte[] data = new byte[1];
+            char[] letra = new char[2];
+            Decoder utf8 = Encoding.UTF8.GetDecoder();
             string recibido = null;
             int bytes;
             String responseData = "";
@@ -77,7 +79,7 @@ namespace Belterel
 
             while ((bytes = stream.Read(data, 0, data.Length)) != 0)
             {
-                recibido = System.Text.Encoding.ASCII.GetString(data, 0, bytes);
+                recibido = new string(letra, 0, utf8.GetChars(data, 0, bytes, letra, 0));
 				c = recibido;
 				
                 changed = false ;
@@ -186,7 +188,7 @@ namespace Belterel
                 responseData = responseData + c;
                 chunkString = chunkString + c;
 
-                if (changed && terminaChunk != "" && contenido == terminaChunk)
+                if (changed && state == State.EndingTag && terminaChunk != "" && contenido == terminaChunk)
                 {
                     break;
                 }

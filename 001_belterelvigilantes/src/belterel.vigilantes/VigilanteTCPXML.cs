@@ -148,7 +148,7 @@ namespace Belterel.Vigilantes
 						else
 							s = r.Serializar();
 
-						byte[] msg = System.Text.Encoding.ASCII.GetBytes(s);
+						byte[] msg = System.Text.Encoding.UTF8.GetBytes(s);
 						stream.Write(msg, 0, msg.Length);
 						stream.WriteByte(13);
 						stream.WriteByte(10);
@@ -201,6 +201,7 @@ namespace Belterel.Vigilantes
 
 		public void Iniciar()
 		{
+			terminado = false;
 			estado = EstadoVigilante.Esperando;
 			hilo = new System.Threading.Thread(HiloPrincipal);
 			hilo.IsBackground = true; // corresponde a isDaemon
@@ -210,6 +211,8 @@ namespace Belterel.Vigilantes
 		public void Detener()
 		{
 			terminado = true;
+			if (server != null)
+				server.Stop();
 			
 			if (hilo != null)
 			{
