@@ -62,6 +62,7 @@ namespace Belterel.Tests
 
                 var json = new StringContent("{\"regla\":\"saludo\",\"nombre\":\"Eva\"}", Encoding.UTF8, "application/json");
                 Assert.Equal("Hola Eva", http.PostAsync(url, json).Result.Content.ReadAsStringAsync().Result);
+                Assert.Equal("Hola Ana", http.PostAsync(url + "?regla=saludo&nombre=Ana", new ByteArrayContent(new byte[0])).Result.Content.ReadAsStringAsync().Result);
 
                 string sinEntrada = http.GetStringAsync(url + "?regla=saludo").Result;
                 Assert.Contains("Los siguientes campos no se indicaron en la solicitud: nombre", sinEntrada);

@@ -84,7 +84,7 @@ namespace Belterel.Vigilantes
             }
             catch (Exception e)
             {
-                res = "\"" + e.Message + "\"";
+                res = new JavaScriptSerializer().Serialize(e.Message);
 
             }
             return new HttpResponse(req, true, 200, null,
@@ -122,7 +122,7 @@ namespace Belterel.Vigilantes
             }
             if (req.Method == "POST")
             {
-                string data = System.Text.Encoding.UTF8.GetString(req.Data);
+                string data = req.Data == null ? "" : System.Text.Encoding.UTF8.GetString(req.Data);
                 if (req.ContentType == "application/x-www-form-urlencoded")
                 {
                     string[] pairs = data.Split('&');
@@ -157,7 +157,7 @@ namespace Belterel.Vigilantes
             }
             if (req.Method == "POST")
             {
-                string data = System.Text.Encoding.UTF8.GetString(req.Data);
+                string data = req.Data == null ? "" : System.Text.Encoding.UTF8.GetString(req.Data);
                 doc.Campos["contenido"] = data;
                 if (req.ContentType == "text/json" || req.ContentType == "application/json")
                 {
