@@ -55,7 +55,7 @@ namespace Belterel.Tests
 
         static string Log(string nombre) => File.ReadAllText(Path.Combine("log", DateTime.Now.ToString("yyyyMMdd"), nombre + ".log"));
 
-        static string Conversar(int puerto, string envio, int lineas = 1)
+        static string Conversar(int puerto, string envio, int lineas = 1, string resto = null)
         {
             var cliente = new TcpClient();
             for (int i = 0; i < 50 && !cliente.Connected; i++) // el vigilante abre el puerto en su propio hilo
@@ -64,12 +64,13 @@ namespace Belterel.Tests
             {
                 var flujo = cliente.GetStream();
                 flujo.ReadTimeout = 20000;
-                byte[] datos = Encoding.ASCII.GetBytes(envio);
+                byte[] datos = Encoding.UTF8.GetBytes(envio);
                 flujo.Write(datos, 0, datos.Length);
-                var leido = new StringBuilder();
+                if (resto != null) { Thread.Sleep(200); datos = Encoding.UTF8.GetBytes(resto); flujo.Write(datos, 0, datos.Length); } // un mensaje en dos segmentos
+                var leido = new MemoryStream();
                 byte[] b = new byte[1];
-                while (leido.ToString().Split('\n').Length <= lineas && flujo.Read(b, 0, 1) > 0) leido.Append((char)b[0]);
-                return leido.ToString();
+                while (Encoding.UTF8.GetString(leido.ToArray()).Split('\n').Length <= lineas && flujo.Read(b, 0, 1) > 0) leido.WriteByte(b[0]);
+                return Encoding.UTF8.GetString(leido.ToArray());
             }
         }
 
@@ -101,6 +102,11 @@ namespace Belterel.Tests
                 for (int i = 0; i < 200 && Directory.GetFiles(carpeta).Length < 2; i++) Thread.Sleep(50);
                 Assert.Equal(2, Directory.GetFiles(carpeta).Length);
                 Assert.InRange(reloj.Elapsed.TotalSeconds, 2.5, 6);
+                Thread.Sleep(200);
+                s.Ejecutando = false;
+                s.Ejecutando = true; // vuelve a correr la regla al iniciar
+                for (int i = 0; i < 40 && Directory.GetFiles(carpeta).Length < 3; i++) Thread.Sleep(50);
+                Assert.Equal(3, Directory.GetFiles(carpeta).Length);
             }, "vigilantes-reloj", "<tipo>reloj</tipo><intervalo>3</intervalo>",
                Guardar(Path.Combine(carpeta, "{{format-date __fechaactual format=\"HHmmssfff\"}}.txt"), "reloj"));
         }
@@ -158,11 +164,13 @@ namespace Belterel.Tests
             Supervisar(s =>
             {
                 Assert.Equal("recibido directo\r\n", Conversar(18310, "directo"));
+                Assert.Equal("recibido hola Ana\r\n", Conversar(18310, "hola ", 1, "Ana"));
+                Assert.Equal("recibido año 5 €\r\n", Conversar(18310, "año 5 €"));
                 s.Ejecutivo.ProcesarSolicitud(new Documento(null, "regla", "vigilantes-tcp-enviar", "nombre", "Ana"));
                 Assert.Equal("recibido hola Ana", Esperar(salida));
                 Assert.Contains("Cargar: The given key 'puerto' was not present", Log("tcp"));
             }, "vigilantes-tcp", "<tipo>tcp</tipo><ip>127.0.0.1</ip><puerto>18310</puerto><campo-resultado>texto</campo-resultado>",
-               Guardar(salida, "recibido {{contenido}}"),
+               Guardar(salida, "recibido {{{contenido}}}"),
                "vigilantes-tcp-enviar", "", "<paso nombre=\"enviar\" obrero=\"tcp-send\"><host>127.0.0.1</host><puerto>18310</puerto><cuerpo>hola {{nombre}}</cuerpo></paso>",
                "vigilantes-tcp-sin-puerto", "<tipo>tcp</tipo><ip>127.0.0.1</ip>", "");
         }
@@ -176,6 +184,10 @@ namespace Belterel.Tests
                 Assert.Equal("xml <d>3</d>\r\n", Conversar(18311, "<d>3</d>"));
                 Assert.Equal("xml <p id=\"1\">1</p>\r\nxml <f:F xmlns:f=\"http://x/y\">2</f:F>\r\n",
                     Conversar(18311, "<p id=\"1\">1</p><f:F xmlns:f=\"http://x/y\">2</f:F>", 2));
+                s.Ejecutando = false;
+                Assert.Throws<SocketException>(() => new TcpClient().Connect("127.0.0.1", 18311));
+                s.Ejecutando = true;
+                Assert.Equal("xml <n>año</n>\r\n", Conversar(18311, "<n>año</n>"));
             }, "vigilantes-tcp-xml", "<tipo>tcp-xml</tipo><ip>127.0.0.1</ip><puerto>18311</puerto><campo-resultado>respuesta</campo-resultado>",
                "<paso nombre=\"responder\" obrero=\"definir-variables\"><respuesta>xml {{{contenido}}}</respuesta></paso>",
                "vigilantes-tcp-xml-sin-puerto", "<tipo>tcp-xml</tipo><ip>127.0.0.1</ip>", "");
@@ -193,6 +205,15 @@ namespace Belterel.Tests
                 s.Ejecutivo.ProcesarSolicitud(new Documento(null, "regla", "vigilantes-msmq-enviar", "cola", cola, "etiqueta", "e2", "mensaje", "{\"a\":\"uno\"}"));
                 Assert.Equal("e2 uno {\"a\":\"uno\"}", Esperar(salida));
                 Assert.Contains("respuesta: Invalid JSON string", Log("msmq"));
+                Thread.Sleep(500); // el vigilante espera en Peek
+                s.Ejecutando = false;
+                s.Ejecutando = true;
+                s.Ejecutivo.ProcesarSolicitud(new Documento(null, "regla", "vigilantes-msmq-enviar", "cola", cola, "etiqueta", "e3", "mensaje", "{\"a\":\"tres\"}"));
+                for (int i = 0; i < 100 && Esperar(salida) != "e3 tres {\"a\":\"tres\"}"; i++) Thread.Sleep(100);
+                Assert.Equal("e3 tres {\"a\":\"tres\"}", Esperar(salida));
+                s.Ejecutivo.ProcesarSolicitud(new Documento(null, "regla", "vigilantes-msmq-enviar", "cola", cola, "etiqueta", "e4", "mensaje", "{\"a\":\"cuatro\"}"));
+                for (int i = 0; i < 100 && Esperar(salida) != "e4 cuatro {\"a\":\"cuatro\"}"; i++) Thread.Sleep(100);
+                Assert.Equal("e4 cuatro {\"a\":\"cuatro\"}", Esperar(salida)); // un solo hilo: ningún mensaje se retira sin correr la regla
             }, "vigilantes-msmq", "<tipo>msmq</tipo><cola>" + cola + "</cola><materializar>si</materializar>",
                Guardar(salida, "{{etiqueta}} {{a}} {{{contenido}}}"),
                "vigilantes-msmq-enviar", "", EnviarMsmq);
@@ -228,6 +249,11 @@ namespace Belterel.Tests
                 cola.FetchAttributes();
                 Assert.Equal(0, cola.ApproximateMessageCount);
                 Assert.Contains("respuesta: Invalid JSON string", Log("azureqs"));
+                s.Ejecutando = false;
+                s.Ejecutando = true;
+                cola.AddMessage(new CloudQueueMessage("{\"a\":\"tres\"}"));
+                for (int i = 0; i < 100 && Esperar(salida) != "tres {\"a\":\"tres\"}"; i++) Thread.Sleep(100);
+                Assert.Equal("tres {\"a\":\"tres\"}", Esperar(salida));
             }, "vigilantes-azure", "<tipo>azure-qs</tipo><cs>UseDevelopmentStorage=true</cs><cola>" + nombre + "</cola><materializar>si</materializar>",
                Guardar(salida, "{{a}} {{{contenido}}}"));
             cola.Delete();
