@@ -218,6 +218,8 @@ namespace Belterel.Tests
             var r = Motor.Ejecutar("archivos-vbscript", "carpeta", carpeta, "script", "saludo.vbs", "uno", "Ana", "dos", "Luis");
             Assert.Equal(EstadoRespuesta.Completada, r.Estado);
             Assert.Equal("Hola Ana\nHola Luis\n", Motor.Ultima(r).Campos["salida"]);
+            r = Motor.Ejecutar("archivos-vbscript", "carpeta", carpeta, "script", "saludo.vbs", "uno", "Ana Maria", "dos", "Luis");
+            Assert.Equal("Hola Ana Maria\nHola Luis\n", Motor.Ultima(r).Campos["salida"]);
 
             r = Motor.Ejecutar("archivos-vbscript", "carpeta", carpeta, "script", "falla.vbs");
             Assert.Equal(EstadoRespuesta.Error, r.Estado);

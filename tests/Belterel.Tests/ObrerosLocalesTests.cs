@@ -233,10 +233,16 @@ namespace Belterel.Tests
         {
             Motor.Regla("locales-md-programa",
                 P("markdown", "<campo-entrada>md</campo-entrada><campo-salida>html</campo-salida>") +
+                P("ejecutar-programa", "<programa>/usr/bin/printf</programa><parametros>[%s] {{nombre}}</parametros><campo-salida>salida</campo-salida>", "un-argumento") +
+                P("ejecutar-programa", "<programa>/bin/sh</programa><parametros>-c \"head -c 200000 /dev/zero 1>&amp;2; echo fin\"</parametros><campo-salida>salida</campo-salida>", "stderr") +
                 P("ejecutar-programa", "<programa>/bin/sh</programa><parametros>-c \"echo {{saludo}}; echo aviso 1>&amp;2\"</parametros><campo-salida>salida</campo-salida>"));
-            var r = Motor.Ejecutar("locales-md-programa", "md", "# Titulo\n\nHola *mundo*", "saludo", "hola");
+            var t = System.Threading.Tasks.Task.Run(() => Motor.Ejecutar("locales-md-programa", "md", "# Titulo\n\nHola *mundo*", "saludo", "hola", "nombre", "Ana Maria"));
+            Assert.True(t.Wait(30000));
+            var r = t.Result;
             Completada(r);
             Assert.Equal("<h1>Titulo</h1>\n<p>Hola <em>mundo</em></p>\n", Paso(r, "markdown")["html"]);
+            Assert.Equal("[Ana Maria]", Paso(r, "un-argumento")["salida"]);
+            Assert.Equal("fin\n", Paso(r, "stderr")["salida"]);
             Assert.Equal("hola\n", Motor.Ultima(r).Campos["salida"]);
         }
 

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Web;
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 
 namespace Belterel
 {
@@ -16,7 +18,7 @@ namespace Belterel
             ILog log = logger;
           
             log.Debug(Nombre, "SOLICITUD", solicitud.ToString());
-            string programa = tarea.Campos["programa"].ToString();
+            string programa = tarea.PasoOrigen.Campos["programa"].ToString();
             log.Debug(Nombre, "programa", programa);
             string directorio= tarea.Campos["directorio"].ToString();
             log.Debug(Nombre, "directorio", directorio);
@@ -39,12 +41,12 @@ namespace Belterel
             if (campoentrada == "") entrada = solicitud.Campos.Diccionario;
             else entrada = solicitud.ObtenerCampoParametros(campoentrada);
             log.Debug(Nombre, "campoentrada", entrada.ToString());
-            programa = Mustache.Aplicar(programa, entrada);
+            programa = Mustache.Aplicar(programa, Environment.GetEnvironmentVariables());
             if (directorio != "")
                 directorio = Mustache.Aplicar(directorio, entrada);
             if (parametros != "")
             {
-                parametros = Mustache.Aplicar(parametros, entrada);
+                parametros = Argumentos(parametros, entrada);
             }
 
             log.Info(Nombre, "Ejecutando "+programa+" "+parametros + " en "+directorio);
@@ -72,11 +74,13 @@ namespace Belterel
                 p.StartInfo.RedirectStandardError = true;
                 p.StartInfo.WorkingDirectory = directorio;
                 p.Start();
-                string output = p.StandardOutput.ReadToEnd();
+                var salida = p.StandardOutput.ReadToEndAsync();
+                var stderr = p.StandardError.ReadToEndAsync();
+                if (!p.WaitForExit((int)TimeSpan.FromSeconds(10).TotalMilliseconds)) p.Kill();
+                string output = salida.Result;
                 log.Debug(Nombre, "SALIDA", output);
-                string stderr = p.StandardError.ReadToEnd();
-                log.Debug(Nombre, "STDERR", stderr);
-                p.WaitForExit((int)TimeSpan.FromSeconds(10).TotalMilliseconds);
+                log.Debug(Nombre, "STDERR", stderr.Result);
+                p.Dispose();
                 string campo_salida = tarea.Campos["campo-salida"].ToString();
                 if (campo_salida=="") campo_salida = "contenido";
                 respuesta.Campos[campo_salida] = output;
@@ -86,6 +90,31 @@ namespace Belterel
             respuesta.Estado = EstadoRespuesta.Completada;
             return respuesta;
 
+        }
+
+        /// <summary>
+        /// Cada argumento de la plantilla, con los campos aplicados, como un solo argumento entre comillas
+        /// </summary>
+        internal static string Argumentos(string plantilla, object entrada)
+        {
+            var argumentos = new List<string>();
+            foreach (Match m in Regex.Matches(plantilla, "(?:\\{\\{.*?\\}\\}|\"(?:\\{\\{.*?\\}\\}|[^\"])*\"|[^\\s\"])+"))
+            {
+                string valor = Mustache.Aplicar(Regex.Replace(m.Value, "(\\{\\{.*?\\}\\})|\"", "$1"), entrada);
+                if (valor != "" || m.Value.Contains("\""))
+                    argumentos.Add(Citar(valor));
+            }
+            return string.Join(" ", argumentos);
+        }
+
+        /// <summary>
+        /// El valor entre comillas, como lo lee un solo argumento la línea de comandos (Mono en Unix o Windows)
+        /// </summary>
+        internal static string Citar(string valor)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                return "\"" + Regex.Replace(valor, "[\\\\\"$`]", "\\$0") + "\"";
+            return "\"" + Regex.Replace(Regex.Replace(valor, "(\\\\*)\"", "$1$1\\\""), "(\\\\+)$", "$1$1") + "\"";
         }
     }
 }
