@@ -129,6 +129,18 @@ namespace Belterel.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, Paso(r, "bin")["contenido"]);
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(c, "copia.bin")));
             Assert.Equal("oculto", Paso(r, "config")["contenido"]);
+
+            // un campo con .. no saca la ruta de la carpeta que nombra la regla, ni para escribir ni para leer la plantilla
+            foreach (var paso in new[] { P("guardar-archivo", "<ruta>" + c + "/sub/{{nombre}}.txt</ruta><campo>dato</campo>"),
+                P("guardar-archivo", "<ruta>" + c + "/sub/{{nombre}}.bin</ruta><campo>b</campo><codificacion-contenido>bin</codificacion-contenido>"),
+                P("guardar-archivo", "<plantilla>" + c + "/sub/{{nombre}}.txt</plantilla><ruta>" + c + "/sub/copia.txt</ruta>"),
+                P("guardar-variables", "<ruta>" + c + "/sub/{{nombre}}.json</ruta>") })
+            {
+                Motor.Regla("locales-fuera", paso);
+                Assert.Equal(EstadoRespuesta.Error, Motor.Ejecutar("locales-fuera", "nombre", "../Ana", "dato", "x", "b", new byte[] { 1 }).Estado);
+            }
+            Assert.Equal("Hola Ana", File.ReadAllText(Path.Combine(c, "Ana.txt")));
+            Assert.False(File.Exists(Path.Combine(c, "Ana.bin")) || File.Exists(Path.Combine(c, "Ana.json")) || File.Exists(Path.Combine(c, "sub", "copia.txt")));
         }
 
         [Fact]

@@ -55,7 +55,7 @@ namespace Belterel
             IRespuesta respuesta = new Documento(solicitud);
             object cont = solicitud.Campos[campo];
             string ruta = tarea.Campos["ruta"].ToString();
-            ruta = Mustache.Aplicar(ruta, solicitud.Campos.Diccionario);
+            ruta = EnSuCarpeta(ruta, Mustache.Aplicar(ruta, solicitud.Campos.Diccionario));
             log.Info(Nombre, "Guardando en archivo binario " + ruta);
 
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ruta)));
@@ -73,7 +73,7 @@ namespace Belterel
             string cont = "";
             if (plantilla != "")
             {
-                plantilla = Mustache.Aplicar(plantilla, solicitud.Campos.Diccionario);
+                plantilla = EnSuCarpeta(plantilla, Mustache.Aplicar(plantilla, solicitud.Campos.Diccionario));
                 log.Info(Nombre, "Cargando contenido desde archivo " + plantilla);
                 if (File.Exists(plantilla))
                     cont = File.ReadAllText(plantilla);
@@ -106,7 +106,7 @@ namespace Belterel
                 string salida = Mustache.Aplicar(cont, parametros);
 
                 string ruta = tarea.Campos["ruta"].ToString();
-                ruta = Mustache.Aplicar(ruta, parametros);
+                ruta = EnSuCarpeta(ruta, Mustache.Aplicar(ruta, parametros));
                 log.Info(Nombre, "Guardando en archivo " + ruta);
                 string campoarchivo = tarea.Campos["campo-archivo"].ToString();
                 if (campoarchivo != "")
@@ -142,10 +142,24 @@ namespace Belterel
             return respuesta;
         }
 
+        /// <summary>
+        /// La ruta aplicada, si los campos no la sacan de la carpeta que nombra el texto de la plantilla antes del primer campo
+        /// (la carpeta de trabajo si ese texto no nombra una); una plantilla sin campos o que empieza con uno no tiene esa carpeta
+        /// </summary>
+        internal static string EnSuCarpeta(string plantilla, string ruta)
+        {
+            int campo = plantilla.IndexOf("{{");
+            if (campo <= 0) return ruta;
+            string carpeta = Path.GetDirectoryName(Path.GetFullPath(plantilla.Substring(0, campo) + "_")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            if (!Path.GetFullPath(ruta).StartsWith(carpeta, StringComparison.Ordinal))
+                throw new Exception("La ruta " + ruta + " sale de la carpeta " + carpeta);
+            return ruta;
+        }
+
         private object ObtenerCampoParametros(ISolicitud solicitud, string campoparams)
         {
             object original = solicitud.Campos[campoparams];
-            if (original.GetType().Equals(typeof(string)) && original.ToString() != "")
+            if (original.GetType().Equals(typeof(string)) && original.ToString().Trim() != "")
             {
                 string ss = original.ToString().TrimStart().Substring(0, 1);
                 if (ss == "<")

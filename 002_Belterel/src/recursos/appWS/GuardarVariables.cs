@@ -31,7 +31,7 @@ namespace Belterel
             log.Debug(Nombre, "SOLICITUD", solicitud.ToString());
             try {
                 string campo = Parametro(false, tarea, "campo"); //Cuando se envía en esta opción se omite campos y se devuelve este en su lugar.
-                string ruta = Parametro(true, tarea, "ruta");
+                string ruta = GuardarArchivo.EnSuCarpeta(tarea.Campos["ruta"].ToString(), Parametro(true, tarea, "ruta"));
                 string codificacion = Parametro(false, tarea, "codificacion", "");
                 string cont;
                 if (campo == "")
@@ -73,7 +73,7 @@ namespace Belterel
         private object ObtenerCampoParametros(ISolicitud solicitud, string campoparams)
         {
             object original = solicitud.Campos[campoparams];
-            if (original.GetType().Equals(typeof(string)) && original.ToString() != "")
+            if (original.GetType().Equals(typeof(string)) && original.ToString().Trim() != "")
             {
                 string ss = original.ToString().TrimStart().Substring(0, 1);
                 if (ss == "<")
