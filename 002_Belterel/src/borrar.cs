@@ -38,7 +38,7 @@ namespace Belterel
                 }
                 else
                 {
-                    foreach (string file in Directory.EnumerateFiles(ruta, archivo))
+                    foreach (string file in Directory.EnumerateFiles(ruta, archivo, subdirs == "si" || recursivo == "si" ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))
                     {
                         try
                         {

@@ -218,6 +218,9 @@ namespace Belterel.Tests
         {
             string c = Motor.Temporal(), copia = Motor.Temporal();
             foreach (var n in new[] { "a.txt", "b.txt", "c.log" }) File.WriteAllText(Path.Combine(c, n), n);
+            Directory.CreateDirectory(Path.Combine(copia, "sub"));
+            File.WriteAllText(Path.Combine(copia, "sub", "d.txt"), "d");
+            string zips = "<ruta>" + c + "</ruta><filtro>*.zip</filtro><destino>" + c + "/zips.zip</destino>";
             Motor.Regla("locales-disco",
                 P("listar-archivos", "<ruta>" + c + "</ruta><filtro>*.txt</filtro>") +
                 P("buscar-archivo", "<ruta>" + c + "</ruta><filtro>*.log</filtro><exigir>si</exigir>") +
@@ -225,7 +228,8 @@ namespace Belterel.Tests
                 P("copiar", "<archivo>" + c + "/c.log</archivo><destino>" + copia + "/c.log</destino>", "copiar-uno") +
                 P("comprimir", "<ruta>" + copia + "</ruta><destino>" + c + "/todo.zip</destino>") +
                 P("comprimir", "<ruta>" + copia + "</ruta><destino>" + c + "/lote{{nro-lote}}.zip</destino><lote>2</lote>", "lotes") +
-                P("borrar", "<ruta>" + copia + "</ruta><archivo>*.txt</archivo>") +
+                P("comprimir", zips, "zips") + P("comprimir", zips, "zips-otra-vez") +
+                P("borrar", "<ruta>" + copia + "</ruta><archivo>*.txt</archivo><subdirs>si</subdirs>") +
                 P("borrar", "<archivo>" + c + "/c.log</archivo>", "borrar-uno"));
             var r = Motor.Ejecutar("locales-disco");
             Completada(r);
@@ -238,6 +242,7 @@ namespace Belterel.Tests
             Assert.Equal(new[] { "lote1.zip", "lote2.zip" }, lotes.Anexos.Select(a => a.Campos["destino"].ToString()));
             Assert.Equal(new[] { "c.log" }, Directory.GetFiles(copia).Select(Path.GetFileName));
             Assert.False(File.Exists(Path.Combine(c, "c.log")));
+            Assert.False(File.Exists(Path.Combine(copia, "sub", "d.txt")));
         }
 
         [Fact]

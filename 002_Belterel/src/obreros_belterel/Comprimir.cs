@@ -97,7 +97,8 @@ namespace Belterel
             using (ZipArchive za = ZipFile.Open(rutazip, ZipArchiveMode.Create))
             {
                 foreach (string archivo in archivos)
-                    za.CreateEntryFromFile(archivo, Path.GetFileName(archivo));
+                    if (Path.GetFullPath(archivo) != Path.GetFullPath(rutazip))
+                        za.CreateEntryFromFile(archivo, Path.GetFileName(archivo));
                 za.Dispose();
             }
             return Path.GetFileName(rutazip);
