@@ -30,6 +30,10 @@ namespace Belterel.Tests
             File.WriteAllText(Path.Combine(c, "v.ini"), "[seccion]\n; nota\nhost = srv1\nsin igual\n");
             File.WriteAllText(Path.Combine(c, "v.json"), "{\"puerto\": 8080, \"usuario\": \"ana\"}");
             File.WriteAllText(Path.Combine(c, "v.cfg"), Confidente.GuardarSecreto("{\"clave\": \"secreta\"}"));
+            File.WriteAllText(Path.Combine(c, ".env"), "BELTEREL_PRUEBA_CS=Server=a;Port=1\n");
+            var env = new System.Collections.Generic.Dictionary<string, object>();
+            DotEnv.Load(Path.Combine(c, ".env"), env);
+            Assert.Equal("Server=a;Port=1", env["BELTEREL_PRUEBA_CS"]);
             Motor.Regla("locales-variables",
                 P("definir-variables", "<saludo>Hola {{nombre}}</saludo><fijo>1</fijo>") +
                 P("variables-defecto", "<nombre>nadie</nombre><pais>CO</pais>") +

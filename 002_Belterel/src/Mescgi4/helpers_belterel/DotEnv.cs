@@ -33,7 +33,7 @@ namespace Belterel
             foreach (var line in File.ReadAllLines(filePath))
             {
                 var parts = line.Split(
-                    "=".ToCharArray(),
+                    "=".ToCharArray(), 2,
                     StringSplitOptions.RemoveEmptyEntries);
 
                 if (parts.Length != 2)
