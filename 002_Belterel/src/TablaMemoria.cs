@@ -28,8 +28,11 @@ namespace Belterel
                 while (linea != null)
                 {
                     var valores = linea.Split(';');
-                    if (valores.Length < 1)
+                    if (linea.Trim().Length < 1)
+                    {
+                        linea = reader.ReadLine();
                         continue;
+                    }
                     IDictionary<string, string> data = new Dictionary<string, string>();
 
                     for (int j = 0; j < valores.Length && j < encabezados.Length; j++)

@@ -13,7 +13,7 @@ namespace Belterel.Tests
         {
             string carpeta = Motor.Temporal();
             Directory.CreateDirectory("tablas");
-            File.WriteAllText(Path.Combine("tablas", "paises.csv"), "codigo;nombre\nco;Colombia\nmx;Mexico\n");
+            File.WriteAllText(Path.Combine("tablas", "paises.csv"), "codigo;nombre\nco;Colombia\n\n\nmx;Mexico\n");
             File.WriteAllText(Path.Combine(carpeta, "d.json"), "{\"clave\":\"de json\"}");
             File.WriteAllText(Path.Combine(carpeta, "d.ini"), "k=de ini\n");
             Motor.Regla("plantilla-interna", "<paso nombre=\"p\" obrero=\"definir-variables\"><saludo>hola {{nombre}}</saludo></paso>");
