@@ -9,7 +9,7 @@ namespace Belterel
         static List<ICampanero> campaneros;
         public static void Reclutar(string nombre, string destinatarios, string adicional)
         {
-            var arrayDestinatarios = destinatarios.Split(',');
+            var arrayDestinatarios = (destinatarios ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var destinatario in arrayDestinatarios)
             {
                 ICampanero nuevo = null;

@@ -12,7 +12,7 @@ namespace Belterel
         {
             // La unidad es el punto de montaje más largo que contiene la carpeta (en Linux la raíz de la ruta siempre es "/")
             string ruta = Path.GetFullPath(carpeta);
-            return (ulong)DriveInfo.GetDrives().Where(d => ruta.StartsWith(d.Name)).OrderBy(d => d.Name.Length).Last().AvailableFreeSpace;
+            return (ulong)DriveInfo.GetDrives().Where(d => (ruta + Path.DirectorySeparatorChar).StartsWith(d.Name.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar)).OrderBy(d => d.Name.Length).Last().AvailableFreeSpace;
         }
     }
 }

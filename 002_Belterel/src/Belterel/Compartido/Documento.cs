@@ -113,7 +113,7 @@ namespace Belterel
                     if (this.Campos.Diccionario.ContainsKey(k))
                         v = this.Campos[k].ToString();
                     if (v.Length < 100)
-                        r += v.Replace(Path.DirectorySeparatorChar, '_').Replace(Path.DirectorySeparatorChar, '_') + "-";
+                        r += v.Replace(Path.DirectorySeparatorChar, '_').Replace(Path.AltDirectorySeparatorChar, '_') + "-";
                 }
                 return r;
             }
@@ -356,7 +356,7 @@ namespace Belterel
         public object ObtenerCampoParametros(string campoparams)
         {
             object r = this.Campos[campoparams];
-            if (r.GetType().Equals(typeof(string)) && r.ToString() != "")
+            if (r.GetType().Equals(typeof(string)) && r.ToString().Trim() != "")
             {
                 string sr = r.ToString().TrimStart().Substring(0, 1);
                 if (sr == "<")
