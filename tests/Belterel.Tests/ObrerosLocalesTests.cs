@@ -30,6 +30,10 @@ namespace Belterel.Tests
             File.WriteAllText(Path.Combine(c, "v.ini"), "[seccion]\n; nota\nhost = srv1\nsin igual\n");
             File.WriteAllText(Path.Combine(c, "v.json"), "{\"puerto\": 8080, \"usuario\": \"ana\"}");
             File.WriteAllText(Path.Combine(c, "v.cfg"), Confidente.GuardarSecreto("{\"clave\": \"secreta\"}"));
+            File.WriteAllText(Path.Combine(c, ".env"), "BELTEREL_PRUEBA_CS=Server=a;Port=1\n");
+            var env = new System.Collections.Generic.Dictionary<string, object>();
+            DotEnv.Load(Path.Combine(c, ".env"), env);
+            Assert.Equal("Server=a;Port=1", env["BELTEREL_PRUEBA_CS"]);
             Motor.Regla("locales-variables",
                 P("definir-variables", "<saludo>Hola {{nombre}}</saludo><fijo>1</fijo>") +
                 P("variables-defecto", "<nombre>nadie</nombre><pais>CO</pais>") +
@@ -129,6 +133,18 @@ namespace Belterel.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, Paso(r, "bin")["contenido"]);
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(c, "copia.bin")));
             Assert.Equal("oculto", Paso(r, "config")["contenido"]);
+
+            // un campo con .. no saca la ruta de la carpeta que nombra la regla, ni para escribir ni para leer la plantilla
+            foreach (var paso in new[] { P("guardar-archivo", "<ruta>" + c + "/sub/{{nombre}}.txt</ruta><campo>dato</campo>"),
+                P("guardar-archivo", "<ruta>" + c + "/sub/{{nombre}}.bin</ruta><campo>b</campo><codificacion-contenido>bin</codificacion-contenido>"),
+                P("guardar-archivo", "<plantilla>" + c + "/sub/{{nombre}}.txt</plantilla><ruta>" + c + "/sub/copia.txt</ruta>"),
+                P("guardar-variables", "<ruta>" + c + "/sub/{{nombre}}.json</ruta>") })
+            {
+                Motor.Regla("locales-fuera", paso);
+                Assert.Equal(EstadoRespuesta.Error, Motor.Ejecutar("locales-fuera", "nombre", "../Ana", "dato", "x", "b", new byte[] { 1 }).Estado);
+            }
+            Assert.Equal("Hola Ana", File.ReadAllText(Path.Combine(c, "Ana.txt")));
+            Assert.False(File.Exists(Path.Combine(c, "Ana.bin")) || File.Exists(Path.Combine(c, "Ana.json")) || File.Exists(Path.Combine(c, "sub", "copia.txt")));
         }
 
         [Fact]
@@ -206,6 +222,9 @@ namespace Belterel.Tests
         {
             string c = Motor.Temporal(), copia = Motor.Temporal();
             foreach (var n in new[] { "a.txt", "b.txt", "c.log" }) File.WriteAllText(Path.Combine(c, n), n);
+            Directory.CreateDirectory(Path.Combine(copia, "sub"));
+            File.WriteAllText(Path.Combine(copia, "sub", "d.txt"), "d");
+            string zips = "<ruta>" + c + "</ruta><filtro>*.zip</filtro><destino>" + c + "/zips.zip</destino>";
             Motor.Regla("locales-disco",
                 P("listar-archivos", "<ruta>" + c + "</ruta><filtro>*.txt</filtro>") +
                 P("buscar-archivo", "<ruta>" + c + "</ruta><filtro>*.log</filtro><exigir>si</exigir>") +
@@ -213,7 +232,8 @@ namespace Belterel.Tests
                 P("copiar", "<archivo>" + c + "/c.log</archivo><destino>" + copia + "/c.log</destino>", "copiar-uno") +
                 P("comprimir", "<ruta>" + copia + "</ruta><destino>" + c + "/todo.zip</destino>") +
                 P("comprimir", "<ruta>" + copia + "</ruta><destino>" + c + "/lote{{nro-lote}}.zip</destino><lote>2</lote>", "lotes") +
-                P("borrar", "<ruta>" + copia + "</ruta><archivo>*.txt</archivo>") +
+                P("comprimir", zips, "zips") + P("comprimir", zips, "zips-otra-vez") +
+                P("borrar", "<ruta>" + copia + "</ruta><archivo>*.txt</archivo><subdirs>si</subdirs>") +
                 P("borrar", "<archivo>" + c + "/c.log</archivo>", "borrar-uno"));
             var r = Motor.Ejecutar("locales-disco");
             Completada(r);
@@ -226,6 +246,7 @@ namespace Belterel.Tests
             Assert.Equal(new[] { "lote1.zip", "lote2.zip" }, lotes.Anexos.Select(a => a.Campos["destino"].ToString()));
             Assert.Equal(new[] { "c.log" }, Directory.GetFiles(copia).Select(Path.GetFileName));
             Assert.False(File.Exists(Path.Combine(c, "c.log")));
+            Assert.False(File.Exists(Path.Combine(copia, "sub", "d.txt")));
         }
 
         [Fact]
@@ -233,10 +254,16 @@ namespace Belterel.Tests
         {
             Motor.Regla("locales-md-programa",
                 P("markdown", "<campo-entrada>md</campo-entrada><campo-salida>html</campo-salida>") +
+                P("ejecutar-programa", "<programa>/usr/bin/printf</programa><parametros>[%s] {{nombre}}</parametros><campo-salida>salida</campo-salida>", "un-argumento") +
+                P("ejecutar-programa", "<programa>/bin/sh</programa><parametros>-c \"head -c 200000 /dev/zero 1>&amp;2; echo fin\"</parametros><campo-salida>salida</campo-salida>", "stderr") +
                 P("ejecutar-programa", "<programa>/bin/sh</programa><parametros>-c \"echo {{saludo}}; echo aviso 1>&amp;2\"</parametros><campo-salida>salida</campo-salida>"));
-            var r = Motor.Ejecutar("locales-md-programa", "md", "# Titulo\n\nHola *mundo*", "saludo", "hola");
+            var t = System.Threading.Tasks.Task.Run(() => Motor.Ejecutar("locales-md-programa", "md", "# Titulo\n\nHola *mundo*", "saludo", "hola", "nombre", "Ana Maria"));
+            Assert.True(t.Wait(30000));
+            var r = t.Result;
             Completada(r);
             Assert.Equal("<h1>Titulo</h1>\n<p>Hola <em>mundo</em></p>\n", Paso(r, "markdown")["html"]);
+            Assert.Equal("[Ana Maria]", Paso(r, "un-argumento")["salida"]);
+            Assert.Equal("fin\n", Paso(r, "stderr")["salida"]);
             Assert.Equal("hola\n", Motor.Ultima(r).Campos["salida"]);
         }
 
