@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 
 namespace Belterel
@@ -15,6 +16,7 @@ namespace Belterel
 
         private static ILog UILogger = null;
 
+        [MethodImpl(MethodImplOptions.Synchronized)] // rutalog y archivolog son compartidos entre hilos
         public static ILog Nuevo(string nombre)
         {
             Regex sWhitespace = new Regex("[^\\w^-]+");
@@ -76,6 +78,7 @@ namespace Belterel
             UILogger = logger;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static ILog LogArchivo(string nombre)
         {
             rutalog = ConfigurationManager.AppSettings["ruta-log"];

@@ -158,6 +158,14 @@ namespace Belterel.Tests
         }
 
         [Fact]
+        public void LogsCreadosALaVezQuedanCadaUnoEnSuArchivoDelDia()
+        {
+            System.Threading.Tasks.Parallel.For(0, 40, i => LoggerFactory.Nuevo("paralelo-" + i).Info("prueba", "log " + i));
+            for (int i = 0; i < 40; i++)
+                Assert.Contains("prueba: log " + i, Log("paralelo-" + i));
+        }
+
+        [Fact]
         public void TcpRecibeLoQueEnviaTcpSendYRespondeEnElSocket()
         {
             string salida = Path.Combine(Motor.Temporal(), "tcp.txt");
