@@ -45,7 +45,6 @@ namespace Belterel
                 else
                     sqlFinal = Mustache.AplicarSql(sql, tarea.Solicitud.Campos.Diccionario, "?", valores);
 
-                sqlFinal = sqlFinal.Replace("\r\n", "\n").Replace("\r", "\n").Replace("\t", " ");
                 log.Debug("SQL", "SQL", sqlFinal);
 
                 using (OdbcConnection conn = new OdbcConnection(odbc))

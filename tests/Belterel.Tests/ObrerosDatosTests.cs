@@ -90,6 +90,10 @@ namespace Belterel.Tests
             r = Paso("datos-mysql-archivo", "mysql", "<cs>" + Cs + "</cs><archivo-consulta>" + archivo + "</archivo-consulta><campo-parametros>filtro</campo-parametros>",
                 "filtro", new Dictionary<string, object> { { "texto", nota } });
             Assert.Equal(new[] { nota, nota }, Columna(r, "texto"));
+
+            // la consulta llega tal como está escrita: saltos de línea y tabuladores de un literal no cambian
+            File.WriteAllText(archivo, "-- eco\r\nSELECT 'a\r\n\tb' AS eco");
+            Assert.Equal("a\r\n\tb", Paso("datos-mysql-archivo", "mysql", "<cs>" + Cs + "</cs><archivo-consulta>" + archivo + "</archivo-consulta>").Campos["eco"]);
         }
 
         [Fact]
@@ -117,8 +121,9 @@ namespace Belterel.Tests
             r = Paso("datos-odbc", "conexion-odbc", "<cs>" + Odbc + "</cs><sql>SELECT nombre FROM datos_clientes WHERE id = {{id}}</sql>", "id", "3");
             Assert.Equal("Marta", r.Campos["nombre"]);
             // un comentario de línea deja el resto de la consulta; el valor llega como parámetro
-            r = Paso("datos-odbc-eco", "conexion-odbc", "<cs>" + Odbc + "</cs><sql>-- eco\nSELECT '{{t}}' AS eco</sql>", "t", "O'Brien C:\\");
+            r = Paso("datos-odbc-eco", "conexion-odbc", "<cs>" + Odbc + "</cs><sql>-- eco\nSELECT '{{t}}' AS eco, 'a&#13;\n\tb' AS literal</sql>", "t", "O'Brien C:\\");
             Assert.Equal("O'Brien C:\\", r.Campos["eco"]);
+            Assert.Equal("a\r\n\tb", r.Campos["literal"]);
 
             r = Paso("datos-odbc-cambio", "conexion-odbc", "<odbc>" + Odbc + "</odbc><sql>UPDATE datos_clientes SET visitas = visitas + 1 WHERE ciudad = 'Cali'</sql><seleccion>no</seleccion>");
             Assert.Equal(2, r.Campos["sqlResult"]);

@@ -74,6 +74,7 @@ namespace Belterel
             string contenido = "";
             string terminaChunk = "";
             Boolean changed = false;
+            int abiertos = 0;
 
             string c = "";
 
@@ -188,7 +189,7 @@ namespace Belterel
                 responseData = responseData + c;
                 chunkString = chunkString + c;
 
-                if (changed && state == State.EndingTag && terminaChunk != "" && contenido == terminaChunk)
+                if (changed && state == State.EndingTag && terminaChunk != "" && contenido == terminaChunk && --abiertos == 0)
                 {
                     break;
                 }
@@ -198,6 +199,9 @@ namespace Belterel
                     terminaChunk = contenido;
                     Console.WriteLine("*** INICIO DOC ***");
                 }
+
+                if (changed && state == State.StartingTag && contenido == terminaChunk && !chunkString.EndsWith("/>"))
+                    abiertos++;
 
                 state = newState;
             }

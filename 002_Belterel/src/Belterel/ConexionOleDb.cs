@@ -42,7 +42,6 @@ namespace Belterel
                 if (campoparametros != "") pars = solicitud.Campos[campoparametros]; else pars = solicitud.Campos.Diccionario;  
                 string template;
                 if (sqlarchivo != "") template = Mustache.AplicarSql(System.IO.File.ReadAllText(sqlarchivo), pars, "?", valores); else template = Mustache.AplicarSql(sql, tarea.Solicitud.Campos.Diccionario, "?", valores);
-                template = template.Replace("\r\n", "\n").Replace("\r", "\n").Replace("\t", " ");
                 log.Debug("SQL", "SQL", template);
                 using (var cnn = new OleDbConnection(cs))
                 {

@@ -52,8 +52,6 @@ namespace Belterel
                 else
                     consulta = Mustache.AplicarSql(sql, tarea.Solicitud.Campos.Diccionario, "@p{0}", valores);
 
-                consulta = consulta.Replace("\r\n", "\n").Replace("\r", "\n").Replace("\t", " ");
-
                 log.Debug("SQL", "SQL", consulta);
                 using (MySqlConnection conn = new MySqlConnection(cs))
                 {
