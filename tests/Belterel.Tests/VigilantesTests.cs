@@ -190,7 +190,7 @@ namespace Belterel.Tests
             {
                 Assert.Equal("xml <a><b>1</b></a>\r\nxml <c>2</c>\r\n", Conversar(18311, "<a><b>1</b></a><c>2</c>", 2));
                 Assert.Equal("xml <d>3</d>\r\n", Conversar(18311, "<d>3</d>"));
-                Assert.Equal("xml <a><a>x</a></a>\r\nxml <a><a id=\"1\" /></a>\r\n", Conversar(18311, "<a><a>x</a></a><a><a id=\"1\" /></a>", 2));
+                Assert.Equal("xml <a><a>x</a></a>\r\nxml <a><a id=\"1\" /></a>\r\nxml <e />\r\n", Conversar(18311, "<a><a>x</a></a><a><a id=\"1\" /></a><e/>", 3));
                 Assert.Equal("xml <p id=\"1\">1</p>\r\nxml <f:F xmlns:f=\"http://x/y\">2</f:F>\r\n",
                     Conversar(18311, "<p id=\"1\">1</p><f:F xmlns:f=\"http://x/y\">2</f:F>", 2));
                 s.Ejecutando = false;

@@ -202,6 +202,8 @@ namespace Belterel
 
                 if (changed && state == State.StartingTag && contenido == terminaChunk && !chunkString.EndsWith("/>"))
                     abiertos++;
+                else if (changed && state == State.StartingTag && abiertos == 0)
+                    break;
 
                 state = newState;
             }
