@@ -82,7 +82,6 @@ namespace Belterel.Vigilantes
 			const int readBufferSize = 256;
 
 			Byte[] bytes = new Byte[readBufferSize];
-			String data = null;
 
 			// Enter the listening loop.
 			Console.Write("Waiting for a connection... ");
@@ -91,8 +90,6 @@ namespace Belterel.Vigilantes
 			// You could also use server.AcceptSocket() here.
 			TcpClient client = server.AcceptTcpClient();
 			Console.WriteLine("Connected!");
-
-			data = null;
 
 			// Get a stream object for reading and writing
 			NetworkStream stream = client.GetStream();
@@ -107,8 +104,7 @@ namespace Belterel.Vigilantes
 
 					while(xdoc != null)
 					{
-						var xml = "";
-						xml = xdoc.OuterXml;
+						var xml = xdoc.OuterXml;
 
 						Console.WriteLine(xml);
 
