@@ -17,8 +17,8 @@ namespace Belterel.Tests
 
         static Process Iniciar(string carpeta = null)
         {
-            carpeta = carpeta ?? Path.Combine(Raiz, "001_belterelvigilantes");
-            string exe = Path.Combine(Raiz, "001_belterelvigilantes", "bin", "Debug", "net48", "Belterel.Vigilantes.exe");
+            carpeta = carpeta ?? Path.Combine(Raiz, "Belterel.Vigilantes");
+            string exe = Path.Combine(Raiz, "Belterel.Vigilantes", "bin", "Debug", "net48", "Belterel.Vigilantes.exe");
             return Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"")
             {
                 WorkingDirectory = carpeta,
@@ -44,7 +44,7 @@ namespace Belterel.Tests
             // la regla de ejemplo, una que termina en Error y un reloj cuyo intervalo falla, en la carpeta de reglas de la carpeta de trabajo
             string carpeta = Motor.Temporal(), reglas = Path.Combine(carpeta, "reglas");
             Directory.CreateDirectory(reglas);
-            File.Copy(Path.Combine(Raiz, "001_belterelvigilantes", "reglas", "saludo.rx"), Path.Combine(reglas, "saludo.rx"));
+            File.Copy(Path.Combine(Raiz, "Belterel.Vigilantes", "reglas", "saludo.rx"), Path.Combine(reglas, "saludo.rx"));
             File.WriteAllText(Path.Combine(reglas, "falla.rx"), "<regla xmlns=\"http://esquemas.example/schema/belterel.xsd\"><evento><tipo>http</tipo></evento>" +
                 "<secuencia><paso nombre=\"leer\" obrero=\"leer-archivo\"><ruta>/no/existe</ruta></paso></secuencia></regla>");
             File.WriteAllText(Path.Combine(reglas, "reloj.rx"), "<regla xmlns=\"http://esquemas.example/schema/belterel.xsd\"><evento><tipo>reloj</tipo><intervalo>-1</intervalo></evento>" +

@@ -118,7 +118,7 @@ namespace Belterel.Tests
         [Fact]
         public void CarpetaCorreLaReglaPorCadaArchivoYSigueConRutasErradas()
         {
-            string bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "001_belterelvigilantes", "bin", "Debug", "net48"));
+            string bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "Belterel.Vigilantes", "bin", "Debug", "net48"));
             string programa = Motor.Temporal(), reglas = Path.Combine(programa, "reglas"), vigilada = Path.Combine(programa, "vigilada"), salidas = Motor.Temporal();
             File.Copy(Path.Combine(bin, "Belterel.Vigilantes.exe"), Path.Combine(programa, "Belterel.Vigilantes.exe"));
             var config = XDocument.Load(Path.Combine(bin, "Belterel.Vigilantes.exe.config"));
