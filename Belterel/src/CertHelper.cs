@@ -53,10 +53,10 @@ namespace Belterel
             using (var store = new X509Store(location))
             {
                 store.Open(OpenFlags.OpenExistingOnly);
-                var serialCollection = store.Certificates.Find(X509FindType.FindBySubjectName,
+                var nameCollection = store.Certificates.Find(X509FindType.FindBySubjectName,
                     commonName, false);
 
-                return serialCollection.OfType<X509Certificate2>().FirstOrDefault();
+                return nameCollection.OfType<X509Certificate2>().FirstOrDefault();
             }
         }
     }

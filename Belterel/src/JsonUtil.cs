@@ -47,8 +47,7 @@ namespace Belterel
         {
             var ser = new JavaScriptSerializer();
             ser.MaxJsonLength = Int32.MaxValue;
-            var dyn = ser.Deserialize<T>(json);
-            return dyn;
+            return ser.Deserialize<T>(json);
         }
 
 

@@ -19,8 +19,8 @@ namespace Belterel
         [MethodImpl(MethodImplOptions.Synchronized)] // rutalog y archivolog son compartidos entre hilos
         public static ILog Nuevo(string nombre)
         {
-            Regex sWhitespace = new Regex("[^\\w^-]+");
-            nombre = sWhitespace.Replace(nombre, "");
+            Regex noPermitidos = new Regex("[^\\w^-]+");
+            nombre = noPermitidos.Replace(nombre, "");
             if (nombre.Length > 80)
                 nombre = nombre.Substring(0,80);
             MultiLogger log = new MultiLogger();

@@ -44,8 +44,8 @@ namespace Belterel
 		public IList<MNode> AllMappings()
 		{
 			string xpath_mappings = "/*/Mappings";
-			MNode default_map = new MNode(Document, xpath_mappings);
-			return default_map.GetElements("PositionMap");
+			MNode mappings = new MNode(Document, xpath_mappings);
+			return mappings.GetElements("PositionMap");
 		}
 
 		/// <summary>

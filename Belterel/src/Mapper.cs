@@ -38,10 +38,10 @@ namespace Belterel
 					string type = element.GetAttribute("type", "");
 					Separator = element.GetAttribute("separator", "");
 					string paramKey = element.GetAttribute("param", "UNDEFINED");
-					string fielde = GetField(line, col, len);
-					if (fielde != "")
+					string field = GetField(line, col, len);
+					if (field != "")
 					{
-						paramsFile[paramKey] = FixField(fielde, type, Separator);
+						paramsFile[paramKey] = FixField(field, type, Separator);
 					}
 				}
 				catch (Exception ex)
@@ -69,10 +69,10 @@ namespace Belterel
                     var match = r.Match(line);
                     if (match.Success)
                     {
-                        var fielde = match.Value;
-                        if (fielde != "")
+                        var field = match.Value;
+                        if (field != "")
                         {
-                            paramsFile[paramKey] = FixField(fielde, type, Separator);
+                            paramsFile[paramKey] = FixField(field, type, Separator);
                         }
                     }
                 }
@@ -102,10 +102,10 @@ namespace Belterel
 
                     if (line.StartsWith(label))
                     {
-                        string fielde = GetField(line, col, len);
-                        if (fielde != "")
+                        string field = GetField(line, col, len);
+                        if (field != "")
                         {
-                            paramsFile[paramKey] = FixField(fielde, type, Separator);
+                            paramsFile[paramKey] = FixField(field, type, Separator);
                         }
                     }
 
@@ -123,17 +123,17 @@ namespace Belterel
         /// </summary>
         public string GetField(string line, int col, int len)
 		{
-			string fiel = "";
+			string field = "";
 			if (col < line.Length)
 			{
 				if (col + len <= line.Length)
 				{
-					fiel = line.Substring(col - 1, len).Trim();
+					field = line.Substring(col - 1, len).Trim();
 				}
 				else
-					fiel = line.Substring(col - 1).Trim();
+					field = line.Substring(col - 1).Trim();
 			}
-			return fiel;
+			return field;
 		}
 		#endregion
 
@@ -152,14 +152,14 @@ namespace Belterel
 
 		#region private methods
 
-		private string FixField(string fiel, string type, string separator)
+		private string FixField(string field, string type, string separator)
 		{
-			if (type.Equals("NIT")) return RemoveForNit(fiel);
-			else if (type.Equals("NUMBER")) return RemoveForNumber(fiel, separator);
-			else if (type.Equals("TEXT")) return RemoveForText(fiel);
-			else if (type.Equals("DATE")) return FixDate(fiel);
-			else if (type.Equals("TEXTDATE")) return FixTextDate(fiel.Trim());
-			else return XMLEscape(fiel.Trim());
+			if (type.Equals("NIT")) return RemoveForNit(field);
+			else if (type.Equals("NUMBER")) return RemoveForNumber(field, separator);
+			else if (type.Equals("TEXT")) return RemoveForText(field);
+			else if (type.Equals("DATE")) return FixDate(field);
+			else if (type.Equals("TEXTDATE")) return FixTextDate(field.Trim());
+			else return XMLEscape(field.Trim());
 		}
 
 		public string RemoveForNit(string S)
@@ -310,8 +310,8 @@ namespace Belterel
 				int len = element.GetAttribute("length", 0);
 				string type = element.GetAttribute("type", "");
 				string paramKey = element.GetAttribute("param", "");
-				string fielde = GetField(line, col, len);
-				itemFields[paramKey] = FixField(fielde, type, Separator);
+				string field = GetField(line, col, len);
+				itemFields[paramKey] = FixField(field, type, Separator);
 			}
 			List<object> itemZones;
 			// Update or create the Items List.

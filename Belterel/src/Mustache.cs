@@ -22,11 +22,11 @@ namespace Belterel
 		{
             var tabla = options != null && options.ContainsKey("t") ? options["t"] : null;
             if (tabla == null) tabla = arguments[0];
-            var campo = options != null && options.ContainsKey("i") ? options["i"] : null;
-            if (campo == null) campo = arguments[1];
-            var clave = options != null && options.ContainsKey("c") ? options["c"] : null;
-            if (clave == null) clave = arguments[2];
-            context.Write(Buscador.Buscar(tabla.ToString(), campo.ToString(), clave.ToString()));
+            var llave = options != null && options.ContainsKey("i") ? options["i"] : null;
+            if (llave == null) llave = arguments[1];
+            var campo = options != null && options.ContainsKey("c") ? options["c"] : null;
+            if (campo == null) campo = arguments[2];
+            context.Write(Buscador.Buscar(tabla.ToString(), llave.ToString(), campo.ToString()));
         }
 
         /// <summary>

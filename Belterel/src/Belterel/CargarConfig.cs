@@ -53,8 +53,8 @@ namespace Belterel
         {
             string texto = System.IO.File.ReadAllText(ruta, Encoding.GetEncoding(codificacion));
             string contenido = Mediador.Simplificar(texto);
-            Dictionary<string, object> dess = JsonUtil.Parse<Dictionary<string, object>>(contenido);
-            foreach (var entry in dess)
+            Dictionary<string, object> valores = JsonUtil.Parse<Dictionary<string, object>>(contenido);
+            foreach (var entry in valores)
             {
                 respuesta.Campos[entry.Key] = entry.Value; 
             }
@@ -69,9 +69,9 @@ namespace Belterel
                 string line;
                 while ((line = reader.ReadLine()) != null)
                 {
-                    string recortada = line.TrimStart(new char[] { });
-                    string linea = recortada.Length > 0 ? recortada.Substring(0, 1) : "";
-                    if (linea != ";" && linea != "#" && linea != "[")
+                    string recortada = line.TrimStart();
+                    string primero = recortada.Length > 0 ? recortada.Substring(0, 1) : "";
+                    if (primero != ";" && primero != "#" && primero != "[")
                     {
                         int pos = line.IndexOf('=');
                         if (pos > 0)

@@ -63,7 +63,7 @@ namespace Belterel
             log.Debug(this.Nombre, parametro, r);
             return r;
         }
-        public static object Process(string AssemblyName, string className, string methodName, object[] parameterForTheMethod)
+        public static object Process(string rutaAssembly, string className, string methodName, object[] parameterForTheMethod)
         {
             object oRetorno = null;
 
@@ -73,12 +73,12 @@ namespace Belterel
             {
                 // El nombre completo de la clase se forma con el nombre del archivo
                 // de la DLL como espacio de nombres
-                string _nombreProyecto = System.IO.Path.GetFileNameWithoutExtension(AssemblyName);
-                string nombreClase = _nombreProyecto + "." + className;
+                string nombreProyecto = System.IO.Path.GetFileNameWithoutExtension(rutaAssembly);
+                string nombreClase = nombreProyecto + "." + className;
 
                 // Aqui es donde se crea una instancia de la DLL ya cargada
                 // para poder interactuar con ella
-                System.Runtime.Remoting.ObjectHandle handle = Activator.CreateInstanceFrom(AssemblyName, nombreClase);
+                System.Runtime.Remoting.ObjectHandle handle = Activator.CreateInstanceFrom(rutaAssembly, nombreClase);
 
                 // Se obtiene el método que se desea invocar
                 mi = handle.Unwrap().GetType().GetMethod(methodName);

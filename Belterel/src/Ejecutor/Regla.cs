@@ -16,11 +16,8 @@ namespace Belterel
         private string ruta;
         public bool Aplica(ISolicitud solicitud)
         {
-            bool res = false;
             object campo = solicitud.Campos["regla"];
-            res = campo.ToString().ToLower() == Nombre.ToLower();
-
-            return res;
+            return campo.ToString().ToLower() == Nombre.ToLower();
         }
 
         public string Nombre
@@ -103,14 +100,14 @@ namespace Belterel
 
         private void CargarCamposEvento()
         {
-            IDictionary ents = System.Environment.GetEnvironmentVariables();
+            IDictionary entorno = System.Environment.GetEnvironmentVariables();
             XmlNodeList nodos = xml.SelectNodes("/*/mon:evento/*", nsmgr);
             string res;
             foreach (XmlElement nodo in nodos)
             {
-                string cond = nodo.LocalName;
-                string val = Mustache.Aplicar(nodo.InnerText, ents);
-                CamposEvento[cond] = val;
+                string clave = nodo.LocalName;
+                string val = Mustache.Aplicar(nodo.InnerText, entorno);
+                CamposEvento[clave] = val;
             }
 
             if (!CamposEvento.TryGetValue("tipo", out res)) CamposEvento["tipo"] = "http";
@@ -137,9 +134,9 @@ namespace Belterel
             string res;
             foreach (XmlElement nodo in nodos)
             {
-                string cond = nodo.LocalName;
+                string clave = nodo.LocalName;
                 string val = nodo.InnerText;
-                CamposContrato[cond] = val;
+                CamposContrato[clave] = val;
             }
             res = "";
             if (!CamposContrato.TryGetValue("descripcion", out res)) CamposContrato["descripcion"] = "";

@@ -98,9 +98,9 @@ namespace Belterel
                     Log.Info("Cargar Reglas", "Cargando " + archivo);
                     if (filtro_reglas == "" || System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileNameWithoutExtension(archivo), filtro_reglas))
                     {
-                        string content = File.ReadAllText(archivo);
-                        string cs = Mediador.Simplificar(content);
-                        reglas.Add(new Regla(Path.GetFileNameWithoutExtension(archivo), cs));
+                        string cifrado = File.ReadAllText(archivo);
+                        string contenido = Mediador.Simplificar(cifrado);
+                        reglas.Add(new Regla(Path.GetFileNameWithoutExtension(archivo), contenido));
                     }
                 }
                 catch (Exception ex)
@@ -155,8 +155,7 @@ namespace Belterel
                         tarea.Solicitud = itera;
                         try
                         {
-                            IRespuesta resp = null;
-                            resp = obrero.AtenderTarea(tarea, itera, log);
+                            IRespuesta resp = obrero.AtenderTarea(tarea, itera, log);
                             tarea.Campos["__tarea"] = tarea.Id;
 
                             resp.AtendidaPor = obrero.GetType().Name;
@@ -363,9 +362,9 @@ namespace Belterel
                 }
                 if (!algunaaplica)
                 {
-                    Exception ex2 = new Exception("No se aplicó ninguna regla");
-                    Log.Error("Procesar solicitud", ex2, "Ninguna regla aplica para la solicitud");
-                    throw ex2;
+                    Exception error = new Exception("No se aplicó ninguna regla");
+                    Log.Error("Procesar solicitud", error, "Ninguna regla aplica para la solicitud");
+                    throw error;
                 }
 
                 observador.FinRegla(regla, respuesta.Errores + Environment.NewLine + respuesta.Mensajes + Environment.NewLine + respuesta.Advertencias, respuesta);
@@ -441,17 +440,17 @@ namespace Belterel
             ISolicitud actual = inicial;
 
             IRespuesta resultado = null;
-            IRespuesta respuesta_nueva = null;
+            IRespuesta respuestaAnterior = null;
             IRespuesta respuesta = new Documento(inicial);
             respuesta.AtendidaPor = GetType().Name;
             EstadoRespuesta estado = EstadoRespuesta.Pendiente;
-            int numero = primero.ReglaOrigen.Pasos.Count;
+            int totalPasos = primero.ReglaOrigen.Pasos.Count;
             int indicepaso = 0;
 
             while (paso != null)
             {
                 indicepaso++;
-                observador.InicioPaso(paso.ReglaOrigen.Nombre, paso.Nombre, numero, indicepaso);
+                observador.InicioPaso(paso.ReglaOrigen.Nombre, paso.Nombre, totalPasos, indicepaso);
                 if (!paso.Aplica(estado, actual))
                 {
                     paso = paso.Siguiente;
@@ -470,7 +469,7 @@ namespace Belterel
                     IniciarAsincrono(actual, paso);
                     Log.Info("ASINCRONO", "Iniciado: " + aid);
                     respuesta.Estado = EstadoRespuesta.Procesando;
-                    respuestapaso = respuesta_nueva;
+                    respuestapaso = respuestaAnterior;
                 }
                 else
                 {
@@ -517,7 +516,7 @@ namespace Belterel
                 if ((!paso.EsContingencia || paso.Recuperar) && resultado != null)
                     estado = resultado.Estado;
 
-                respuesta_nueva = respuestapaso;
+                respuestaAnterior = respuestapaso;
                 if (respuestapaso != null)
                     actual = respuestapaso.ConvertirEnSolicitud();
                 if (seguir)
@@ -602,7 +601,7 @@ namespace Belterel
             try
             {
                 StringBuilder linea = new StringBuilder();
-                FileLog FileLog = (FileLog)LoggerFactory.LogArchivo("historia");
+                FileLog historia = (FileLog)LoggerFactory.LogArchivo("historia");
                 linea.Append(DateTime.Now.ToString());
                 linea.Append('\t');
                 linea.Append(inicial.Semilla);
@@ -627,7 +626,7 @@ namespace Belterel
 
 
                 }
-                FileLog.WriteLine(linea.ToString());
+                historia.WriteLine(linea.ToString());
             }
             catch (Exception ex)
             {

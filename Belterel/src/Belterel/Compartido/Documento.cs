@@ -164,7 +164,7 @@ namespace Belterel
         }
         public void AnexarRespuesta(IRespuesta respuesta)
         {
-            anexas.Add((IDocumento)respuesta);
+            anexas.Add(respuesta);
         }
 
         public MapaCampos Campos { get; private set; }
@@ -343,9 +343,8 @@ namespace Belterel
             }
             for (int i = 0; i < campos.Length; i += 2)
             {
-                string key = null;
+                string key = campos[i].ToString();
                 object value = null;
-                key = campos[i].ToString();
                 if (i + 1 < campos.Length)
                     value = campos[i + 1];
                 this.Campos[key] = value;
@@ -358,15 +357,15 @@ namespace Belterel
             object r = this.Campos[campoparams];
             if (r.GetType().Equals(typeof(string)) && r.ToString().Trim() != "")
             {
-                string sr = r.ToString().TrimStart().Substring(0, 1);
-                if (sr == "<")
+                string primero = r.ToString().TrimStart().Substring(0, 1);
+                if (primero == "<")
                 {
                     XmlDocument doc = new XmlDocument();
                     doc.XmlResolver = null;
                     doc.LoadXml(r.ToString());
                     return doc;
                 }
-                else if (sr == "{" || sr == "[")
+                else if (primero == "{" || primero == "[")
                 {
                     return JsonUtil.Parse(r.ToString());
                 }

@@ -24,9 +24,8 @@ namespace Belterel
 
         public Object GetValue(string index)
         {
-            object res = "";
-            bool encontrado = false;
-            encontrado = campos.TryGetValue(index, out res);
+            object res;
+            bool encontrado = campos.TryGetValue(index, out res);
             if (!encontrado && padre != null)
                 res = padre[index];
             if ((res == null || res.ToString() == "") && madre != null)
@@ -93,7 +92,6 @@ namespace Belterel
         private IDictionary<string, object> CopiarDiccionario()
         {
             IDictionary<string, object> c = new Dictionary<string, object>();
-            c = new Dictionary<string, object>();
             foreach (var k in this.campos)
             {
                 c.Add(k);
