@@ -69,8 +69,7 @@ namespace Belterel
                     }
                     else
                     {
-                        int rr = 0;
-                        rr = cmd.ExecuteNonQuery();
+                        cmd.ExecuteNonQuery();
                     }
                 }
                 log.Debug("RESULTADO", "Ejecucion Comando OLEDB", result.Campos.Serializar());
@@ -255,8 +254,7 @@ namespace Belterel
                     if (respuesta.IsValid)
                     {
                         result.Estado = EstadoRespuesta.Completada;
-                        string zipdata = System.Text.Encoding.UTF8.GetString(respuesta.XmlBase64Bytes);
-                        result.Campos[campodoc] = zipdata;
+                        result.Campos[campodoc] = System.Text.Encoding.UTF8.GetString(respuesta.XmlBase64Bytes);
                     }
                     else
                     {

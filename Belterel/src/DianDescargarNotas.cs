@@ -30,7 +30,7 @@ namespace Belterel
 
 				// CUFE 
 				string trackid = Parametro(true, tarea, "trackid");
-				string campo_certificado = Parametro(false, tarea, "campo-salida", "doc-dian");
+				string campoSalida = Parametro(false, tarea, "campo-salida", "doc-dian");
 				string esperar = Parametro(false, tarea, "tiempo-espera", "2000");
 
 				X509Certificate2 certificado = null;
@@ -52,8 +52,7 @@ namespace Belterel
 					if (resp.IsValid)
 					{
 						resultado.Estado = EstadoRespuesta.Completada;
-						string xmlstr = Encoding.UTF8.GetString(resp.XmlBase64Bytes);
-						resultado.Campos[campo_certificado] = xmlstr;
+						resultado.Campos[campoSalida] = Encoding.UTF8.GetString(resp.XmlBase64Bytes);
 
 					}
 					else

@@ -39,8 +39,8 @@ namespace Belterel
             object encabezados = tarea.Campos["encabezados"];
 
             string certarchivo = Parametro(false, tarea, "ruta-certificado", "");
-            string certificado = Parametro(false, tarea, "serial-certificado", "");
-            if (certarchivo == "" && certificado == "") throw new Exception("No se especificó una ruta o un serial para el certificado");
+            string serial = Parametro(false, tarea, "serial-certificado", "");
+            if (certarchivo == "" && serial == "") throw new Exception("No se especificó una ruta o un serial para el certificado");
             string certclave = Parametro(false, tarea, "clave-certificado", "");
 
             try
@@ -59,9 +59,9 @@ namespace Belterel
                 if (certarchivo != "")
                     cert = new X509Certificate2(File.ReadAllBytes(certarchivo), certclave);
 
-                if (certificado != "") // Exige el uso del certificado de cliente
+                if (serial != "") // Exige el uso del certificado de cliente
                 {
-                    cert = BuscarCertificado(certificado);
+                    cert = BuscarCertificado(serial);
                 }  
 
                 peticion.Method = metodo;
@@ -74,12 +74,12 @@ namespace Belterel
                 {
                     var encs = (encabezados as IDictionary<string, object>);
                     log.Info("Agregando Encabezados", encs.Count.ToString());
-                    foreach (KeyValuePair<string, object> encabezado2 in encs)
+                    foreach (KeyValuePair<string, object> encabezado in encs)
                     {
-                        string svalor = Mustache.Aplicar(encabezado2.Value.ToString(), solicitud.Campos.Diccionario);
+                        string svalor = Mustache.Aplicar(encabezado.Value.ToString(), solicitud.Campos.Diccionario);
 
-                        log.Info(encabezado2.Key, "(valor oculto)");
-                        peticion.Headers.Set(encabezado2.Key, svalor);
+                        log.Info(encabezado.Key, "(valor oculto)");
+                        peticion.Headers.Set(encabezado.Key, svalor);
                     }
 
                 }
@@ -133,10 +133,10 @@ namespace Belterel
                 {
                     log.Info("REST", "Leyendo buffer " + respuesta.ContentLength.ToString());
 
-                    Stream stream1 = respuesta.GetResponseStream();
+                    Stream flujo = respuesta.GetResponseStream();
                     System.IO.MemoryStream buffer = new System.IO.MemoryStream();
 
-                    stream1.CopyTo(buffer);
+                    flujo.CopyTo(buffer);
                     byte[] archivo = buffer.ToArray();
 
                     resultado.Campos[salida] = archivo;
@@ -183,13 +183,13 @@ namespace Belterel
             X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadOnly);
 
-            X509Certificate2Collection cert = store.Certificates.Find(X509FindType.FindBySerialNumber,
+            X509Certificate2Collection certs = store.Certificates.Find(X509FindType.FindBySerialNumber,
                   nombrecertificado, true);
             store.Close();
-            if (cert.Count < 1)
+            if (certs.Count < 1)
                 throw new Exception("El certificado solicitado " + nombrecertificado + " no se encuentra en el equipo");
 
-            return cert[0];
+            return certs[0];
         }
 
         private string Parametro(bool requerido, Tarea tarea, string parametro, string defecto = "")

@@ -59,12 +59,12 @@ namespace Belterel
                 {
                     var encs = (encabezados as IDictionary<string, object>);
                     log.Info("Agregando Encabezados", encs.Count.ToString());
-                    foreach (KeyValuePair<string, object> encabezado2 in encs)
+                    foreach (KeyValuePair<string, object> encabezado in encs)
                     {
-                        string svalor = Mustache.Aplicar(encabezado2.Value.ToString(), solicitud.Campos.Diccionario);
+                        string svalor = Mustache.Aplicar(encabezado.Value.ToString(), solicitud.Campos.Diccionario);
 
-                        log.Info(encabezado2.Key, "(valor oculto)");
-                        peticion.Headers.Set(encabezado2.Key, svalor);
+                        log.Info(encabezado.Key, "(valor oculto)");
+                        peticion.Headers.Set(encabezado.Key, svalor);
                     }
 
                 }
@@ -116,10 +116,10 @@ namespace Belterel
                 {
                     log.Info("REST", "Leyendo buffer " + respuesta.ContentLength.ToString());
 
-                    Stream stream1 = respuesta.GetResponseStream();
+                    Stream flujo = respuesta.GetResponseStream();
                     System.IO.MemoryStream buffer = new System.IO.MemoryStream();
 
-                    stream1.CopyTo(buffer);
+                    flujo.CopyTo(buffer);
                     byte[] archivo = buffer.ToArray();
 
                     resultado.Campos[salida] = archivo;

@@ -89,8 +89,8 @@ namespace Belterel
             signedXml.ComputeSignature();
 
             XmlElement xmldsig = signedXml.GetXml();
-            XmlNode anter = doc.SelectSingleNode(xdest);
-            anter.AppendChild(xmldsig);
+            XmlNode destino = doc.SelectSingleNode(xdest);
+            destino.AppendChild(xmldsig);
         }
 
         private string Parametro(bool requerido, Tarea tarea, string parametro, string defecto = "")

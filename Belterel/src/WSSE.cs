@@ -71,15 +71,15 @@ namespace Belterel
 
         protected string GetSHA256String(string phrase)
         {
-            SHA256 sha1 = new SHA256CryptoServiceProvider();
-            byte[] encodedPassword = sha1.ComputeHash(Encoding.UTF8.GetBytes(phrase));
+            SHA256 sha256 = new SHA256CryptoServiceProvider();
+            byte[] encodedPassword = sha256.ComputeHash(Encoding.UTF8.GetBytes(phrase));
             return ByteArrayToString(encodedPassword);
         }
 
         protected string GetSHA256Base64(string phrase)
         {
-            SHA256 sha1 = new SHA256CryptoServiceProvider();
-            byte[] encodedPassword = sha1.ComputeHash(Encoding.UTF8.GetBytes(phrase));
+            SHA256 sha256 = new SHA256CryptoServiceProvider();
+            byte[] encodedPassword = sha256.ComputeHash(Encoding.UTF8.GetBytes(phrase));
             return Convert.ToBase64String(encodedPassword);
         }
 

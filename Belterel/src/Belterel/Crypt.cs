@@ -116,9 +116,7 @@ namespace Belterel
         {
             RSACryptoServiceProvider r = new RSACryptoServiceProvider();
             r.FromXmlString(key);
-            byte[] encrypted = r.Encrypt(msg, false);
-
-            return encrypted;
+            return r.Encrypt(msg, false);
         }
         public static byte[] StringToByteArray(string hex)
         {
@@ -142,8 +140,7 @@ namespace Belterel
                 {
                     using (CryptoStream cs = new CryptoStream(ms, aes.CreateEncryptor(), CryptoStreamMode.Write))
                     {
-                        byte[] b = msg;
-                        cs.Write(b, 0, b.Length);
+                        cs.Write(msg, 0, msg.Length);
                         cs.Close();
                     }
                     encrypted = ms.ToArray();

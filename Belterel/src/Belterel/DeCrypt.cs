@@ -143,9 +143,7 @@ namespace Belterel
         {
             RSACryptoServiceProvider r = new RSACryptoServiceProvider();
             r.FromXmlString(key);
-            byte[] decrypted = r.Decrypt(msg, false);
-
-            return decrypted;
+            return r.Decrypt(msg, false);
         }
         public static byte[] StringToByteArray(string hexstr)
         {

@@ -25,15 +25,15 @@ namespace Belterel
                 string archivoSalida = Parametro(false, tarea, "archivo-salida", "");
 
                 string campoimagen = Parametro(false, tarea, "campo-imagen", "");
-                byte[] campo_imagen = null;
+                byte[] imagen = null;
                 if (campoimagen != "")
                 {
-                    campo_imagen = tarea.Campos[campoimagen] as byte[];
-                    if (campo_imagen!=null)
-                        log.Info("Tamaño imagen", campo_imagen.Length.ToString());
+                    imagen = tarea.Campos[campoimagen] as byte[];
+                    if (imagen!=null)
+                        log.Info("Tamaño imagen", imagen.Length.ToString());
                 }
 
-                string archivoimagen = Parametro(campo_imagen==null, tarea, "archivo-imagen", "");
+                string archivoimagen = Parametro(imagen==null, tarea, "archivo-imagen", "");
 
                 string pagina = Parametro(false, tarea, "pagina", "");
                 string x = Parametro(true, tarea, "x", "");
@@ -42,7 +42,7 @@ namespace Belterel
                 string alto = Parametro(false, tarea, "alto", "0");
                 
                 PdfDocument PDFDoc = CrearObj(tarea);
-                PdfDocument PDFNewDoc = InsertarImagen(PDFDoc, campo_imagen, archivoimagen, pagina, x, y, ancho, alto);
+                PdfDocument PDFNewDoc = InsertarImagen(PDFDoc, imagen, archivoimagen, pagina, x, y, ancho, alto);
                 if (archivoSalida!="")
                 {
                     log.Info("Guardando en archivo", archivoSalida);
