@@ -23,7 +23,7 @@ namespace Belterel
 		public string Descripcion => "Ejecuta Consultas XQuery para activar una señal";
 
 
-		public IRespuesta AtenderTarea(Belterel.Tarea tarea, ISolicitud solicitud, ILog logger)
+		public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger)
 		{
 			log = logger;
 
@@ -42,11 +42,11 @@ namespace Belterel
 
 				Value resp = EjecutarConsulta(tarea, consulta, contexto, variablesentrada);
 				SerializerOptions opt = new SerializerOptions();
-				org.basex.io.@out.ArrayOutput a = resp.serialize(opt);
+				org.basex.io.@out.ArrayOutput serializado = resp.serialize(opt);
 
-				log.Debug("SEÑAL","Result", a.ToString());
+				log.Debug("SEÑAL","Result", serializado.ToString());
 
-				resultado.Campos[senal] = a.ToString();
+				resultado.Campos[senal] = serializado.ToString();
 				resultado.Estado = EstadoRespuesta.Completada;
 
 			}
@@ -157,7 +157,7 @@ namespace Belterel
 			}
 		}
 
-		private Value EjecutarConsulta(Tarea tarea, string consulta, object campoentrada, string variables)
+		private Value EjecutarConsulta(Tarea tarea, string consulta, object contexto, string variables)
 		{
 			Context ctx = new Context();
 
@@ -171,11 +171,11 @@ namespace Belterel
 
 			using (QueryProcessor proc = new QueryProcessor(consulta, ctx))
 			{
-				if (campoentrada.ToString() != "")
+				if (contexto.ToString() != "")
 				{
 					try
 					{
-						object entrada = ConvertirValor(campoentrada);
+						object entrada = ConvertirValor(contexto);
 						if (entrada is DBNode) proc.context(entrada);
 					}
 					catch (Exception ex)

@@ -12,7 +12,7 @@ namespace Belterel
 		public string Nombre => "azureqs-recibir";
 		public string Descripcion => "Recibe un mensaje de una cola Azure Queue Service";
 
-		public IRespuesta AtenderTarea(Belterel.Tarea tarea, ISolicitud solicitud, ILog logger)
+		public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger)
 		{
 			log = logger;
 			IRespuesta resultado = new Documento(solicitud);
@@ -26,8 +26,8 @@ namespace Belterel
 				string materializar = Parametro(false, tarea, "materializar");
 
 				CloudStorageAccount cuenta = CloudStorageAccount.Parse(cs);
-				CloudQueueClient cola = cuenta.CreateCloudQueueClient();
-				CloudQueue queue = cola.GetQueueReference(colanombre);
+				CloudQueueClient queueClient = cuenta.CreateCloudQueueClient();
+				CloudQueue queue = queueClient.GetQueueReference(colanombre);
 				queue.EncodeMessage = false;
 
 				log.Info(Nombre, "Recibiendo mensaje.");

@@ -68,8 +68,7 @@ namespace Belterel
                             {
                                 if (col.Substring(0,1) == "'")
                                     col = col.Replace("'","");
-                                object ob = paso.Campos["archivo"];
-                                if (col.Equals(ob.ToString(), StringComparison.OrdinalIgnoreCase))
+                                if (col.Equals(paso.Campos["archivo"].ToString(), StringComparison.OrdinalIgnoreCase))
                                 {
                                     Oracle.ManagedDataAccess.Types.OracleBlob b = r.GetOracleBlob(c);
                                     registro.Campos["__archivo"] = Convert.ToBase64String(b.Value);

@@ -46,10 +46,10 @@ namespace Belterel
                 switch (usarEntradas)
                 {
                     case "si":
-                        String[] ee = entrada.Split(',');
-                        for (int i = 0; i < ee.Length; i++)
+                        String[] camposentrada = entrada.Split(',');
+                        for (int i = 0; i < camposentrada.Length; i++)
                         {
-                            string campo = ee[i];
+                            string campo = camposentrada[i];
                             entradas[campo] = solicitud.Campos[campo];
                         }
                         nuevasol = new Documento(null, entradas);
@@ -77,12 +77,12 @@ namespace Belterel
                     IRespuesta solsalida = ejecutivo.ProcesarSolicitud(nuevasol);
                     if (ignorar.ToLower() == "no")
                     {
-                        IDocumento cs;
-                        if (solsalida.Anexos.Count > 0) cs = solsalida.Anexos[solsalida.Anexos.Count - 1];
-                        else cs = solsalida;
+                        IDocumento docsalida;
+                        if (solsalida.Anexos.Count > 0) docsalida = solsalida.Anexos[solsalida.Anexos.Count - 1];
+                        else docsalida = solsalida;
                         foreach (var campo in salida.Split(','))
                         {
-                            resultado.Campos[campo] = cs.Campos[campo];
+                            resultado.Campos[campo] = docsalida.Campos[campo];
                         }
                         if (ignorarEstado == "si") {
                             resultado.Estado = EstadoRespuesta.Completada;

@@ -32,7 +32,7 @@ namespace Belterel
 		{
 			log = logger;
 
-			IRespuesta da = new Documento(solicitud);
+			IRespuesta resultado = new Documento(solicitud);
 
 			string archivo = Parametro(true, tarea, "archivo");
 			string hoja = Parametro(false, tarea, "hoja");
@@ -85,7 +85,7 @@ namespace Belterel
 
 							if (Regex.Matches(fileName, filtroadjuntos).Count > 0)
 							{
-								if (resp.Campos.DiccionarioInterno.ContainsKey(campocontenido)) { resp.Estado = EstadoRespuesta.Completada; da.AnexarRespuesta(resp); resp = new Documento(resp.ConvertirEnSolicitud()); }
+								if (resp.Campos.DiccionarioInterno.ContainsKey(campocontenido)) { resp.Estado = EstadoRespuesta.Completada; resultado.AnexarRespuesta(resp); resp = new Documento(resp.ConvertirEnSolicitud()); }
 								resp.Campos[campoarchivo] = fileName;
 								using (var ms = new MemoryStream())
 								{
@@ -109,12 +109,12 @@ namespace Belterel
 						}
 					}
 					resp.Estado = EstadoRespuesta.Completada;
-					da.AnexarRespuesta(resp);
+					resultado.AnexarRespuesta(resp);
 				}
 			}
-			da.Estado = EstadoRespuesta.Completada;
+			resultado.Estado = EstadoRespuesta.Completada;
 
-			return da;
+			return resultado;
 		}
 
 		private string Parametro(bool requerido, Tarea tarea, string parametro, string defecto = "")
@@ -214,7 +214,7 @@ namespace Belterel
 
 				foreach (IXLCell cell in cabeceras.CellsUsed())
 				{
-					string extcontenido = "_" + ToAlphaNumericOnly((cell.Value.ToString()));
+					string extcontenido = "_" + ToAlphaNumericOnly(cell.Value.ToString());
 					ecabezados.Add(extcontenido);
 				}
 
@@ -273,7 +273,7 @@ namespace Belterel
 
 				foreach (IXLCell cell in cabeceras.CellsUsed())
 				{
-					string extcontenido = "_" + ToAlphaNumericOnly((cell.Value.ToString()));
+					string extcontenido = "_" + ToAlphaNumericOnly(cell.Value.ToString());
 					tabla.Columns.Add(extcontenido, typeof(string));
 				}
 

@@ -36,7 +36,7 @@ namespace Belterel
             String salida = Parametro(false, tarea, "campo-salida", "contenido");
             try
             {
-                string r = this.Adjuntar(cs, sql, solicitud.Campos[entrada], valores);
+                this.Adjuntar(cs, sql, solicitud.Campos[entrada], valores);
                 resultado.Estado = EstadoRespuesta.Completada;
             }
             catch (Exception ex)
@@ -86,7 +86,7 @@ namespace Belterel
                     foreach (object valor in valores)
                         cmd.Parameters.Add(valor == null ? ":1" : ":p", valor == null ? OracleDbType.Blob : OracleDbType.Varchar2, valor ?? b, System.Data.ParameterDirection.Input);
                     log.Debug(Nombre, "Ejecutando SQL", sql);
-                    int resultado = cmd.ExecuteNonQuery();
+                    cmd.ExecuteNonQuery();
                     b.Dispose();
                 }
                 // Close the database connection

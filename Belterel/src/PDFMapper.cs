@@ -15,10 +15,10 @@ namespace Belterel
 
         string cleanupstr = @"[^\w\.@-]";
 
-        public PDFMapper(MDefinition mDefinition, string cleaunp = null)
+        public PDFMapper(MDefinition mDefinition, string cleanup = null)
 		{
 			definition = mDefinition;
-            if (cleaunp != null) cleanupstr = cleaunp;
+            if (cleanup != null) cleanupstr = cleanup;
 		}
 
 		public void GetAllFields(string pdfpath, IDictionary<string, object> result, int pagenum)
@@ -115,18 +115,18 @@ namespace Belterel
             foreach (var paramn in params_mapping)
             {
                 string paramname = paramn.GetAttribute("param", "error");
-                string carnetid;
+                string text;
                 string type = paramn.GetAttribute("type", "TEXT");
                 string separator = paramn.GetAttribute("separator", ",");
 
-                carnetid = stripper.getTextForRegion(paramname);
-                carnetid = Regex.Replace(carnetid, cleanup, "");
+                text = stripper.getTextForRegion(paramname);
+                text = Regex.Replace(text, cleanup, "");
 
                 string regex = paramn.GetAttribute("regex", "");
                 if (regex != "")
                 {
-                    Match match = Regex.Match(carnetid, regex);
-                    if (match.Success) carnetid = match.Value;
+                    Match match = Regex.Match(text, regex);
+                    if (match.Success) text = match.Value;
                 }
 
                 try
@@ -135,15 +135,15 @@ namespace Belterel
                     {
                         int count = 2;
                         while (result.ContainsKey(paramname + '-' + count.ToString())) count++;
-                        result.Add(paramname + '-' + count.ToString(), FixField(carnetid, type, separator));
+                        result.Add(paramname + '-' + count.ToString(), FixField(text, type, separator));
                     }
-                    else result.Add(paramname, FixField(carnetid, type, separator));
+                    else result.Add(paramname, FixField(text, type, separator));
                 }
                 catch (Exception ex)
                 {
                     try
                     {
-                        result.Add("error-" + paramname, ex.Message + " (" + carnetid + ")");
+                        result.Add("error-" + paramname, ex.Message + " (" + text + ")");
                     }
                     catch (Exception)
                     {
@@ -188,14 +188,14 @@ namespace Belterel
 			foreach (var paramn in params_mapping)
 			{
 				string paramname = paramn.GetAttribute("param", "error");
-				string carnetid;
+				string text;
 				string type = paramn.GetAttribute("type", "TEXT");
 				string separator = paramn.GetAttribute("separator", ",");
-				carnetid = stripper.getTextForRegion(paramname);
-				carnetid = Regex.Replace(carnetid, cleanup, "");
+				text = stripper.getTextForRegion(paramname);
+				text = Regex.Replace(text, cleanup, "");
 				try
 				{
-					result.Add(paramname, FixField(carnetid, type, separator));
+					result.Add(paramname, FixField(text, type, separator));
 				}
 				catch (Exception ex)
 				{
@@ -211,13 +211,13 @@ namespace Belterel
 		}
 
 		private MDefinition definition;
-		private string FixField(string fiel, string type, string separator)
+		private string FixField(string field, string type, string separator)
 		{
-			if (type.Equals("NIT")) return RemoveForNit(fiel);
-			else if (type.Equals("NUMBER")) return RemoveForNumber(fiel, separator);
-			else if (type.Equals("DATE")) return FixDate(fiel);
-			else if (type.Equals("TEXTDATE")) return FixTextDate(fiel.Trim());
-			else return XMLEscape(fiel.Trim());
+			if (type.Equals("NIT")) return RemoveForNit(field);
+			else if (type.Equals("NUMBER")) return RemoveForNumber(field, separator);
+			else if (type.Equals("DATE")) return FixDate(field);
+			else if (type.Equals("TEXTDATE")) return FixTextDate(field.Trim());
+			else return XMLEscape(field.Trim());
 		}
 
 		public string RemoveForNit(string S)

@@ -62,7 +62,7 @@ namespace Belterel
         private void LeerIni(string ruta, string codificacion, IRespuesta respuesta)
         {
             IEnumerable<string> lineas = File.ReadLines(ruta, Encoding.GetEncoding(codificacion));
-            int numLinea = 1;
+            int numError = 1;
             foreach (string linea in lineas)
             {
                 if (linea.TrimStart().Length > 0)
@@ -79,8 +79,8 @@ namespace Belterel
                         }
                         else
                         {
-                            respuesta.Campos["error-ini-" + numLinea] = linea;
-                            numLinea++;
+                            respuesta.Campos["error-ini-" + numError] = linea;
+                            numError++;
                             log.Info("Error archivo INI", linea);
                         }
                     }                    

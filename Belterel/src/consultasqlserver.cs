@@ -91,9 +91,9 @@ namespace Belterel
         public IRespuesta ConsultaXml(ISolicitud solicitud, string sql, Tarea tarea, List<object> valores)
         {
             log.Info("CONSULTAXML", "Procesando consulta XML");
-            IRespuesta indice = new Documento(solicitud);
+            IRespuesta respuesta = new Documento(solicitud);
 
-            string xml = RequerirCampo(tarea, "campo-xml");
+            string campoXml = RequerirCampo(tarea, "campo-xml");
 
             using (SqlConnection conn = new SqlConnection(cs))
             {
@@ -109,23 +109,23 @@ namespace Belterel
                     XmlDocument resultadoConsulta = new XmlDocument();
                     resultadoConsulta.Load(queryXML);
 
-                    indice.Campos[xml] = resultadoConsulta;
+                    respuesta.Campos[campoXml] = resultadoConsulta;
 
-                    indice.Estado = EstadoRespuesta.Completada;
+                    respuesta.Estado = EstadoRespuesta.Completada;
                 }
 
                 conn.Close();
                 conn.Dispose();
             }
 
-            return indice;
+            return respuesta;
         }
 
         public IRespuesta Ejecutar(ISolicitud solicitud, string sql, List<object> valores)
         {
             log.Info("EJECUTAR", "Ejecutando consulta de actualizacion");
 
-            IRespuesta indice = new Documento(solicitud);
+            IRespuesta respuesta = new Documento(solicitud);
 
             using (SqlConnection conn = new SqlConnection(cs))
             {
@@ -137,15 +137,15 @@ namespace Belterel
                 {
                     for (int i = 0; i < valores.Count; i++) comm.Parameters.AddWithValue("@p" + i, valores[i]);
                     int filas = comm.ExecuteNonQuery();
-                    indice.Estado = EstadoRespuesta.Completada;
-                    if (!(filas > 0))
-                        indice.ReportarAdvertencia(Nombre, "La consulta afectó " + filas + " registros.");
+                    respuesta.Estado = EstadoRespuesta.Completada;
+                    if (filas <= 0)
+                        respuesta.ReportarAdvertencia(Nombre, "La consulta afectó " + filas + " registros.");
                 }
                 conn.Close();
                 conn.Dispose();
             }
 
-            return indice;
+            return respuesta;
         }
 
         public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger)

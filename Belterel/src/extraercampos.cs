@@ -42,9 +42,9 @@ namespace Belterel
 
                     respuesta.Estado = EstadoRespuesta.Completada;
 
-                    string cs = "{" + string.Join(",", result.Select(kv => kv.Key + "=" + kv.Value?.ToString()).ToArray()) + "}";
+                    string contenido = "{" + string.Join(",", result.Select(kv => kv.Key + "=" + kv.Value?.ToString()).ToArray()) + "}";
 
-                    log.Info("Contenido", cs);
+                    log.Info("Contenido", contenido);
                 }
                 else
                 {

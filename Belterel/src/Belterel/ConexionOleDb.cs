@@ -56,8 +56,7 @@ namespace Belterel
                     }
                     else
                     {
-                        object affectedRows = 0;
-                        affectedRows = cmd.ExecuteNonQuery();
+                        cmd.ExecuteNonQuery();
                     }
 
                 }

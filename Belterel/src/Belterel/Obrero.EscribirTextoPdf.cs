@@ -45,7 +45,7 @@ namespace Belterel
                 for(int pagactual = 0; pagactual < salida.Pages.Count; pagactual++)
                 {
                     var page = salida.Pages[pagactual];
-                    if (AplicaPagina(pagactual, salida.Pages.Count, solopagina, excepto) == false)
+                    if (!AplicaPagina(pagactual, salida.Pages.Count, solopagina, excepto))
                         continue;
 
                     // Get an XGraphics object for drawing
@@ -156,9 +156,9 @@ namespace Belterel
                     return true;
 
                 if (i < 0)
-                    return !(pagactual == (totalpag + i));
+                    return pagactual != (totalpag + i);
                 else
-                    return !((pagactual+1) == i);
+                    return (pagactual+1) != i;
             }
         }
 

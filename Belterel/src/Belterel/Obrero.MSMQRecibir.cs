@@ -26,11 +26,11 @@ namespace Belterel
                 string campo = Parametro(false, tarea, "campo-salida", "contenido");
                 string eliminar = Parametro(false, tarea, "borrar", "si").ToLower();
 
-                string campomensaje = Parametro(false, tarea, "campo-etiqueta");
+                string campoetiqueta = Parametro(false, tarea, "campo-etiqueta");
                 string campoidmensaje = Parametro(false, tarea, "campo-id");
 
                 System.Messaging.MessageQueue myQueue;
-                myQueue = myQueue = new MessageQueue(nombrecola);
+                myQueue = new MessageQueue(nombrecola);
                 myQueue.Formatter = new XmlMessageFormatter(new Type[] { typeof(String) });
 
                 log.Info(Nombre, "Recibiendo mensaje.");
@@ -52,7 +52,7 @@ namespace Belterel
                     log.Debug(Nombre, "Body", msg.Body.ToString());
 
                     log.Debug(Nombre, "Label", msg.Label );
-                    if (campomensaje != "") resultado.Campos[campomensaje] = msg.Label;
+                    if (campoetiqueta != "") resultado.Campos[campoetiqueta] = msg.Label;
 
                     log.Debug(Nombre, "ID", msg.Id);
                     if (campoidmensaje != "") resultado.Campos[campoidmensaje] = msg.Id;

@@ -37,8 +37,8 @@ namespace Belterel
                 string archplantilla = Parametro(true, tarea, "archivo-plantilla");
                 salida = Parametro(false, tarea, "campo-salida", "contenido");
 
-                var valido = new XmlDocument();
-                if (archentrada != "") valido.Load(archentrada); else valido.LoadXml(contentrada);
+                var documento = new XmlDocument();
+                if (archentrada != "") documento.Load(archentrada); else documento.LoadXml(contentrada);
                 var transform = new XmlDocument();
 
                 var sb = new StringBuilder();
@@ -46,7 +46,7 @@ namespace Belterel
                 {
                     XslCompiledTransform myXslTrans = new XslCompiledTransform();
                     myXslTrans.Load(archplantilla);
-                    myXslTrans.Transform(valido, writer);
+                    myXslTrans.Transform(documento, writer);
                 }
 
                 resultado.Campos[salida] = sb.ToString();

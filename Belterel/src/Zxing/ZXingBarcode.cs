@@ -21,33 +21,29 @@ namespace Belterel
 
         private byte[] Generar(string mensaje, int ancho, int alto, ImageFormat fmt, string formato)
         {
-            string mensaje1 = mensaje;
-            int ancho1 = ancho;
-            int alto1 = alto;
             int margen = 0;
-            ZXing.BarcodeWriterPixelData barcodeWriter1 = new ZXing.BarcodeWriterPixelData()
+            ZXing.BarcodeWriterPixelData barcodeWriter = new ZXing.BarcodeWriterPixelData()
             {
                 Format = formato.ToLower() == "qr" ? ZXing.BarcodeFormat.QR_CODE : (ZXing.BarcodeFormat)Enum.Parse(typeof(ZXing.BarcodeFormat), formato, true),
                 Options = new ZXing.QrCode.QrCodeEncodingOptions
                 {
-                    Height = alto1,
-                    Width = ancho1,
+                    Height = alto,
+                    Width = ancho,
                     Margin = margen,
                 }
             };
-            ZXing.BarcodeWriterPixelData barcodeWriter = barcodeWriter1;
 
-            var pixelData1 = barcodeWriter.Write(mensaje1);
+            var pixelData = barcodeWriter.Write(mensaje);
 
-            using (var bitmap = new Bitmap(pixelData1.Width, pixelData1.Height, PixelFormat.Format32bppRgb))
+            using (var bitmap = new Bitmap(pixelData.Width, pixelData.Height, PixelFormat.Format32bppRgb))
             {
                 using (MemoryStream ms = new MemoryStream())
                 {
-                    var bitmapData = bitmap.LockBits(new Rectangle(0, 0, pixelData1.Width, pixelData1.Height),
+                    var bitmapData = bitmap.LockBits(new Rectangle(0, 0, pixelData.Width, pixelData.Height),
                         ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
                     try
                     {
-                        System.Runtime.InteropServices.Marshal.Copy(pixelData1.Pixels, 0, bitmapData.Scan0, pixelData1.Pixels.Length);
+                        System.Runtime.InteropServices.Marshal.Copy(pixelData.Pixels, 0, bitmapData.Scan0, pixelData.Pixels.Length);
                     }
                     finally
                     {

@@ -46,9 +46,9 @@ namespace Belterel
         /// <returns></returns>
         public IRespuesta AtenderTarea(Tarea tarea, ISolicitud solicitud, ILog logger)
         {
-            var abrir = CrearObrero();
+            var obrero = CrearObrero();
             AdaptarTarea(tarea);
-            return abrir.AtenderTarea(tarea, solicitud, logger);
+            return obrero.AtenderTarea(tarea, solicitud, logger);
         }
 
     }

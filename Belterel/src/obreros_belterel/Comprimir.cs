@@ -28,10 +28,10 @@ namespace Belterel
             var ok_return = new Documento(solicitud);
             try
             {
-                string ruta = (Parametro(true, tarea, "ruta"));
-                string filtro = (Parametro(false, tarea, "filtro", "*.*"));
-                string destino = (Parametro(true, tarea, "destino"));
-                string rutas_relativas = (Parametro(false, tarea, "rutas-relativas", "si"));
+                string ruta = Parametro(true, tarea, "ruta");
+                string filtro = Parametro(false, tarea, "filtro", "*.*");
+                string destino = Parametro(true, tarea, "destino");
+                string rutas_relativas = Parametro(false, tarea, "rutas-relativas", "si");
                 string campo_salida = Parametro(false, tarea, "campo-salida", "destino");
                 string archivos_especificos = Parametro(false, tarea, "archivos-especificos");
                 int lote = int.Parse(Parametro(false, tarea, "lote", "0"));
@@ -42,7 +42,7 @@ namespace Belterel
                     destino = tarea.Campos["destino"].ToString();
                     for (int i = 0; i < (float)archivos.Length / (float)lote; i++)
                     {
-                        var lote_archivos = (archivos.Skip(i * lote).Take(lote)).ToArray();
+                        var lote_archivos = archivos.Skip(i * lote).Take(lote).ToArray();
                         //macroreemplazos
                         tarea.Solicitud.Campos["nro-lote"] = i + 1;
                         var nombre_paquete = Mustache.Aplicar(destino, tarea.Solicitud.Campos.Diccionario);

@@ -44,7 +44,7 @@ namespace Belterel
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ruta)));
                 if (codificacion == "base64")
                 {
-                    File.WriteAllBytes((ruta), Convert.FromBase64String(cont));
+                    File.WriteAllBytes(ruta, Convert.FromBase64String(cont));
                 }
                 else
                 {
