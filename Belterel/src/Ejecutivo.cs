@@ -153,20 +153,14 @@ namespace Belterel
                         itera.Campos["__iter"] = indice;
                         log.Debug("Atender Tarea", "solicitud", itera.Campos.Serializar());
                         tarea.Solicitud = itera;
-                        try
-                        {
-                            IRespuesta resp = obrero.AtenderTarea(tarea, itera, log);
-                            tarea.Campos["__tarea"] = tarea.Id;
+                        IRespuesta resp = obrero.AtenderTarea(tarea, itera, log);
+                        tarea.Campos["__tarea"] = tarea.Id;
 
-                            resp.AtendidaPor = obrero.GetType().Name;
-                            resp.ReglaAplicada = tarea.PasoOrigen.Nombre;
-                            resp.Tarea = tarea;
-                            respuesta.AnexarRespuesta(resp);
-                            respuesta.Estado = resp.Estado;
-                        }
-                        finally
-                        {
-                        }
+                        resp.AtendidaPor = obrero.GetType().Name;
+                        resp.ReglaAplicada = tarea.PasoOrigen.Nombre;
+                        resp.Tarea = tarea;
+                        respuesta.AnexarRespuesta(resp);
+                        respuesta.Estado = resp.Estado;
 
                         if (respuesta.Estado == EstadoRespuesta.Error)
                         {
@@ -179,18 +173,12 @@ namespace Belterel
                 {
                     log.Info("Atender Tarea", "Procesando Solicitud");
                     log.Debug("Atender Tarea", "Solicitud", solicitud.Campos.Serializar());
-                    try
-                    {
-                        respuesta = obrero.AtenderTarea(tarea, solicitud, log);
+                    respuesta = obrero.AtenderTarea(tarea, solicitud, log);
 
-                        respuesta.AtendidaPor = obrero.GetType().Name;
-                        respuesta.ReglaAplicada = tarea.PasoOrigen.Nombre;
-                        respuesta.Tarea = tarea;
-                        log.Info("Atender Tarea", "Respuesta Generada");
-                    }
-                    finally
-                    {
-                    }
+                    respuesta.AtendidaPor = obrero.GetType().Name;
+                    respuesta.ReglaAplicada = tarea.PasoOrigen.Nombre;
+                    respuesta.Tarea = tarea;
+                    log.Info("Atender Tarea", "Respuesta Generada");
 
                 }
 
