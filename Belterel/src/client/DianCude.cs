@@ -43,7 +43,6 @@ namespace Belterel
                     FecDoc = ptfd.DateTime;
                 else
                 {
-                    FecDoc = default(DateTime);
                     throw new FormatException("El parametro fecdoc no tiene un formato de fecha correcto: " + FecDocStr);
                 }
                 DateTime HorDocT;

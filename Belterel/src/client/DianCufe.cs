@@ -36,7 +36,6 @@ namespace Belterel
                     FecFac = ptfd.DateTime;
                 else
                 {
-                    FecFac = default(DateTime);
                     throw new FormatException("El parametro fecfac no tiene un formato de fecha correcto: " + FecFacStr);
                 }
 

@@ -35,7 +35,6 @@ namespace Belterel
                     FecNE = ptfd.DateTime;
                 else
                 {
-                    FecNE = default(DateTime);
                     throw new FormatException("El parametro fecne no tiene un formato de fecha correcto: " + FecNEStr);
                 }
 
